@@ -23,7 +23,7 @@ namespace ZenteTro
         public static int HurtVariants { get { Load(); return hurts.Length; } }
         public static int ImpactVariants { get { Load(); return impacts.Length; } }
 
-        public static void Play(Vector3 position, int impact, int hurt, float pitch)
+        public static void Play(Vector3 position, int impact, int hurt = -1, float pitch = 1f)
         {
             Load();
             if (impacts.Length > 0)

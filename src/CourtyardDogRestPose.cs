@@ -90,7 +90,7 @@ namespace ZenteTro
             dog.visual.transform.localPosition = localPosition;
 
             // Idle and sitting dogs slowly glance around.
-            if (dog.Mood == DogMood.Idle || dog.Mood == DogMood.Sit)
+            if (dog.Mood == DogMood.Rest || dog.Mood == DogMood.Sit)
             {
                 // NetworkId % 23 gives each dog its own phase; the yaw swings within plus or minus
                 // 12 degrees.

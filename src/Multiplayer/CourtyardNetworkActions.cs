@@ -124,7 +124,7 @@ namespace ZenteTro.Multiplayer
         [ClientRpc(Delivery = RpcDelivery.Unreliable)]
         public void ItemsClientRpc(YardItemState[] states)
         {
-            World.ApplyItems(states, includeVehicle: false);
+            World.ApplyItems(states);
         }
 
         [ServerRpc]

@@ -44,8 +44,8 @@ namespace ZenteTro.Multiplayer
             if (packet == null || size < 1 || size > MaxPacketBytes || size > packet.Length) return false;
             try
             {
-                return OpusPacketInfo.GetNumSamples(packet, 0, size, SampleRate) == FrameSamples &&
-                       OpusPacketInfo.GetNumEncodedChannels(packet, 0) == 1;
+                return OpusPacketInfo.GetNumSamples(packet.AsSpan(0, size), SampleRate) == FrameSamples &&
+                       OpusPacketInfo.GetNumEncodedChannels(packet.AsSpan(0, size)) == 1;
             }
             catch (Exception) { return false; }
         }

@@ -138,8 +138,8 @@ namespace ZenteTro.Multiplayer
             {
                 // Only mono Opus packets of 960 samples at 48 kHz, i.e. 20 ms, are accepted; a
                 // malformed packet that throws counts as rejected.
-                var packet = Concentus.Structs.OpusPacketInfo.GetNumSamples(receive, 0, size, 48000);
-                return packet == 960 && Concentus.Structs.OpusPacketInfo.GetNumEncodedChannels(receive, 0) == 1;
+                var packet = Concentus.Structs.OpusPacketInfo.GetNumSamples(receive.AsSpan(0, size), 48000);
+                return packet == 960 && Concentus.Structs.OpusPacketInfo.GetNumEncodedChannels(receive.AsSpan(0, size)) == 1;
             }
             catch (System.Exception) { return false; }
         }

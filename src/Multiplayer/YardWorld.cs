@@ -41,4 +41,20 @@ namespace ZenteTro.Multiplayer
             s.SerializeValue(ref cycle); s.SerializeValue(ref automatic); s.SerializeValue(ref shafts); s.SerializeValue(ref clouds);
         }
     }
+    /// <summary>
+    /// The dog's snapshot; its fields go out in the fixed order below, the same on both ends.
+    /// </summary>
+    public struct YardDogState : INetworkSerializable
+    {
+        public uint id, revision; public Vector3 position; public Quaternion rotation; public Vector3 velocity;
+        public byte mood; public ulong target; public uint bark; public double barkTime, biteTime; public bool fallen;
+        public Vector3[] ragPositions; public Quaternion[] ragRotations;
+        public void NetworkSerialize<T>(BufferSerializer<T> s) where T : IReaderWriter
+        {
+            s.SerializeValue(ref id); s.SerializeValue(ref revision); s.SerializeValue(ref position); s.SerializeValue(ref rotation);
+            s.SerializeValue(ref velocity); s.SerializeValue(ref mood); s.SerializeValue(ref target); s.SerializeValue(ref bark);
+            s.SerializeValue(ref barkTime); s.SerializeValue(ref biteTime); s.SerializeValue(ref fallen);
+            s.SerializeValue(ref ragPositions); s.SerializeValue(ref ragRotations);
+        }
+    }
 }

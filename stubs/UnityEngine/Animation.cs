@@ -1,0 +1,242 @@
+// Stand-in for Unity's animation (Animator, HumanBodyBones, Avatar, RuntimeAnimatorController, AnimationClip, AnimationEvent): the Animator keeps its parameters and state and finds humanoid bones by name; clips hold length and events; sampling leaves the rig as it is.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, Fixed = 1, UnscaledTime = 2 }
+
+    /// <summary>Unity's standard humanoid slots, in their usual order.</summary>
+    public enum HumanBodyBones
+    {
+        Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
+        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
+        LeftToes, RightToes, LeftEye, RightEye, Jaw,
+        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
+        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
+        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
+        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
+        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
+        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
+        UpperChest, LastBone
+    }
+
+    public partial class Avatar : Object
+    {
+        public Avatar() { name = ""; }
+        public bool isHuman { get; set; } = true;
+        public bool isValid { get; set; } = true;
+    }
+
+    public partial class RuntimeAnimatorController : Object
+    {
+        AnimationClip[] clips = new AnimationClip[0];
+        /// <summary>Host-side: a controller for the scene to hand to an Animator.</summary>
+        public RuntimeAnimatorController() { name = ""; }
+        public AnimationClip[] animationClips { get => (AnimationClip[])clips.Clone(); set => clips = value == null ? new AnimationClip[0] : (AnimationClip[])value.Clone(); }
+    }
+
+    public partial class AnimationEvent
+    {
+        public float time;
+        public string functionName = "";
+        public string stringParameter = "";
+        public float floatParameter;
+        public int intParameter;
+        public Object objectReferenceParameter;
+        public SendMessageOptions messageOptions = SendMessageOptions.RequireReceiver;
+        public AnimationEvent() { }
+        internal AnimationEvent Copy() => (AnimationEvent)MemberwiseClone();
+    }
+
+    public partial class AnimationClip : Object
+    {
+        readonly List<AnimationEvent> eventList = new List<AnimationEvent>();
+        public AnimationClip() { name = ""; }
+        /// <summary>Seconds. Settable here so the host can describe a placeholder clip.</summary>
+        public float length { get; set; }
+        public float frameRate { get; set; } = 60f;
+        public bool legacy { get; set; }
+        public WrapMode wrapMode { get; set; }
+        public bool isLooping { get; set; }
+        public bool humanMotion { get; set; } = true;
+        public bool empty => length <= 0f && eventList.Count == 0;
+        public Bounds localBounds { get; set; }
+
+        /// <summary>Copies of the events, by time.</summary>
+        public AnimationEvent[] events
+        {
+            get { var a = new AnimationEvent[eventList.Count]; for (int i = 0; i < a.Length; i++) a[i] = eventList[i].Copy(); return a; }
+            set { eventList.Clear(); if (value != null) foreach (var e in value) if (e != null) AddEvent(e); }
+        }
+
+        public void AddEvent(AnimationEvent evt)
+        {
+            var e = evt.Copy();
+            int i = eventList.Count;
+            while (i > 0 && eventList[i - 1].time > e.time) i--;
+            eventList.Insert(i, e);
+        }
+
+        /// <summary>The clip holds no curves, so sampling leaves the rig as it is.</summary>
+        public void SampleAnimation(GameObject go, float time) { }
+        public void EnsureQuaternionContinuity() { }
+        public void ClearCurves() { }
+    }
+
+    public partial class Animator : Behaviour
+    {
+        sealed class State
+        {
+            public Animator owner;
+            public readonly Dictionary<int, float> values = new Dictionary<int, float>();
+            public readonly Dictionary<int, string> names = new Dictionary<int, string>();
+            public readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+            public int stateHash; public float stateTime; public float transition;
+            public State Copy(Animator o)
+            {
+                var s = new State { owner = o, stateHash = stateHash, stateTime = stateTime, transition = transition };
+                foreach (var p in values) s.values[p.Key] = p.Value;
+                foreach (var p in names) s.names[p.Key] = p.Value;
+                foreach (var p in layerWeights) s.layerWeights[p.Key] = p.Value;
+                return s;
+            }
+        }
+
+        State state;
+        State S { get { if (state == null) state = new State { owner = this }; else if (state.owner != this) state = state.Copy(this); return state; } }
+
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; }
+        public AnimatorUpdateMode updateMode { get; set; }
+        public bool keepAnimatorStateOnDisable { get; set; }
+        public bool writeDefaultValuesOnDisable { get; set; }
+        public bool fireEvents { get; set; } = true;
+        public bool logWarnings { get; set; } = true;
+        public bool stabilizeFeet { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public Avatar avatar { get; set; }
+        public Vector3 deltaPosition => Vector3.zero;
+        public Quaternion deltaRotation => Quaternion.identity;
+        public Vector3 velocity => Vector3.zero;
+        public float humanScale => 1f;
+        public bool hasRootMotion => false;
+        public bool isInitialized => true;
+        public int layerCount => 1;
+        public int parameterCount => S.values.Count;
+        /// <summary>Seconds the current state has played (advanced by Update and the loop, times speed).</summary>
+        public float currentStateTime => S.stateTime;
+        public int currentStateHash => S.stateHash;
+
+        /// <summary>Humanoid when the avatar says so, or (without an avatar) when a descendant is named "Hips".</summary>
+        public bool isHuman => avatar != null ? avatar.isHuman && FindBone("Hips") != null : FindBone("Hips") != null;
+
+        /// <summary>The descendant named as the HumanBodyBones value (e.g. "LeftUpperLeg"), or null.</summary>
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            if (humanBoneId < 0 || humanBoneId >= HumanBodyBones.LastBone) throw new IndexOutOfRangeException("humanBoneId must be between 0 and " + HumanBodyBones.LastBone);
+            return FindBone(humanBoneId.ToString());
+        }
+
+        Transform FindBone(string boneName)
+        {
+            if (transform == null) return null;
+            var stack = new Stack<Transform>();
+            for (int i = transform.childCount - 1; i >= 0; i--) stack.Push(transform.GetChild(i));
+            while (stack.Count > 0)
+            {
+                var t = stack.Pop();
+                if (t.name == boneName) return t;
+                for (int i = t.childCount - 1; i >= 0; i--) stack.Push(t.GetChild(i));
+            }
+            return null;
+        }
+
+        /// <summary>Unity-style hash: CRC-32 of the UTF-8 name, the same in every run.</summary>
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name ?? ""))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            return unchecked((int)~crc);
+        }
+
+        int Id(string name) { int id = StringToHash(name); S.names[id] = name; return id; }
+        float Get(int id) => S.values.TryGetValue(id, out var v) ? v : 0f;
+        void Set(int id, float v) => S.values[id] = v;
+
+        public void SetFloat(string name, float value) => Set(Id(name), value);
+        public void SetFloat(int id, float value) => Set(id, value);
+        /// <summary>Moves toward the value over dampTime (exponential smoothing by deltaTime).</summary>
+        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(Id(name), value, dampTime, deltaTime);
+        public void SetFloat(int id, float value, float dampTime, float deltaTime)
+        {
+            float current = Get(id);
+            Set(id, dampTime <= 0f ? value : current + (value - current) * (1f - Mathf.Exp(-Mathf.Max(0f, deltaTime) / dampTime)));
+        }
+        public float GetFloat(string name) => Get(StringToHash(name));
+        public float GetFloat(int id) => Get(id);
+        public void SetBool(string name, bool value) => Set(Id(name), value ? 1f : 0f);
+        public void SetBool(int id, bool value) => Set(id, value ? 1f : 0f);
+        public bool GetBool(string name) => Get(StringToHash(name)) != 0f;
+        public bool GetBool(int id) => Get(id) != 0f;
+        public void SetInteger(string name, int value) => Set(Id(name), value);
+        public void SetInteger(int id, int value) => Set(id, value);
+        public int GetInteger(string name) => (int)Get(StringToHash(name));
+        public int GetInteger(int id) => (int)Get(id);
+        public void SetTrigger(string name) => Set(Id(name), 1f);
+        public void SetTrigger(int id) => Set(id, 1f);
+        public void ResetTrigger(string name) => Set(Id(name), 0f);
+        public void ResetTrigger(int id) => Set(id, 0f);
+        public bool IsParameterControlledByCurve(string name) => false;
+        public bool IsParameterControlledByCurve(int id) => false;
+
+        public float GetLayerWeight(int layerIndex) => S.layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
+        public void SetLayerWeight(int layerIndex, float weight) => S.layerWeights[layerIndex] = weight;
+        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "";
+        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
+
+        public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
+        public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, 0f);
+        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
+        public void Play(int stateNameHash) => Play(stateNameHash, -1, 0f);
+        public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, 0f);
+        public void Play(int stateNameHash, int layer, float normalizedTime) { S.stateHash = stateNameHash; S.stateTime = float.IsInfinity(normalizedTime) ? 0f : normalizedTime; S.transition = 0f; }
+        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) { S.stateHash = StringToHash(stateName); S.stateTime = fixedTime; S.transition = 0f; }
+        public void CrossFade(string stateName, float normalizedTransitionDuration) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, -1, 0f);
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, 0f);
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
+        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) { S.stateHash = stateHashName; S.stateTime = float.IsInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset; S.transition = Mathf.Max(0f, normalizedTransitionDuration); }
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) { S.stateHash = stateHashName; S.stateTime = fixedTimeOffset; S.transition = Mathf.Max(0f, fixedTransitionDuration); }
+        /// <summary>True while a CrossFade's duration has not yet run out.</summary>
+        public bool IsInTransition(int layerIndex) => S.transition > 0f;
+
+        /// <summary>Back to the default state and parameters.</summary>
+        public void Rebind() { S.values.Clear(); S.stateHash = 0; S.stateTime = 0f; S.transition = 0f; }
+        /// <summary>Advances the current state's time by deltaTime × speed; no pose is written.</summary>
+        public void Update(float deltaTime)
+        {
+            float dt = Mathf.Max(0f, deltaTime) * speed;
+            S.stateTime += dt;
+            S.transition = Mathf.Max(0f, S.transition - dt);
+        }
+        public void WriteDefaultValues() { }
+        public void StopPlayback() { }
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void HookAnimators()
+        {
+            EngineLoop.AfterUpdate += dt =>
+            {
+                foreach (Animator a in EngineLoop.All<Animator>())
+                    if (a != null && a.isActiveAndEnabled) a.Update(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : dt);
+            };
+        }
+    }
+}
