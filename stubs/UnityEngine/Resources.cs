@@ -123,7 +123,9 @@ namespace UnityEngine
             var lines = Lines(file);
             string first = lines.Length > 0 ? lines[0].Trim() : "";
             string shaderName = first.Length > 0 && !IsProperty(first) ? first : stem;
-            if (shaderName.StartsWith("Shader ", StringComparison.Ordinal)) shaderName = shaderName.Substring(7).Trim().Trim('"', '{', ' ');
+            // Unity's own header line: Shader "Group/Name" { ... }
+            int q1 = shaderName.IndexOf('"'), q2 = q1 >= 0 ? shaderName.IndexOf('"', q1 + 1) : -1;
+            if (shaderName.StartsWith("Shader", StringComparison.Ordinal) && q2 > q1 + 1) shaderName = shaderName.Substring(q1 + 1, q2 - q1 - 1);
             var s = new Shader(shaderName);
             int queue = s.DefaultQueue;
             foreach (var l in lines) s.Defaults.ParseLine(l.Trim(), s.DefaultKeywords, ref queue);
