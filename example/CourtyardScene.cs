@@ -17,6 +17,8 @@ namespace Yard
     {
         /// <summary>Where players appear (slot 0); the tile sidewalk, facing the courtyard (+Z).</summary>
         public static readonly Vector3 SpawnOrigin = new Vector3(-3f, 0f, -7f);
+        /// <summary>The session's voice backend (the start's `-legacy-voice` flag picks Legacy).</summary>
+        public static CourtyardVoiceBackend VoiceBackend = CourtyardVoiceBackend.MetaVoiceChat;
         /// <summary>The walkable rectangle of the dog's navigation mesh (x, z min/max) at height 0.</summary>
         public static readonly Rect DogArea = Rect.MinMaxRect(-28f, -9.5f, 28f, 28f);
 
@@ -71,8 +73,10 @@ namespace Yard
             var volumeObject = Child(environmentObject, "Post-processing volume", Vector3.zero);
             var volume = volumeObject.AddComponent<Volume>();
             volume.isGlobal = true;
-            volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
-            volume.profile.Add<ColorAdjustments>(true);
+            var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+            profile.name = "Courtyard post-processing";
+            profile.Add<ColorAdjustments>(true);
+            volume.sharedProfile = profile;
             volumeObject.AddComponent<CourtyardExposure>().environment = environment;
             var probeObject = Child(environmentObject, "Courtyard reflection probe", new Vector3(0f, 3f, 4f));
             probeObject.AddComponent<ReflectionProbe>();
@@ -127,11 +131,11 @@ namespace Yard
             var volga = Add(Root("Volga", new Vector3(-10f, 0f, -16f)));
             var lights = Volga(volga, benches);
 
-            // Props the player can pick up, push and throw.
+            // Props the player can pick up, push and throw; the ball lies straight ahead of spawn slot 0.
             var propsRoot = Add(Root("05 Props", Vector3.zero));
             var items = new List<CourtyardPickupItem>
             {
-                Prop(propsRoot, "Мяч", new Vector3(4f, 0.12f, -6f), new Vector3(0.24f, 0.24f, 0.24f), 0.4f, 0.12f, Mat("Ball_Rubber", new Color(0.8f, 0.2f, 0.15f)), sphere: true),
+                Prop(propsRoot, "Мяч", new Vector3(-3f, 0.12f, -3.5f), new Vector3(0.24f, 0.24f, 0.24f), 0.4f, 0.12f, Mat("Ball_Rubber", new Color(0.8f, 0.2f, 0.15f)), sphere: true),
                 Prop(propsRoot, "Бутылка", new Vector3(5f, 0.15f, -7.5f), new Vector3(0.08f, 0.3f, 0.08f), 0.5f, 0.08f, Mat("Bottle_Glass", new Color(0.2f, 0.5f, 0.3f))),
                 Prop(propsRoot, "Кирпич", new Vector3(4.5f, 0.04f, -8.5f), new Vector3(0.25f, 0.07f, 0.12f), 2.5f, 0.12f, Mat("Brick_Red", new Color(0.6f, 0.25f, 0.18f))),
                 Prop(propsRoot, "Ведро", new Vector3(7f, 0.15f, 1f), new Vector3(0.3f, 0.3f, 0.3f), 1f, 0.18f, Mat("Bucket_Zinc", new Color(0.6f, 0.62f, 0.64f))),
@@ -165,7 +169,7 @@ namespace Yard
             var sessionObject = Add(Root("Courtyard Session", Vector3.zero));
             var session = sessionObject.AddComponent<CourtyardSession>();
             session.playerPrefab = prefab;
-            session.voiceBackend = CourtyardVoiceBackend.MetaVoiceChat;
+            session.voiceBackend = VoiceBackend;
             session.scenePlayer = scenePlayer;
             session.spawnOrigin = SpawnOrigin;
             session.spawnRotation = Quaternion.identity;
@@ -296,7 +300,7 @@ namespace Yard
             lights.carRenderer = renderer;
             lights.ceilingLight = cabin;
             lights.ceilingTarget = new Bounds(new Vector3(0f, 1.38f, 0.1f), new Vector3(0.4f, 0.1f, 0.4f));
-            lights.instrumentTarget = new Bounds(new Vector3(-0.4f, 0.98f, 0.85f), new Vector3(0.9f, 0.25f, 0.15f));
+            lights.instrumentTarget = new Bounds(new Vector3(-0.4f, 1.0f, 0.85f), new Vector3(0.9f, 0.3f, 0.15f));
             var pose = Anim("Animations/Volga_Seated");
             foreach (var (name, side, seatName) in new[] { ("Volga driver seat", -1f, "Водитель"), ("Volga passenger seat", 1f, "Пассажир") })
             {
@@ -371,6 +375,7 @@ namespace Yard
         {
             var visual = Child(root, "Dog visual", Vector3.zero);
             var animator = visual.AddComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "Dog locomotion" };
             var bones = new Dictionary<string, GameObject>();
             foreach (var (bone, parent, position) in DogSkeleton)
                 bones[bone] = Child(parent == null ? visual : bones[parent], bone, position);
@@ -423,7 +428,8 @@ namespace Yard
             Box(root, "Canopy roof", new Vector3(0f, 2.6f, 0f), new Vector3(3f, 0.08f, 1.6f), metal);
             Box(root, "Canopy post left", new Vector3(-1.4f, 1.3f, 0.7f), new Vector3(0.08f, 2.6f, 0.08f), metal);
             Box(root, "Canopy post right", new Vector3(1.4f, 1.3f, 0.7f), new Vector3(0.08f, 2.6f, 0.08f), metal);
-            var drum = Child(root, "Canopy rain", new Vector3(0f, 2.7f, 0f));
+            // Inside the roof slab: the line-of-sight check starts within it, so the roof itself does not muffle.
+            var drum = Child(root, "Canopy rain", new Vector3(0f, 2.6f, 0f));
             drum.AddComponent<AudioSource>();
             var rain = drum.AddComponent<CourtyardCanopyRainAudio>();
             rain.environment = environment;

@@ -55,6 +55,8 @@ namespace Yard
             var character = Child(parent, "Character", Vector3.zero);
             var animator = character.AddComponent<Animator>();
             animator.applyRootMotion = false;
+            animator.avatar = new Avatar { name = "Tracksuit guy avatar" };
+            animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "Tracksuit guy locomotion" };
             var bones = new System.Collections.Generic.Dictionary<string, GameObject>();
             foreach (var (bone, parentName, position) in Skeleton)
                 bones[bone] = Child(parentName == null ? character : bones[parentName], bone, position);
@@ -84,11 +86,8 @@ namespace Yard
             var playerInput = root.AddComponent<PlayerInput>();
             var inputs = root.AddComponent<StarterAssetsInputs>();
             var motor = root.AddComponent<FirstPersonController>();
-            TrySet(motor, "CinemachineCameraTarget", cameraRoot);
-            TrySet(motor, "GroundLayers", (LayerMask)(~(1 << 2)));
-            var stumble = root.AddComponent<CourtyardStumble>();
-            TrySet(stumble, "visual", animator);
-            TrySet(stumble, "animator", animator);
+            motor.CinemachineCameraTarget = cameraRoot;
+            root.AddComponent<CourtyardStumble>();
 
             var binding = root.AddComponent<CourtyardPlayerBinding>();
             binding.characterAnimator = animator;

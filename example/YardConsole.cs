@@ -35,6 +35,15 @@ namespace Yard
                 Execute(line, output);
         }
 
+        /// <summary>Runs one or more command lines and returns what they printed (screens, errors).</summary>
+        public string Execute(string lines)
+        {
+            var output = new StringWriter();
+            foreach (string line in (lines ?? "").Split('\n'))
+                if (!Execute(line.TrimEnd('\r'), output)) break;
+            return output.ToString();
+        }
+
         /// <summary>Runs one command line; returns false when the run has ended.</summary>
         public bool Execute(string line, TextWriter output)
         {
@@ -135,6 +144,7 @@ namespace Yard
             // The game's own flags (-yard-name, -yard-port, -yard-host, -yard-join, -yard-ready)
             // stay on the command line: the session reads them through Environment.GetCommandLineArgs.
             bool thirdPerson = Array.IndexOf(args, "-third-person") >= 0;
+            if (Array.IndexOf(args, "-legacy-voice") >= 0) CourtyardScene.VoiceBackend = ZenteTro.Multiplayer.CourtyardVoiceBackend.Legacy;
             var console = YardConsole.Boot(thirdPerson);
             console.Run(Console.In, Console.Out);
             return 0;

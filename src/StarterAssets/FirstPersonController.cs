@@ -88,7 +88,8 @@ namespace StarterAssets
 
         private void LateUpdate()
         {
-            if (!IsSeated && !IsRagdoll) CameraRotation();
+            // A seated player still looks around (to aim at a car's controls); only movement stops.
+            if (!IsRagdoll) CameraRotation();
         }
 
         private void CameraRotation()
