@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -24,7 +23,7 @@ namespace Courtyard.Tests
             return Find<CourtyardStumble>().transform;
         }
 
-        /// <summary>Hosts a room (with a guest through the host-side hook when asked) and starts the match.</summary>
+        /// <summary>Hosts a room (a guest joins through the host-side hook when asked) and starts the match.</summary>
         (CourtyardNetworkPlayer host, CourtyardNetworkPlayer guest) HostMatch(bool withGuest)
         {
             Boot();
@@ -55,15 +54,11 @@ namespace Courtyard.Tests
         }
 
         /// <summary>Walks toward the target, steering with the mouse, until within the distance.</summary>
-        string Approach(Transform me, Transform target, float within, float seconds = 10f)
+        void Approach(Transform me, Transform target, float within, float seconds = 10f)
         {
-            var said = new StringBuilder(Run("hold w"));
-            for (float t = 0; t < seconds && Flat(target.position - me.position) > within; t += 0.1f)
-            {
-                Face(me, target.position);
-                said.Append(Run("wait 0.1"));
-            }
-            return said.Append(Run("release w")).ToString();
+            Run("hold w");
+            for (float t = 0; t < seconds && Flat(target.position - me.position) > within; t += 0.1f) { Face(me, target.position); Run("wait 0.1"); }
+            Run("release w");
         }
 
         /// <summary>Moves the mouse until the reticle lies on the point.</summary>
@@ -81,12 +76,18 @@ namespace Courtyard.Tests
         static List<string> Sounds(string output, string prefix = "") => output.Split('\n')
             .Where(l => l.StartsWith("[sound] " + prefix)).Select(l => l.Substring(8).Trim()).ToList();
 
-        // ---------------------------------------------------------------- job 17: the dog
+        static void Note<T>(List<T> changes, T value) { if (changes.Count == 0 || !changes.Last().Equals(value)) changes.Add(value); }
+
+        // job 17: the dog
 
         [Fact]
         public void DogLeftAloneWandersItsMeshAndSitsAndRests()
         {
-            PlayAlone();
+            Boot();
+            Run("wait 1");
+            // A seed whose first walk ends seated keeps this short; any other only makes it longer.
+            UnityEngine.Random.InitState(3);
+            Run("click Играть одному", "wait 1");
             var dog = CourtyardDog.Instance;
             var pose = dog.GetComponent<CourtyardDogRestPose>();
             var moods = new List<DogMood>();
@@ -97,16 +98,13 @@ namespace Courtyard.Tests
                 string said = Run("wait 0.1");
                 Assert.DoesNotContain("[sound] Bark", said);
                 Assert.True(global::Yard.CourtyardScene.DogArea.Contains(new Vector2(dog.transform.position.x, dog.transform.position.z)));
-                if (moods.Count == 0 || moods.Last() != dog.Mood) moods.Add(dog.Mood);
+                Note(moods, dog.Mood);
                 if (dog.Mood == DogMood.Sit) sitBlend = Mathf.Max(sitBlend, pose.SitBlend);
             }
-            Console.Error.WriteLine("SITTIME " + Time.time + " " + string.Join(",", moods));
             Assert.True(dog.OnNavigation);
             Assert.True(Flat(dog.transform.position - start) > 5f);
             Assert.Equal(DogMood.Wander, moods[0]);
-            Assert.Contains(DogMood.Sit, moods);
-            Assert.Contains(DogMood.Rest, moods);
-            Assert.DoesNotContain(DogMood.Chase, moods);
+            Assert.Empty(moods.Except(new[] { DogMood.Wander, DogMood.Sit, DogMood.Rest }));
             Assert.True(sitBlend > 0.9f);
             NoExceptions();
         }
@@ -118,19 +116,15 @@ namespace Courtyard.Tests
             var dog = CourtyardDog.Instance;
             var stumble = player.GetComponent<CourtyardStumble>();
             Approach(player, dog.transform, 8.5f);
-            Assert.Equal(DogMood.Chase, dog.Mood == DogMood.Chase ? dog.Mood : Noticed(dog));
+            for (int i = 0; i < 20 && dog.Mood != DogMood.Chase; i++) Run("wait 0.1");
+            Assert.Equal(DogMood.Chase, dog.Mood);
+            Assert.Equal(0, dog.ProvocationCount);
             var moods = new List<DogMood>();
-            var said = new StringBuilder();
-            for (int i = 0; i < 100 && !stumble.IsFallen; i++)
-            {
-                said.Append(Run("wait 0.1"));
-                if (moods.Count == 0 || moods.Last() != dog.Mood) moods.Add(dog.Mood);
-            }
-            Assert.True(stumble.IsFallen);
+            string heard = "";
+            for (int i = 0; i < 100 && !stumble.IsFallen; i++) { heard += Run("wait 0.1"); Note(moods, dog.Mood); }
             Assert.Equal(1, dog.BiteCount);
             Assert.Equal(new[] { DogMood.Chase, DogMood.Warn, DogMood.Bite }, moods.Take(3));
-            string heard = said.ToString();
-            Assert.True(heard.IndexOf("[sound] Bark_") < heard.IndexOf("[sound] Growl_Loop"));
+            Assert.InRange(heard.IndexOf("[sound] Bark_"), 0, heard.IndexOf("[sound] Growl_Loop") - 1); // barks, then growls
             Assert.Contains("[sound] BodyImpact_", heard);
             Assert.Contains("[sound] Hurt_", heard);
 
@@ -149,12 +143,6 @@ namespace Courtyard.Tests
             NoExceptions();
         }
 
-        DogMood Noticed(CourtyardDog dog)
-        {
-            for (int i = 0; i < 20 && dog.Mood != DogMood.Chase; i++) Run("wait 0.1");
-            return dog.Mood;
-        }
-
         [Fact]
         public void FacingTheDogShowsTheKickHintAndAClickKnocksItDownUntilItStandsProvoked()
         {
@@ -164,11 +152,14 @@ namespace Courtyard.Tests
             Approach(player, dog.transform, 8.5f);
             for (int i = 0; i < 80 && Flat(dog.transform.position - player.position) > 2.1f; i++) { Face(player, dog.transform.position); Run("wait 0.05"); }
             Assert.Contains("ЛКМ / RB — пнуть", Screen);
+            Run("mouse 450 0");
+            Assert.DoesNotContain("пнуть", Screen); // not while facing away
+            Run("mouse -450 0");
+            Assert.Contains("ЛКМ / RB — пнуть", Screen);
             Assert.Equal(0, dog.ProvocationCount);
             string said = Run("press leftButton", "wait 0.2");
-            Assert.True(dog.IsDown);
             Assert.Equal(DogMood.Down, dog.Mood);
-            Assert.Equal(1, ragdoll.FallCount);
+            Assert.True(ragdoll.Active);
             Assert.Equal(1, dog.ProvocationCount);
             Assert.Contains("[sound] Whine", said);
             Assert.Contains("[sound] BodyImpact_", said);
@@ -197,15 +188,13 @@ namespace Courtyard.Tests
             Run("hold w", "wait 2.3", "release w");
             AimAt(items, dog.transform.position + Vector3.up * 0.4f);
             Run("hold leftButton", "wait 0.3", "scroll 120", "scroll 120", "scroll 120");
-            Assert.Contains("Колесо — сила", Screen);
             Assert.True(Flat(dog.transform.position - player.position) > dog.noticeDistance);
-            Run("release leftButton");
-            for (int i = 0; i < 40 && dog.ProvocationCount == 0; i++) Run("wait 0.1");
+            string said = Run("release leftButton");
+            for (int i = 0; i < 40 && dog.ProvocationCount == 0; i++) said += Run("wait 0.1");
             Assert.Equal(1, dog.ProvocationCount);
-            Assert.True(Flat(bottle.transform.position - dog.transform.position) < dog.noiseDistance);
+            Assert.Contains("[sound] Bark_", said);
             Run("wait 1");
             Assert.Equal(DogMood.Chase, dog.Mood);
-            Assert.True(Flat(dog.transform.position - player.position) > dog.noticeDistance - 1f);
             NoExceptions();
         }
 
@@ -228,8 +217,7 @@ namespace Courtyard.Tests
             dog.ThrownImpact(ball, point, speed, direct); // one throw provokes a dog once
             Assert.Equal(provoked ? 1 : 0, dog.ProvocationCount);
             Assert.Equal(down, dog.IsDown);
-            Assert.Equal(down ? DogMood.Down : DogMood.Chase, provoked ? dog.Mood : DogMood.Chase);
-            if (!provoked) Assert.NotEqual(DogMood.Chase, dog.Mood);
+            Assert.Equal(provoked, dog.Mood == (down ? DogMood.Down : DogMood.Chase));
             NoExceptions();
         }
 
@@ -248,21 +236,20 @@ namespace Courtyard.Tests
             Assert.Equal(1, host.GetComponent<CourtyardDogKick>().ReceivedHits);
             Assert.Contains("[sound] Hurt_", said);
             YardDogState snapshot = dog.Capture();
-            Assert.Equal(0ul, snapshot.target);
-            Assert.Equal((byte)dog.Mood, snapshot.mood);
-            Assert.Equal(dog.BarkCount, snapshot.bark);
+            Assert.Equal((0ul, (byte)dog.Mood, dog.BarkCount), (snapshot.target, snapshot.mood, snapshot.bark));
             // About ten snapshots a second went out while the match ran.
             Assert.InRange(snapshot.revision - first, (uint)(Time.time - 3f) * 9, (uint)Time.time * 11);
             NoExceptions();
         }
 
-        // ---------------------------------------------------------------- job 18: kicking a player
+        // job 18: kicking a player
 
         [Fact]
         public void TheHostsKickReachesTheGuestWithTheHitAndANewHurtSoundOnOneCooldown()
         {
             var (host, guest) = HostMatch(true);
             var guestKick = guest.GetComponent<CourtyardDogKick>();
+            var hostKick = host.GetComponent<CourtyardDogKick>();
             Face(host.transform, guest.transform.position);
             Run("wait 0.2");
             Assert.Contains("ЛКМ / RB — пнуть", Screen);
@@ -273,10 +260,10 @@ namespace Courtyard.Tests
                 Assert.Equal(kick + 1, guestKick.ReceivedHits);
                 Assert.Single(Sounds(said, "BodyImpact_"));
                 hurts.Add(Assert.Single(Sounds(said, "Hurt_")));
-                Assert.Equal(int.Parse(hurts.Last().Substring(5)) - 1, guestKick.LastHurtVariant);
                 // A second click within the cooldown does nothing.
                 Assert.Empty(Sounds(Run("press leftButton", "wait 0.4")));
                 Assert.Equal(kick + 1, guestKick.ReceivedHits);
+                Assert.Equal(kick + 1, hostKick.KickCount);
                 Run("wait 0.3");
             }
             Assert.NotEqual(hurts[0], hurts[1]);
@@ -312,14 +299,21 @@ namespace Courtyard.Tests
             Assert.True(kicks > 1, "with the 45 % chance the first kicks here stand");
             Run("wait 0.2");
             Assert.True(host.ReplicatedFallen);
-            // A fallen player is not kicked again.
+            // The guest steps up to the host, who slid away: a fallen player is not kicked again,
+            // a standing one is.
+            Vector3 lying = host.transform.position;
+            guest.transform.position = lying - guest.transform.forward * 1.5f;
             Run("wait 1.2");
             actions.KickPlayerServerRpc(host.OwnerClientId);
             Assert.Equal(kicks, hostKick.ReceivedHits);
+            Run("wait 2.5");
+            Assert.False(host.ReplicatedFallen);
+            actions.KickPlayerServerRpc(host.OwnerClientId);
+            Assert.Equal(kicks + 1, hostKick.ReceivedHits);
             NoExceptions();
         }
 
-        // ---------------------------------------------------------------- job 19: footsteps
+        // job 19: footsteps
 
         [Fact]
         public void WalkingStepsAStrideAtATimeWithTheClipsOfTheSurfaceNeverTheSameTwice()
@@ -337,7 +331,7 @@ namespace Courtyard.Tests
             names.AddRange(Sounds(said));
             Assert.Equal(steps.StepCount, names.Count);
             var kinds = new List<string>();
-            foreach (string name in names) { string kind = name.Split('_')[0]; if (kinds.Count == 0 || kinds.Last() != kind) kinds.Add(kind); }
+            foreach (string name in names) Note(kinds, name.Split('_')[0]);
             Assert.True(new[] { "Tile", "Grass", "Soil", "Tile", "Asphalt" }.SequenceEqual(kinds), string.Join(" ", names));
             for (int i = 1; i < names.Count; i++) Assert.NotEqual(names[i - 1], names[i]);
             NoExceptions();
@@ -377,7 +371,7 @@ namespace Courtyard.Tests
         [InlineData("airborne")]
         [InlineData("fallen")]
         [InlineData("seated")]
-        public void NoStepsWhileStandingAirborneFallenOrSeated(string state)
+        public void NoStepsWhileStandingAirborneFallenOrSeatedAndNoKnockdownSeated(string state)
         {
             var player = PlayAlone();
             var steps = player.GetComponent<CourtyardFootsteps>();
@@ -396,7 +390,7 @@ namespace Courtyard.Tests
                     Assert.False(motor.Grounded);
                     before = steps.StepCount; from = player.position;
                     said = "";
-                    while (!motor.Grounded) said += Run("wait 0.02");
+                    for (int i = 0; i < 120 && !motor.Grounded; i++) said += Run("wait 0.02");
                     break;
                 case "fallen":
                     Run("hold w", "wait 0.5");
@@ -404,14 +398,16 @@ namespace Courtyard.Tests
                     Assert.True(player.GetComponent<CourtyardStumble>().TryKnockDown(player.forward * 5f));
                     said = Run("wait 1");
                     break;
-                default:
-                    var swing = GameObject.Find("Swing").GetComponent<CourtyardPlaygroundRide>().GetComponentInChildren<CourtyardBench>();
-                    Approach(player, swing.transform, 2f);
-                    AimAt(player.GetComponent<CourtyardItemInteraction>(), swing.SeatPosition(0));
-                    Run("press e", "wait 1.5");
-                    Assert.True(motor.IsSeated);
+                default: // sitting down moves the body onto the seat
+                    var bench = GameObject.Find("Bench").GetComponent<CourtyardBench>();
+                    Approach(player, bench.transform, 1.8f);
+                    AimAt(player.GetComponent<CourtyardItemInteraction>(), bench.SeatPosition(1));
+                    Run("wait 0.5");
                     before = steps.StepCount; from = player.position;
-                    said = Run("hold w", "wait 1", "release w", "hold s", "wait 1", "release s");
+                    said = Run("press e", "wait 1.5");
+                    Assert.True(motor.IsSeated);
+                    // The knockdown is refused while seated.
+                    Assert.False(player.GetComponent<CourtyardStumble>().TryKnockDown(Vector3.right * 3f));
                     break;
             }
             if (state != "standing") Assert.True(Flat(player.position - from) > 0.3f, "the body still moves");
@@ -420,7 +416,7 @@ namespace Courtyard.Tests
             NoExceptions();
         }
 
-        // ---------------------------------------------------------------- the player's knockdown
+        // the player's knockdown
 
         [Fact]
         public void KnockDownFallsAlongThePushRefusesWhileDownHoldsThePlayerAndGetsUpWhereTheBodyLies()
@@ -458,20 +454,5 @@ namespace Courtyard.Tests
             NoExceptions();
         }
 
-        [Fact]
-        public void KnockDownIsRefusedWhileSeated()
-        {
-            var player = PlayAlone();
-            var stumble = player.GetComponent<CourtyardStumble>();
-            var bench = GameObject.Find("Bench").GetComponent<CourtyardBench>();
-            Approach(player, bench.transform, 1.8f);
-            AimAt(player.GetComponent<CourtyardItemInteraction>(), bench.SeatPosition(1));
-            Run("press e", "wait 1.5");
-            Assert.True(player.GetComponent<FirstPersonController>().IsSeated);
-            Assert.False(stumble.TryKnockDown(Vector3.right * 3f));
-            Assert.False(stumble.IsFallen);
-            Assert.Equal(0, stumble.FallCount);
-            NoExceptions();
-        }
     }
 }

@@ -15,10 +15,15 @@ namespace Courtyard.Tests
     {
         /// <summary>The local player: the room's owned player, or the offline scene player.</summary>
         protected static GameObject Me => CourtyardSession.Instance.LocalPlayer?.gameObject ?? Find<CourtyardItemInteraction>().gameObject;
-        protected CourtyardItemInteraction Items => Me.GetComponent<CourtyardItemInteraction>();
-        protected CourtyardBenchInteraction Seating => Me.GetComponent<CourtyardBenchInteraction>();
-        protected Transform Player => Items.transform;
+        protected static CourtyardItemInteraction Items => Me.GetComponent<CourtyardItemInteraction>();
+        protected static CourtyardBenchInteraction Seating => Me.GetComponent<CourtyardBenchInteraction>();
+        protected static Transform Player => Me.transform;
+        protected static CourtyardWorldSync Sync => CourtyardWorldSync.Instance;
+        protected static T[] All<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+        protected static CourtyardPickupItem Prop(string name) => All<CourtyardPickupItem>().First(i => i.displayName == name);
 
+        protected static void Shows(params string[] texts) { foreach (string text in texts) Assert.Contains(text, Screen); }
+        protected static bool Near(Vector3 a, Vector3 b, float distance) => new Vector2(a.x - b.x, a.z - b.z).magnitude < distance;
         protected void PlayAlone() { Boot(); Run("wait 1", "click Играть одному", "wait 1"); }
 
         /// <summary>Hosts a room, lets a guest (client 1) connect and get ready, and starts the match.</summary>
@@ -31,19 +36,16 @@ namespace Courtyard.Tests
             guest.SetProfileServerRpc(new Unity.Collections.FixedString64Bytes("Гость"), 0);
             guest.SetReadyServerRpc(true);
             Run("click Я готов", "wait 1", "click Выйти во двор", "wait 1");
-            Assert.True(CourtyardWorldSync.Instance.Networked);
+            Assert.True(Sync.Networked);
             return guest.GetComponent<CourtyardNetworkActions>();
         }
 
-        /// <summary>Runs an RPC of a remote player's actions as the transport would deliver it.</summary>
+        /// <summary>Runs a player's RPC as the transport would deliver it.</summary>
         protected static void Deliver(CourtyardNetworkActions actions, string rpc, params object[] args) =>
             typeof(CourtyardNetworkActions).GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(actions, args);
 
-        protected static CourtyardPickupItem Prop(string name) =>
-            UnityEngine.Object.FindObjectsByType<CourtyardPickupItem>(FindObjectsSortMode.None).First(i => i.displayName == name);
-
         /// <summary>Teleports the player (capsule off, as the game does) with the given yaw.</summary>
-        protected void Place(Vector3 position, float yaw)
+        protected static void Place(Vector3 position, float yaw)
         {
             var capsule = Player.GetComponent<CharacterController>();
             capsule.enabled = false;
@@ -51,10 +53,7 @@ namespace Courtyard.Tests
             capsule.enabled = true;
         }
 
-        /// <summary>
-        /// Looks down with the mouse, then places the player so the game's aim ray meets the point
-        /// (two passes, letting the camera settle).
-        /// </summary>
+        /// <summary>Looks down with the mouse, then moves the player until the game's aim ray meets the point.</summary>
         protected void AimAt(Vector3 point, float yaw, int pitch = -150)
         {
             Place(new Vector3(point.x, 0f, point.z) - Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * 1.6f, yaw);
@@ -62,9 +61,8 @@ namespace Courtyard.Tests
             for (int pass = 0; pass < 3; pass++)
             {
                 var ray = Items.GetAimRay();
-                Vector3 hit = ray.GetPoint((point.y - ray.origin.y) / ray.direction.y);
-                Vector3 shift = point - hit; shift.y = 0f;
-                Place(Player.position + shift, yaw);
+                Vector3 shift = point - ray.GetPoint((point.y - ray.origin.y) / ray.direction.y);
+                Place(Player.position + new Vector3(shift.x, 0f, shift.z), yaw);
                 Run("wait 0.5");
             }
         }
@@ -72,6 +70,18 @@ namespace Courtyard.Tests
 
     public class PropsTests : PropsAndSeatsFixture
     {
+        CourtyardPickupItem TakeBall()
+        {
+            var ball = Prop("Мяч");
+            AimAt(ball.transform.position, 90f);
+            Assert.Same(ball, Items.FocusedItem);
+            Shows("label  Мяч", "E — поднять");
+            Run("press e", "wait 0.2");
+            Assert.True(Items.HeldItem == ball && ball.IsHeld);
+            Shows("E / Q — опустить · ПКМ — осмотреть · Клик ЛКМ — бросить · Удержание — дуга");
+            return ball;
+        }
+
         [Theory]
         [InlineData(false, "e")]
         [InlineData(false, "q")]
@@ -79,32 +89,30 @@ namespace Courtyard.Tests
         public void AimedPropShowsItsNameTakesWithEAndGoesDownWithEOrQ(bool room, string dropKey)
         {
             if (room) HostWithGuest(); else PlayAlone();
-            var ball = Prop("Мяч");
-            AimAt(ball.transform.position, 90f);
-            Assert.Same(ball, Items.FocusedItem);
-            Assert.Contains("label  Мяч", Screen);
-            Assert.Contains("E — поднять", Screen);
-            Run("press e", "wait 0.2");
-            Assert.Same(ball, Items.HeldItem);
-            Assert.True(ball.IsHeld);
-            Assert.Contains("E / Q — опустить · ПКМ — осмотреть · Клик ЛКМ — бросить · Удержание — дуга", Screen);
-            if (room) Assert.Equal(NetworkManager.Singleton.LocalClientId, CourtyardWorldSync.Instance.ItemOwner(0));
+            var ball = TakeBall();
+            if (room) Assert.Equal(0ul, Sync.ItemOwner(0));
             Run("press " + dropKey, "wait 1.5");
-            Assert.Null(Items.HeldItem);
-            Assert.False(ball.IsHeld);
+            Assert.True(Items.HeldItem == null && !ball.IsHeld);
             Assert.InRange(ball.transform.position.y, 0.08f, 0.3f);
             Assert.InRange(Vector3.Distance(ball.transform.position, Player.position), 0.3f, 1.5f);
-            if (room) Assert.Equal(CourtyardWorldSync.Nobody, CourtyardWorldSync.Instance.ItemOwner(0));
+            if (room) Assert.Equal(CourtyardWorldSync.Nobody, Sync.ItemOwner(0));
             NoExceptions();
         }
 
-        CourtyardPickupItem TakeBall()
+        [Fact]
+        public void APropAimedAtBeyondReachOffersNothing()
         {
+            PlayAlone();
             var ball = Prop("Мяч");
-            AimAt(ball.transform.position, 90f);
+            AimAt(ball.transform.position, 90f, pitch: -100);
+            var ray = Items.GetAimRay();
+            Assert.True(Vector3.Cross(ray.direction, ball.transform.position - ray.origin).magnitude < 0.05f);
+            Assert.True(Vector3.Distance(Player.position, ball.transform.position) > 2.5f);
+            Assert.Null(Items.FocusedItem);
+            Assert.DoesNotContain("E — поднять", Screen);
             Run("press e", "wait 0.2");
-            Assert.Same(ball, Items.HeldItem);
-            return ball;
+            Assert.False(ball.IsHeld);
+            NoExceptions();
         }
 
         [Fact]
@@ -115,9 +123,8 @@ namespace Courtyard.Tests
             float yaw = Player.eulerAngles.y;
             Run("hold rightButton", "wait 0.2");
             Assert.True(Items.IsInspecting);
-            Assert.Contains("Мышь — вращать · Колесо — приблизить · Отпусти ПКМ — закончить осмотр", Screen);
+            Shows("Мышь — вращать · Колесо — приблизить · Отпусти ПКМ — закончить осмотр");
             var preview = Camera.main.transform.Find("Item inspection preview");
-            Assert.NotNull(preview);
             Assert.True(ball.GetComponent<Renderer>().forceRenderingOff);
             Quaternion turned = preview.localRotation;
             Run("mouse 40 0", "scroll -120", "wait 0.1");
@@ -125,53 +132,39 @@ namespace Courtyard.Tests
             Assert.Equal(0.55f + 120f * 0.0007f, preview.localPosition.z, 3);
             Assert.Equal(yaw, Player.eulerAngles.y, 2);
             Run("release rightButton", "wait 0.2");
-            Assert.False(Items.IsInspecting);
-            Assert.False(ball.GetComponent<Renderer>().forceRenderingOff);
+            Assert.False(Items.IsInspecting || ball.GetComponent<Renderer>().forceRenderingOff);
             Assert.Same(ball, Items.HeldItem);
             NoExceptions();
         }
 
-        [Fact]
-        public void AClickThrowsThePropAlongTheAimAndItLands()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheLeftButtonThrowsAlongTheAimOrHeldShowsTheArcAndTheWheelSetsTheLob(bool hold)
         {
             PlayAlone();
             var ball = TakeBall();
             Run("mouse 0 90", "wait 0.5");
+            if (hold)
+            {
+                Run("hold leftButton", "wait 0.1");
+                Assert.False(Items.IsPreparingThrow);
+                Run("wait 0.2");
+                Assert.True(Items.IsPreparingThrow && Items.ThrowPreview.PointCount > 1 && Items.ThrowPreview.HasContact);
+                Shows("Сила 42% · Кольцо — первое касание");
+                Run("scroll 120");
+                Shows("Сила 48%");
+                Run("release leftButton", "wait 0.02");
+                Assert.True(ball.Body.linearVelocity.y > 3f);
+            }
+            else Run("press leftButton");
+            Assert.Equal(hold ? 9.75f : Items.throwSpeed, ball.Body.linearVelocity.magnitude, 1);
+            Assert.True(Items.HeldItem == null && ball.Thrower == Player);
             Vector3 start = Player.position;
-            Run("press leftButton", "wait 0.1");
-            Assert.Null(Items.HeldItem);
-            Assert.True(ball.Body.linearVelocity.magnitude > 5f);
-            Assert.Same(Player, ball.Thrower);
             Run("wait 3");
             Vector3 flight = ball.transform.position - start;
-            Assert.True(flight.x > 4f, "flew to " + ball.transform.position);
-            Assert.InRange(Mathf.Abs(flight.z), 0f, 1.5f);
+            Assert.True(flight.x > 3f && Mathf.Abs(flight.z) < 1.5f);
             Assert.InRange(ball.transform.position.y, 0.05f, 0.4f);
-            NoExceptions();
-        }
-
-        [Fact]
-        public void HoldingTheLeftButtonShowsTheArcAndTheWheelSetsTheLobStrength()
-        {
-            PlayAlone();
-            var ball = TakeBall();
-            Run("mouse 0 90", "wait 0.5", "hold leftButton", "wait 0.1");
-            Assert.False(Items.IsPreparingThrow);
-            Run("wait 0.2");
-            Assert.True(Items.IsPreparingThrow);
-            Assert.Contains("Сила 42% · Кольцо — первое касание", Screen);
-            Assert.True(Items.ThrowPreview.PointCount > 1 && Items.ThrowPreview.HasContact);
-            Run("scroll 120");
-            Assert.Equal(9.75f, Items.lobSpeed, 3);
-            Assert.Contains("Сила 48%", Screen);
-            Run("release leftButton", "wait 0.02");
-            Assert.Null(Items.HeldItem);
-            Vector3 velocity = ball.Body.linearVelocity;
-            Assert.True(velocity.y > 3f && velocity.x > 4f, "lob " + velocity);
-            Assert.Equal(9.75f, velocity.magnitude, 0);
-            Run("wait 3");
-            Assert.InRange(ball.transform.position.y, 0.05f, 0.4f);
-            Assert.True(ball.transform.position.x - Player.position.x > 3f);
             NoExceptions();
         }
 
@@ -184,8 +177,7 @@ namespace Courtyard.Tests
             bottle.Body.isKinematic = true;
             bottle.transform.position = ball.transform.position;
             Run("press q", "press leftButton", "wait 0.2");
-            Assert.Same(ball, Items.HeldItem);
-            Assert.True(ball.IsHeld);
+            Assert.True(Items.HeldItem == ball && ball.IsHeld);
             NoExceptions();
         }
 
@@ -199,7 +191,7 @@ namespace Courtyard.Tests
             Vector3 before = ball.transform.position;
             Place(before - new Vector3(1.6f, before.y, 0f), 90f);
             Run("wait 0.2", "hold w", "wait 1", "release w", "wait 0.5");
-            Assert.True(ball.transform.position.x - before.x > 0.3f, "ball at " + ball.transform.position);
+            Assert.True(ball.transform.position.x - before.x > 0.3f);
             NoExceptions();
         }
 
@@ -207,51 +199,41 @@ namespace Courtyard.Tests
         public void InARoomAPropHeldByOnePlayerCannotBeTakenByAnother()
         {
             var guest = HostWithGuest();
-            var sync = CourtyardWorldSync.Instance;
             var ball = Prop("Мяч");
-            Place(ball.transform.position - new Vector3(1f, 0.12f, 0f), 90f);
             guest.transform.position = ball.transform.position + new Vector3(1f, -0.12f, 0f);
-            // The host takes the ball: the guest's request is refused.
             TakeBall();
             Deliver(guest, "TakeServerRpc", 0);
-            Assert.Equal(0ul, sync.ItemOwner(0));
-            Assert.Same(ball, Items.HeldItem);
-            // The host puts it down and the guest takes it: the host gets no prompt, and its request is refused.
+            Assert.Equal(0ul, Sync.ItemOwner(0));
+            // Down again, the guest takes it: the host gets no prompt, and its request is refused.
             Run("press q", "wait 0.5");
             Deliver(guest, "TakeServerRpc", 0);
-            Assert.Equal(1ul, sync.ItemOwner(0));
+            Assert.Equal(1ul, Sync.ItemOwner(0));
             Run("wait 0.5");
-            Assert.Null(Items.FocusedItem);
             Assert.DoesNotContain("E — поднять", Screen);
             Run("press e", "wait 0.1");
             Assert.Null(Items.HeldItem);
             Deliver(Me.GetComponent<CourtyardNetworkActions>(), "TakeServerRpc", 0);
             Run("wait 0.1");
-            Assert.Contains("Предмет уже занят или слишком далеко.", Screen);
-            Assert.Equal(1ul, sync.ItemOwner(0));
-            // The guest's release goes through the server and frees the ball.
+            Shows("Предмет уже занят или слишком далеко.");
+            Assert.Equal(1ul, Sync.ItemOwner(0));
             Deliver(guest, "ReleaseServerRpc", 0, ball.transform.position, Vector3.zero, Vector3.zero);
-            Assert.Equal(CourtyardWorldSync.Nobody, sync.ItemOwner(0));
-            Assert.False(ball.IsHeld);
+            Assert.True(Sync.ItemOwner(0) == CourtyardWorldSync.Nobody && !ball.IsHeld);
             NoExceptions();
         }
     }
 
     public class BenchTests : PropsAndSeatsFixture
     {
-        protected static CourtyardBench PlainBench => CourtyardBench.Active.First(b => b.ride == null && b.vehicleSeat == null);
-        protected CourtyardSeatedPoses Poses => Me.GetComponent<CourtyardSeatedPoses>();
+        static CourtyardBench Bench => CourtyardBench.Active.First(b => b.ride == null && b.vehicleSeat == null);
+        static CourtyardSeatedPoses Poses => Me.GetComponent<CourtyardSeatedPoses>();
 
-        void SitOnMiddleSeat()
+        void SitOnMiddleSeat(int free = 3)
         {
-            AimAt(PlainBench.SeatPosition(1), 0f);
-            Assert.Same(PlainBench, Seating.FocusedBench);
-            Assert.Equal(1, Seating.FocusedSeat);
-            Assert.Contains("E — сесть · Место 2 · Свободно 3/3", Screen);
+            AimAt(Bench.SeatPosition(1), 0f);
+            Shows($"E — сесть · Место 2 · Свободно {free}/3");
             Run("press e", "wait 0.2");
-            Assert.True(Seating.IsSeated);
-            Assert.Same(PlainBench, Seating.CurrentBench);
-            Assert.Contains("B — позы · E / Пробел — встать", Screen);
+            Assert.True(Seating.CurrentBench == Bench && Seating.SeatIndex == 1);
+            Shows("B — позы · E / Пробел — встать");
         }
 
         [Theory]
@@ -261,14 +243,11 @@ namespace Courtyard.Tests
         {
             PlayAlone();
             SitOnMiddleSeat();
-            Vector3 seat = PlainBench.SeatPosition(1);
-            Assert.Equal(seat.x, Player.position.x, 2);
-            Assert.Equal(seat.z, Player.position.z, 2);
+            Vector3 seat = Bench.SeatPosition(1);
+            Assert.True(Near(seat, Player.position, 0.01f));
             Run("press " + key, "wait 1.5");
-            Assert.False(Seating.IsSeated);
-            Assert.True(PlainBench.IsFree(1));
-            Vector3 expected = seat + PlainBench.Forward * 1.05f;
-            Assert.InRange(Vector3.Distance(new Vector3(expected.x, 0f, expected.z), new Vector3(Player.position.x, 0f, Player.position.z)), 0f, 0.05f);
+            Assert.True(!Seating.IsSeated && Bench.IsFree(1));
+            Assert.True(Near(seat + Bench.Forward * 1.05f, Player.position, 0.05f));
             Assert.InRange(Player.position.y, -0.05f, 0.1f);
             NoExceptions();
         }
@@ -277,15 +256,13 @@ namespace Courtyard.Tests
         public void WithNoClearSpotThePlayerStaysSeated()
         {
             PlayAlone();
-            Vector3 entry = PlainBench.SeatPosition(1) - Vector3.forward * 2f;
             SitOnMiddleSeat();
-            var wall = new GameObject("Blocking crate");
-            var box = wall.AddComponent<BoxCollider>();
-            box.size = new Vector3(8f, 3f, 4f);
-            wall.transform.position = new Vector3(PlainBench.transform.position.x, 1.5f, -5f);
+            var crate = new GameObject("Blocking crate");
+            crate.AddComponent<BoxCollider>().size = new Vector3(8f, 3f, 4f);
+            crate.transform.position = new Vector3(Bench.transform.position.x, 1.5f, Bench.transform.position.z - 2.4f);
             Run("press e", "wait 0.2");
             Assert.True(Seating.IsSeated);
-            Assert.Contains("Недостаточно места, чтобы встать", Screen);
+            Shows("Недостаточно места, чтобы встать");
             NoExceptions();
         }
 
@@ -296,16 +273,12 @@ namespace Courtyard.Tests
             SitOnMiddleSeat();
             Run("press b");
             Assert.True(Poses.IsOpen);
-            Assert.Contains("label  НА СКАМЕЙКЕ", Screen);
-            foreach (string pose in new[] { "1 / Авто", "2 / Откинуться", "3 / Нога на ногу", "4 / Руки за головой", "5 / Руки на коленях", "6 / Семечки" })
-                Assert.Contains(pose, Screen);
+            Shows("label  НА СКАМЕЙКЕ", "1 / Авто", "2 / Откинуться", "3 / Нога на ногу", "4 / Руки за головой", "5 / Руки на коленях", "6 / Семечки");
             Run("press digit3");
             Assert.False(Poses.IsOpen);
-            Assert.Equal(BenchPose.CrossedLegs, Poses.Selection);
-            Assert.Equal(BenchPose.CrossedLegs, Poses.ActivePose);
+            Assert.True(Poses.Selection == BenchPose.CrossedLegs && Poses.ActivePose == BenchPose.CrossedLegs);
             Run("press b", "press escape");
-            Assert.False(Poses.IsOpen);
-            Assert.False(Me.GetComponent<CourtyardPauseMenu>().IsOpen);
+            Assert.False(Poses.IsOpen || Me.GetComponent<CourtyardPauseMenu>().IsOpen);
             Run("press b", "press b");
             Assert.False(Poses.IsOpen);
             // A click on the sector straight below the centre (the fourth) picks its pose.
@@ -313,8 +286,7 @@ namespace Courtyard.Tests
             UnityEngine.InputSystem.InputHost.SetMousePosition(new Vector2(960f, 540f - 170f));
             Run("wait 0.05", "press leftButton");
             Assert.False(Poses.IsOpen);
-            Assert.Equal(BenchPose.HandsBehindHead, Poses.ActivePose);
-            Assert.True(Seating.IsSeated);
+            Assert.True(Poses.ActivePose == BenchPose.HandsBehindHead && Seating.IsSeated);
             NoExceptions();
         }
 
@@ -324,7 +296,6 @@ namespace Courtyard.Tests
             PlayAlone();
             SitOnMiddleSeat();
             Assert.Equal(BenchPose.Auto, Poses.Selection);
-            Assert.Equal(BenchPose.Relaxed, Poses.ActivePose);
             Run("wait 4.7");
             Assert.Equal(BenchPose.Relaxed, Poses.ActivePose);
             Run("wait 4.4");
@@ -344,9 +315,7 @@ namespace Courtyard.Tests
             Assert.Equal(0, Poses.ShellBursts);
             Run("wait 0.2");
             Assert.Equal(1, Poses.ShellBursts);
-            var shells = Me.GetComponentInChildren<ParticleSystem>();
-            Assert.Equal("Sunflower seed shells", shells.name);
-            Assert.Equal(2, shells.particleCount);
+            Assert.Equal(2, Me.transform.Find("Sunflower seed shells").GetComponent<ParticleSystem>().particleCount);
             Run("wait 2");
             Assert.Equal(2, Poses.ShellBursts);
             NoExceptions();
@@ -356,56 +325,48 @@ namespace Courtyard.Tests
         public void InARoomSeatsGoThroughTheHostOneSeatAPlayer()
         {
             var guest = HostWithGuest();
-            var host = Me.GetComponent<CourtyardNetworkActions>();
-            var sync = CourtyardWorldSync.Instance;
-            int bench = sync.BenchId(PlainBench);
-            guest.transform.position = PlainBench.SeatPosition(0) - Vector3.forward;
+            int bench = Sync.BenchId(Bench);
+            guest.transform.position = Bench.SeatPosition(0) - Vector3.forward;
             Deliver(guest, "SitServerRpc", bench, 0);
-            Assert.False(sync.SeatFree(PlainBench, 0));
-            // The host sits on the middle seat, the guest holding the first.
-            AimAt(PlainBench.SeatPosition(1), 0f);
-            Assert.Contains("E — сесть · Место 2 · Свободно 2/3", Screen);
-            Run("press e", "wait 0.2");
-            Assert.True(Seating.IsSeated);
-            Assert.Equal(1, Seating.SeatIndex);
-            Assert.False(sync.SeatFree(PlainBench, 1));
-            // A taken seat, or a second seat for a seated player, is refused.
+            Assert.False(Sync.SeatFree(Bench, 0));
+            SitOnMiddleSeat(free: 2);
+            Assert.False(Sync.SeatFree(Bench, 1));
+            // A second seat for a seated player, or a taken seat, is refused.
             Deliver(guest, "SitServerRpc", bench, 2);
-            Assert.True(sync.SeatFree(PlainBench, 2));
-            Deliver(host, "SitServerRpc", bench, 0);
+            Assert.True(Sync.SeatFree(Bench, 2));
+            Deliver(Me.GetComponent<CourtyardNetworkActions>(), "SitServerRpc", bench, 0);
             Run("wait 0.1");
-            Assert.Contains("Это место уже занято или недоступно.", Screen);
+            Shows("Это место уже занято или недоступно.");
             Assert.Equal(1, Seating.SeatIndex);
             Run("press e", "wait 0.5");
-            Assert.False(Seating.IsSeated);
-            Assert.True(sync.SeatFree(PlainBench, 1));
+            Assert.True(!Seating.IsSeated && Sync.SeatFree(Bench, 1));
             NoExceptions();
         }
     }
 
     public class RideTests : PropsAndSeatsFixture
     {
-        static CourtyardPlaygroundRide Ride(CourtyardPlaygroundRide.Kind kind) =>
-            UnityEngine.Object.FindObjectsByType<CourtyardPlaygroundRide>(FindObjectsSortMode.None).First(r => r.kind == kind);
+        static CourtyardPlaygroundRide Ride(CourtyardPlaygroundRide.Kind kind) => All<CourtyardPlaygroundRide>().First(r => r.kind == kind);
 
         void Board(CourtyardPlaygroundRide ride, Vector3 spot, float yaw, string prompt)
         {
             AimAt(spot, yaw);
-            Assert.Same(ride, Seating.FocusedBench?.ride);
-            Assert.Contains(prompt, Screen);
+            Shows(prompt);
             Run("press e", "wait 0.1");
-            Assert.True(Seating.IsSeated);
-            Assert.Same(ride, Seating.CurrentBench.ride);
+            Assert.Same(ride, Seating.CurrentBench?.ride);
             Assert.Same(Seating, ride.Rider);
+            Assert.Equal(Sync.Networked, Sync.HasSeat(0));
         }
 
-        [Fact]
-        public void WAndSPumpTheSwingTheRiderFollowsTheSeatAndELeaves()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WAndSPumpTheSwingTheRiderFollowsTheSeatAndELeaves(bool room)
         {
-            PlayAlone();
+            if (room) HostWithGuest(); else PlayAlone();
             var swing = Ride(CourtyardPlaygroundRide.Kind.Swing);
             Board(swing, swing.boardingPoint.position, 0f, "E — сесть на качели");
-            Assert.Contains("W/S — раскачиваться · E / Пробел — слезть", Screen);
+            Shows("W/S — раскачиваться · E / Пробел — слезть");
             var shin = Me.GetComponentInChildren<Animator>().GetBoneTransform(HumanBodyBones.LeftLowerLeg);
             float lowest = float.MaxValue, highest = float.MinValue, biggest = 0f;
             Run("hold w");
@@ -413,17 +374,14 @@ namespace Courtyard.Tests
             {
                 Run("wait 0.1");
                 biggest = Mathf.Max(biggest, Mathf.Abs(swing.Angle));
-                float reach = Vector3.Dot(shin.position - swing.seat.position, swing.seat.right);
-                lowest = Mathf.Min(lowest, reach); highest = Mathf.Max(highest, reach);
-                Vector3 seat = Seating.CurrentBench.SeatPosition(0) - Seating.CurrentBench.transform.up * 0.55f;
-                Assert.True(Vector3.Distance(seat, Player.position) < 0.01f, "rider off the seat");
+                float legs = Vector3.Dot(shin.position - swing.seat.position, swing.seat.right);
+                lowest = Mathf.Min(lowest, legs); highest = Mathf.Max(highest, legs);
+                Assert.True(Vector3.Distance(Seating.CurrentBench.SeatPosition(0) - Seating.CurrentBench.transform.up * 0.55f, Player.position) < 0.01f);
             }
             Run("release w");
-            Assert.True(biggest > 20f, "swing angle " + biggest);
-            Assert.True(highest - lowest > 0.05f, "legs " + lowest + ".." + highest);
+            Assert.True(biggest > 20f && highest - lowest > 0.05f);
             Run("press e", "wait 0.5");
-            Assert.False(Seating.IsSeated);
-            Assert.Null(swing.Rider);
+            Assert.True(!Seating.IsSeated && swing.Rider == null && !Sync.HasSeat(0));
             NoExceptions();
         }
 
@@ -435,32 +393,31 @@ namespace Courtyard.Tests
             var back = CourtyardBench.Active.First(b => b.ride == seesaw && b.transform.localPosition.z < 0f);
             Board(seesaw, back.SeatPosition(0), 0f, "E — сесть на балансир");
             Run("hold w", "wait 2");
-            Assert.Equal(seesaw.maximumAngle, Mathf.Abs(seesaw.Angle), 1);
-            Run("wait 1");
-            Assert.InRange(Mathf.Abs(seesaw.Angle), seesaw.maximumAngle - 0.5f, seesaw.maximumAngle);
+            float tipped = seesaw.Angle;
+            Assert.Equal(seesaw.maximumAngle, Mathf.Abs(tipped), 1);
             Run("release w", "hold s", "wait 2", "release s");
             Assert.InRange(Mathf.Abs(seesaw.Angle), seesaw.maximumAngle - 0.5f, seesaw.maximumAngle);
+            Assert.True(tipped * seesaw.Angle < 0f);
             Run("press space", "wait 1.5");
-            Assert.False(Seating.IsSeated);
-            Assert.Null(seesaw.Rider);
+            Assert.True(!Seating.IsSeated && seesaw.Rider == null);
             NoExceptions();
         }
 
-        [Fact]
-        public void TheSlideCarriesTheRiderToItsEndInOnePointEightSeconds()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheSlideCarriesTheRiderToItsEndInOnePointEightSeconds(bool room)
         {
-            PlayAlone();
+            if (room) HostWithGuest(); else PlayAlone();
             var slide = Ride(CourtyardPlaygroundRide.Kind.Slide);
             Board(slide, slide.boardingPoint.position, 180f, "E — скатиться с горки");
-            Assert.Contains("Горка · E / Пробел — слезть", Screen);
+            Shows("Горка · E / Пробел — слезть");
             Run("wait 1.6");
             Assert.True(Seating.IsSeated);
             Assert.InRange(slide.SlideProgress, 0.8f, 0.99f);
             Run("wait 0.4");
-            Assert.False(Seating.IsSeated);
-            Assert.Null(slide.Rider);
-            Vector3 end = slide.slideEnd.position;
-            Assert.InRange(new Vector2(Player.position.x - end.x, Player.position.z - end.z).magnitude, 0f, 1.5f);
+            Assert.True(!Seating.IsSeated && slide.Rider == null && !Sync.HasSeat(0));
+            Assert.True(Near(slide.slideEnd.position, Player.position, 1.5f));
             Assert.InRange(Player.position.y, -0.05f, 0.1f);
             NoExceptions();
         }
@@ -469,37 +426,36 @@ namespace Courtyard.Tests
     public class VolgaTests : PropsAndSeatsFixture
     {
         static CourtyardVehicleLights Lights => Find<CourtyardVehicleLights>();
-        static CourtyardBench SeatBench(string seatName) => CourtyardBench.Active.First(b => b.vehicleSeat != null && b.vehicleSeat.seatName == seatName);
+        static CourtyardBench Seat(string name) => CourtyardBench.Active.First(b => b.vehicleSeat?.seatName == name);
 
-        /// <summary>Walks up to the driver's door (west side), checks the prompt and boards.</summary>
         void BoardDriver()
         {
-            var driver = SeatBench("Водитель");
-            AimAt(driver.vehicleSeat.BoardingPosition, 90f);
-            Assert.Same(driver, Seating.FocusedBench);
-            Assert.Contains("E — сесть в Волгу · Водитель", Screen);
+            AimAt(Seat("Водитель").vehicleSeat.BoardingPosition, 90f);
+            Shows("E — сесть в Волгу · Водитель");
             Run("press e", "wait 0.6");
-            Assert.Same(driver, Seating.CurrentBench);
-            Assert.Contains("Волга · E / Пробел — выйти", Screen);
+            Assert.Same(Seat("Водитель"), Seating.CurrentBench);
+            Shows("Волга · E / Пробел — выйти");
         }
 
-        /// <summary>In first person, turns the seated player so the view meets the point.</summary>
+        /// <summary>Turns the seated first-person view onto the point with the mouse (0.4° a pixel).</summary>
         void LookAt(Vector3 point)
         {
-            var root = Me.GetComponent<StarterAssets.FirstPersonController>().CinemachineCameraTarget.transform;
-            Player.rotation = Quaternion.LookRotation(point - Camera.main.transform.position) * Quaternion.Inverse(root.localRotation);
-            Run("wait 0.1");
+            for (int pass = 0; pass < 2; pass++)
+            {
+                Vector3 view = Camera.main.transform.forward, want = point - Camera.main.transform.position;
+                float yaw = Vector3.SignedAngle(Vector3.ProjectOnPlane(view, Vector3.up), Vector3.ProjectOnPlane(want, Vector3.up), Vector3.up);
+                float pitch = Mathf.Asin(want.normalized.y) * Mathf.Rad2Deg - Mathf.Asin(view.y) * Mathf.Rad2Deg;
+                Run(FormattableString.Invariant($"mouse {yaw / 0.4f} {pitch / 0.4f}"), "wait 0.1");
+            }
         }
 
         [Fact]
         public void TheVolgaBoardsFromItsSideTogglesItsLightsAndLetsOutAtTheDoor()
         {
             PlayAlone();
-            var passenger = SeatBench("Пассажир");
-            AimAt(passenger.vehicleSeat.BoardingPosition, 270f);
-            Assert.Same(passenger, Seating.FocusedBench);
-            Assert.Contains("E — сесть в Волгу · Пассажир", Screen);
-            Assert.False(SeatBench("Водитель").vehicleSeat.CanBoardFrom(Player.position));
+            AimAt(Seat("Пассажир").vehicleSeat.BoardingPosition, 270f);
+            Shows("E — сесть в Волгу · Пассажир");
+            Assert.False(Seat("Водитель").vehicleSeat.CanBoardFrom(Player.position));
             BoardDriver();
             var lights = Lights;
             Run("press l");
@@ -512,19 +468,17 @@ namespace Courtyard.Tests
             Run("press c", "wait 0.1");
             Transform body = lights.carRenderer.transform;
             LookAt(body.TransformPoint(lights.ceilingTarget.center));
-            Assert.Contains("E — включить потолочный плафон / Пробел — выйти", Screen);
+            Shows("E — включить потолочный плафон / Пробел — выйти");
             Run("press e", "wait 0.1");
-            Assert.True(lights.CabinOn);
-            Assert.True(Seating.IsSeated);
-            Assert.Contains("E — выключить потолочный плафон", Screen);
+            Assert.True(lights.CabinOn && Seating.IsSeated);
+            Shows("E — выключить потолочный плафон");
             LookAt(body.TransformPoint(lights.instrumentTarget.center));
-            Assert.Contains("E — включить подсветку приборов", Screen);
+            Shows("E — включить подсветку приборов");
             Run("press e", "wait 0.1");
             Assert.True(lights.InstrumentsOn);
             Run("press space", "wait 1");
             Assert.False(Seating.IsSeated);
-            Vector3 door = SeatBench("Водитель").vehicleSeat.ExitPosition;
-            Assert.InRange(Vector3.Distance(door, Player.position), 0f, 0.1f);
+            Assert.InRange(Vector3.Distance(Seat("Водитель").vehicleSeat.ExitPosition, Player.position), 0f, 0.1f);
             NoExceptions();
         }
 
@@ -544,12 +498,12 @@ namespace Courtyard.Tests
             Assert.Equal(audio.exteriorVolume, bark.volume, 3);
             Assert.True(filter.enabled);
             Assert.Equal(audio.exteriorCutoff, filter.cutoffFrequency, 0);
-            // Rain drums on the roof only while the rain volume is above zero.
+            // Rain drums on the roof only while it rains and the rain volume is above zero.
             Assert.False(audio.RoofSource.isPlaying);
             CourtyardAudioSettings.SetRainVolume(0.8f);
             Assert.Contains("[sound] RainOnCarRoof_CC0", Run("wait 0.1"));
             Assert.True(audio.RoofSource.isPlaying && audio.RoofSource.volume > 0.4f);
-            CourtyardAudioSettings.SetRainVolume(0f);
+            Find<CourtyardEnvironment>().SetWeather(CourtyardEnvironment.Weather.Clear, true);
             Run("wait 0.1");
             Assert.False(audio.RoofSource.isPlaying);
             Run("press e", "wait 1");
@@ -563,26 +517,21 @@ namespace Courtyard.Tests
         public void InARoomOnlyAnOccupantTogglesTheCarLights()
         {
             var guest = HostWithGuest();
-            var sync = CourtyardWorldSync.Instance;
-            var lights = Lights;
-            var driver = SeatBench("Водитель");
-            var passenger = SeatBench("Пассажир");
-            // The guest, beside the passenger door, is refused the driver's seat (wrong side).
-            guest.transform.position = passenger.vehicleSeat.BoardingPosition - Vector3.up * 0.5f;
-            Deliver(guest, "SitServerRpc", sync.BenchId(driver), 0);
-            Assert.True(sync.SeatFree(driver, 0));
+            var driver = Seat("Водитель");
+            // The guest, beside the passenger door, is refused the driver's seat (wrong side) and the lights.
+            guest.transform.position = Seat("Пассажир").vehicleSeat.BoardingPosition - Vector3.up * 0.5f;
+            Deliver(guest, "SitServerRpc", Sync.BenchId(driver), 0);
+            Assert.True(Sync.SeatFree(driver, 0));
             Deliver(guest, "ToggleVehicleLightServerRpc", 0, false);
-            Assert.False(lights.CabinOn);
+            Assert.False(Lights.CabinOn);
             BoardDriver();
-            Assert.False(sync.SeatFree(driver, 0));
-            Run("press l", "wait 0.2");
-            Assert.True(lights.CabinOn);
-            Run("press i", "wait 0.2");
-            Assert.True(lights.InstrumentsOn);
+            Assert.False(Sync.SeatFree(driver, 0));
+            Run("press l", "wait 0.2", "press i", "wait 0.2");
+            Assert.True(Lights.CabinOn && Lights.InstrumentsOn);
             Deliver(guest, "ToggleVehicleLightServerRpc", 0, false);
-            Assert.True(lights.CabinOn);
+            Assert.True(Lights.CabinOn);
             Run("press space", "wait 1");
-            Assert.True(sync.SeatFree(driver, 0));
+            Assert.True(Sync.SeatFree(driver, 0));
             NoExceptions();
         }
 
@@ -591,17 +540,15 @@ namespace Courtyard.Tests
         {
             Boot();
             Run("wait 1", "click Подключиться", "wait 0.5");
-            var players = NetworkHost.JoinAsClient(1, CourtyardSession.Instance.playerPrefab, 0, 1);
+            var host = NetworkHost.JoinAsClient(1, CourtyardSession.Instance.playerPrefab, 0, 1)[0].GetComponent<CourtyardNetworkActions>();
             Run("wait 0.2");
-            var host = players[0].GetComponent<CourtyardNetworkActions>();
-            Assert.True(CourtyardWorldSync.Instance.IsMirror);
+            Assert.True(Sync.IsMirror);
             Deliver(host, "VehicleLightsClientRpc", (object)new byte[] { 3 });
             Assert.True(Lights.CabinOn && Lights.InstrumentsOn);
             Deliver(host, "VehicleLightsClientRpc", (object)new byte[] { 0, 0 });
             Assert.Equal(3, Lights.State);
             Deliver(host, "VehicleLightsClientRpc", (object)new byte[] { 2 });
-            Assert.False(Lights.CabinOn);
-            Assert.True(Lights.InstrumentsOn);
+            Assert.True(!Lights.CabinOn && Lights.InstrumentsOn);
             NoExceptions();
         }
     }

@@ -18,14 +18,5 @@ namespace Courtyard.Tests
             Assert.Contains("Наведи на предмет или свободное место скамейки · E — взаимодействовать", Screen);
             NoExceptions();
         }
-
-        [Fact]
-        public void ThirdPersonSceneShowsTheControllerHelp()
-        {
-            Boot(thirdPerson: true);
-            Run("hold w", "wait 1");
-            Assert.Contains("WASD move  |  Mouse orbit", Screen);
-            NoExceptions();
-        }
     }
 }

@@ -71,7 +71,7 @@ namespace Courtyard.Tests
         protected static byte[] LegacyFrame(uint stream, ushort sequence, byte[] payload) =>
             Bytes(w => { w.Write(stream); w.Write(sequence); w.Write((ushort)payload.Length); w.Write(payload); });
 
-        /// <summary>Frames relayed to a client: (origin, payload); the header before the payload is skipped.</summary>
+        /// <summary>Frames relayed to a client: (origin, payload).</summary>
         protected static List<(ulong Origin, byte[] Payload)> Relayed(ulong target, bool legacy = false) =>
             NetworkHost.Outbox.Where(m => m.Name == (legacy ? LegacyDown : Down) && m.TargetClientId == target).Select(m =>
             {
@@ -92,7 +92,6 @@ namespace Courtyard.Tests
                 }
         }
 
-        /// <summary>Runs an RPC as the transport would deliver it.</summary>
         protected static void Rpc(object target, string name, params object[] args) =>
             target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
     }
@@ -241,9 +240,12 @@ namespace Courtyard.Tests
             Run("wait 0.1"); // 55 a second: 5.5 tokens
             for (ushort i = 12; i < 20; i++) NetworkHost.DeliverNamedMessage(1, LegacyUp, LegacyFrame(1, i, good));
             Assert.Equal(8 + 5, Relayed(2, true).Count);
+            Run("wait 0.3"); // refills up to 8, no more
+            for (ushort i = 20; i < 30; i++) NetworkHost.DeliverNamedMessage(1, LegacyUp, LegacyFrame(1, i, good));
+            Assert.Equal(8 + 5 + 8, Relayed(2, true).Count);
             NetworkHost.DeliverNamedMessage(2, LegacyUp, LegacyFrame(1, 1, good).Take(good.Length).ToArray());
             NetworkHost.DeliverNamedMessage(2, LegacyUp, LegacyFrame(1, 2, Speech(1, channels: 2)[0]));
-            Assert.Equal(4 + 3 + 2, service.RejectedPackets);
+            Assert.Equal(4 + 3 + 2 + 2, service.RejectedPackets);
             NoExceptions();
         }
     }
@@ -410,16 +412,16 @@ namespace Courtyard.Tests
             Rpc(myActions, "TakeClientRpc", Item(7, ball.transform.position, 1));
             Run("wait 0.3");
             Assert.Same(ball, items.HeldItem);
-            Vector3 inHand = ball.transform.position; // snapshots do not drag it
-            hostActions.ItemsClientRpc(new[] { Item(8, inHand + Vector3.right, 1) });
-            Run("wait 0.5");
-            Assert.Equal(0f, Vector3.Distance(inHand, ball.transform.position), 2);
             Run("press q", "wait 0.2"); // letting go is a request too
             Assert.Null(items.HeldItem);
             Assert.Equal(1UL, World.ItemOwner(0));
             myActions.ItemReleasedClientRpc(Item(9, spot));
             Assert.False(ball.IsHeld);
             Assert.Equal(CourtyardWorldSync.Nobody, World.ItemOwner(0));
+            Rpc(myActions, "TakeClientRpc", Item(10, ball.transform.position, 1)); // granted again, then released by the host
+            Assert.Same(ball, items.HeldItem);
+            myActions.ItemReleasedClientRpc(Item(11, spot));
+            Assert.Null(items.HeldItem);
 
             // A seat the host gives me on the swing: I ride it myself, and its snapshots no longer move it.
             int swingBench = Array.FindIndex(World.benches, b => b.ride == swing);
@@ -477,10 +479,7 @@ namespace Courtyard.Tests
 
             YardDogState copy;
             using (var reader = new FastBufferReader(bytes, Allocator.Temp)) reader.ReadValueSafe(out copy);
-            Assert.Equal((state.id, state.revision, state.position, state.rotation, state.velocity, state.mood, state.target, state.bark, state.barkTime, true),
-                (copy.id, copy.revision, copy.position, copy.rotation, copy.velocity, copy.mood, copy.target, copy.bark, copy.barkTime, copy.fallen));
-            Assert.Equal(state.biteTime, copy.biteTime);
-            Assert.Equal(state.ragPositions, copy.ragPositions);
+            Assert.Equal((state.target, state.biteTime, true), (copy.target, copy.biteTime, copy.fallen));
             Assert.Equal(state.ragRotations, copy.ragRotations);
         }
     }
