@@ -23,19 +23,10 @@ namespace Unity.Collections
             while (n > 0 && (all[n] & 0xC0) == 0x80) n--; // do not split a multi-byte character
             byte[] cut = new byte[n]; Array.Copy(all, cut, n); return cut;
         }
-        internal static FixedString64Bytes FromBytes(byte[] raw, int offset, int count)
-        {
-            var s = new FixedString64Bytes();
-            if (count > 0) { s.bytes = new byte[Math.Min(count, UTF8MaxLengthInBytes)]; Array.Copy(raw, offset, s.bytes, 0, s.bytes.Length); }
-            return s;
-        }
         internal byte[] Bytes => bytes ?? Array.Empty<byte>();
 
         /// <summary>Length in UTF-8 bytes.</summary>
         public int Length => bytes?.Length ?? 0;
-        public int Capacity => UTF8MaxLengthInBytes;
-        public bool IsEmpty => Length == 0;
-        public string Value => ToString();
         public override string ToString() => bytes == null ? "" : Encoding.UTF8.GetString(bytes);
         public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
 
@@ -43,7 +34,5 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is FixedString64Bytes o && Equals(o);
         public override int GetHashCode() { int h = 17; foreach (byte b in Bytes) h = h * 31 + b; return h; }
         public int CompareTo(FixedString64Bytes other) => Bytes.AsSpan().SequenceCompareTo(other.Bytes);
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
     }
 }

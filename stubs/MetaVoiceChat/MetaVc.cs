@@ -49,7 +49,6 @@ namespace MetaVoiceChat
         public int SentVoiceFrames { get; private set; }
         public int ReceivedFrames { get; private set; }
         public int DecodedFrames { get; private set; }
-        public int LastSentBytes { get; private set; }
 
         private ConcentusEncoder encoder;
         private ConcentusDecoder decoder;
@@ -110,7 +109,6 @@ namespace MetaVoiceChat
             }
             SentFrames++;
             if (length > 0) SentVoiceFrames++;
-            LastSentBytes = length;
             isSpeaking.Value = length > 0;
             NetProvider.RelayFrame(index, timestamp, new ReadOnlySpan<byte>(packet, 0, length));
         }

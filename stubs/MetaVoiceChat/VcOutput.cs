@@ -32,18 +32,10 @@ namespace MetaVoiceChat.Output.AudioSource
         /// <summary>Largest relative pitch change used to drain or fill the buffer (0.02 = ±2%).</summary>
         public float pitchMaxCorrection = 0.05f;
 
-        /// <summary>Samples waiting to be played.</summary>
-        public int QueuedSamples => queue.Count;
         /// <summary>Decoded samples accepted since the start, and decoded samples the source has read so far.</summary>
         public long ReceivedSamples { get; private set; }
         public long PlayedSamples { get; private set; }
         public int ReceivedFrames { get; private set; }
-        public int LastIndex { get; private set; } = -1;
-        public float LastAdditionalLatency { get; private set; }
-        /// <summary>Largest absolute sample of the last decoded frame.</summary>
-        public float LastPeak { get; private set; }
-        /// <summary>True while waiting for the minimum buffer before playing on.</summary>
-        public bool Buffering => buffering;
         public AudioClip Clip { get; private set; }
 
         private readonly Queue<float> queue = new Queue<float>();
@@ -55,14 +47,10 @@ namespace MetaVoiceChat.Output.AudioSource
 
         public override void ReceiveFrame(int index, float[] samples, float additionalLatency)
         {
-            LastAdditionalLatency = additionalLatency;
             if (samples == null) return;
-            LastIndex = index;
             ReceivedFrames++;
             ReceivedSamples += samples.Length;
-            float peak = 0;
-            foreach (float s in samples) { queue.Enqueue(s); peak = Math.Max(peak, Math.Abs(s)); }
-            LastPeak = peak;
+            foreach (float s in samples) queue.Enqueue(s);
             // About a second of backlog is the most kept; older samples are dropped.
             while (queue.Count > Frequency) queue.Dequeue();
         }

@@ -13,7 +13,6 @@ namespace MetaVoiceChat.Utils
         public event Action<T> OnValueChanged;
 
         public MetaSerializableReactiveProperty() { }
-        public MetaSerializableReactiveProperty(T initial) { value = initial; }
 
         public T Value
         {
@@ -26,7 +25,6 @@ namespace MetaVoiceChat.Utils
             }
         }
 
-        public static implicit operator T(MetaSerializableReactiveProperty<T> property) => property == null ? default : property.value;
         public override string ToString() => value?.ToString() ?? "";
     }
 }

@@ -11,7 +11,6 @@ namespace Unity.Netcode
     public partial class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
-        public delegate void UnnamedMessageDelegate(ulong clientId, FastBufferReader reader);
 
         private readonly NetworkManager manager;
         private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
@@ -26,14 +25,6 @@ namespace Unity.Netcode
             byte[] data = messageStream.ToArray();
             if (clientId == manager.LocalClientId) Deliver(manager.LocalClientId, messageName, data);
             else NetworkHost.Post(messageName, clientId, data);
-        }
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            foreach (ulong id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
-        }
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            foreach (ulong id in new List<ulong>(manager.ConnectedClientsIds)) SendNamedMessage(messageName, id, messageStream, networkDelivery);
         }
 
         /// <summary>Runs the handler registered for the name with a reader over the bytes; false if none is registered.</summary>

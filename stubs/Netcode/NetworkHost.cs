@@ -11,8 +11,6 @@ namespace Unity.Netcode
         public static readonly List<(string Name, ulong TargetClientId, byte[] Data)> Outbox = new List<(string, ulong, byte[])>();
         /// <summary>The reason given by the approval callback on the last RemoteConnect ("" when approved).</summary>
         public static string LastReason { get; private set; } = "";
-        /// <summary>Reasons passed to NetworkManager.DisconnectClient, by client id.</summary>
-        public static readonly Dictionary<ulong, string> DisconnectReasons = new Dictionary<ulong, string>();
 
         static NetworkManager Manager => NetworkManager.Singleton;
 
@@ -90,36 +88,13 @@ namespace Unity.Netcode
             return netObj;
         }
 
-        /// <summary>The host spawns an object already in this client's scene, with the given owner; on Shutdown it is despawned but not destroyed.</summary>
-        public static void HandSceneObject(NetworkObject sceneObject, ulong ownerClientId)
-        {
-            if (!sceneObject.IsSpawned) sceneObject.SpawnInternal(Manager, ownerClientId, false, true);
-        }
-
-        /// <summary>The host despawns an object on this client (OnNetworkDespawn; destroyed if asked).</summary>
-        public static void HostDespawn(NetworkObject obj, bool destroy = true) => obj.DespawnInternal(destroy);
-
-        /// <summary>The host moves ownership of an object (OnLostOwnership/OnGainedOwnership as they apply).</summary>
-        public static void HostChangeOwnership(NetworkObject obj, ulong newOwnerClientId) => obj.ChangeOwnerInternal(newOwnerClientId);
-
-        /// <summary>On a client: the host ends the connection (a refusal or the host leaving). DisconnectReason = reason, OnClientDisconnectCallback(local id), then the client shuts down.</summary>
-        public static void HostDisconnects(string reason)
-        {
-            var m = Manager;
-            if (m == null || !m.IsClient || m.IsServer) return;
-            m.LoseHost(reason);
-        }
-
-        /// <summary>The transport fails: OnTransportFailure, then the manager shuts down.</summary>
-        public static void TransportFailure() { var m = Manager; if (m != null && m.IsListening) m.TransportFailed(); }
-
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Hook()
         {
             EngineLoop.FrameStart += () => { foreach (var m in NetworkManager.live.ToArray()) if (m != null) m.FrameStarted(); };
             EngineLoop.Resetting += () =>
             {
-                Outbox.Clear(); DisconnectReasons.Clear(); LastReason = "";
+                Outbox.Clear(); LastReason = "";
                 NetworkManager.ResetAll(); NetworkObject.ResetStatics();
             };
         }

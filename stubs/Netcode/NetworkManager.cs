@@ -15,44 +15,18 @@ namespace Unity.Netcode
         public uint TickRate = 30;
         public ushort ProtocolVersion;
         public int ClientConnectionBufferTimeout = 10;
-        public int LoadSceneTimeOut = 120;
-        public bool ForceSamePrefabs = true;
         public List<GameObject> Prefabs = new List<GameObject>();
     }
 
     public partial class NetworkClient
     {
-        internal NetworkManager manager;
-        public ulong ClientId;
         public NetworkObject PlayerObject;
-        /// <summary>Spawned objects this client owns.</summary>
-        public List<NetworkObject> OwnedObjects
-        {
-            get { var list = new List<NetworkObject>(); if (manager != null) foreach (var o in manager.spawned) if (o.OwnerClientId == ClientId) list.Add(o); return list; }
-        }
     }
 
     public partial struct NetworkTime
     {
-        public uint TickRate;
         public double Time;
-        public NetworkTime(uint tickRate, double time) { TickRate = tickRate; Time = time; }
-        public float TimeAsFloat => (float)Time;
-        public int Tick => (int)Math.Floor(Time * TickRate);
-        public double FixedTime => TickRate == 0 ? Time : Tick / (double)TickRate;
-        public double TickOffset => Time - FixedTime;
-        public double FixedDeltaTime => TickRate == 0 ? 0 : 1.0 / TickRate;
-    }
-
-    public partial class NetworkSpawnManager
-    {
-        private readonly NetworkManager manager;
-        internal NetworkSpawnManager(NetworkManager manager) { this.manager = manager; }
-        public Dictionary<ulong, NetworkObject> SpawnedObjects
-        { get { var d = new Dictionary<ulong, NetworkObject>(); foreach (var o in manager.spawned) d[o.NetworkObjectId] = o; return d; } }
-        public List<NetworkObject> SpawnedObjectsList => new List<NetworkObject>(manager.spawned);
-        public NetworkObject GetPlayerNetworkObject(ulong clientId) { foreach (var o in manager.spawned) if (o.IsPlayerObject && o.OwnerClientId == clientId) return o; return null; }
-        public NetworkObject GetLocalPlayerObject() => GetPlayerNetworkObject(manager.LocalClientId);
+        public NetworkTime(uint tickRate, double time) { Time = time; }
     }
 
     public partial class NetworkManager : MonoBehaviour
@@ -64,13 +38,11 @@ namespace Unity.Netcode
         public partial struct ConnectionApprovalRequest
         {
             public byte[] Payload;
-            public ulong ClientNetworkId;
         }
         public partial class ConnectionApprovalResponse
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public uint? PlayerPrefabHash;
             public Vector3? Position;
             public Quaternion? Rotation;
             public bool Pending;
@@ -97,7 +69,6 @@ namespace Unity.Netcode
         public ulong LocalClientId { get; internal set; }
         public string DisconnectReason { get; internal set; } = "";
         public CustomMessagingManager CustomMessagingManager { get; private set; }
-        public NetworkSpawnManager SpawnManager { get; private set; }
 
         internal readonly Dictionary<ulong, NetworkClient> clients = new Dictionary<ulong, NetworkClient>();
         internal readonly List<ulong> clientIds = new List<ulong>();
@@ -105,13 +76,9 @@ namespace Unity.Netcode
         private double startedAt;
 
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => clients;
-        public IReadOnlyList<ulong> ConnectedClientsIds => clientIds;
-        public IReadOnlyList<NetworkClient> ConnectedClientsList { get { var l = new List<NetworkClient>(); foreach (var id in clientIds) l.Add(clients[id]); return l; } }
-        public NetworkClient LocalClient => clients.TryGetValue(LocalClientId, out var c) ? c : null;
 
         /// <summary>Seconds since this process started the session (host, server or client).</summary>
         public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, IsListening ? Time.unscaledTimeAsDouble - startedAt : 0);
-        public NetworkTime LocalTime => ServerTime;
 
         private void Awake() { Singleton = this; if (!live.Contains(this)) live.Add(this); }
         private void OnEnable() { Singleton = this; if (!live.Contains(this)) live.Add(this); }
@@ -123,7 +90,6 @@ namespace Unity.Netcode
         }
 
         public void AddNetworkPrefab(GameObject prefab) { if (prefab != null && !NetworkConfig.Prefabs.Contains(prefab)) NetworkConfig.Prefabs.Add(prefab); }
-        public void RemoveNetworkPrefab(GameObject prefab) => NetworkConfig.Prefabs.Remove(prefab);
 
         private bool Begin(bool server, bool client)
         {
@@ -135,7 +101,6 @@ namespace Unity.Netcode
             LocalClientId = ServerClientId;
             clients.Clear(); clientIds.Clear(); spawned.Clear();
             CustomMessagingManager = new CustomMessagingManager(this);
-            SpawnManager = new NetworkSpawnManager(this);
             startedAt = Time.unscaledTimeAsDouble;
             return true;
         }
@@ -155,13 +120,6 @@ namespace Unity.Netcode
             IsConnectedClient = true;
             Raise(OnClientStarted);
             AddClient(ServerClientId, response);
-            return true;
-        }
-
-        public bool StartServer()
-        {
-            if (!Begin(true, false)) return false;
-            Raise(OnServerStarted);
             return true;
         }
 
@@ -187,15 +145,6 @@ namespace Unity.Netcode
             if (wasClient) Raise(OnClientStopped, wasServer);
         }
 
-        public void DisconnectClient(ulong clientId) => DisconnectClient(clientId, "");
-        public void DisconnectClient(ulong clientId, string reason)
-        {
-            if (!IsServer) throw new NotServerException("Only server can disconnect remote clients. Please use `Shutdown()` instead.");
-            if (clientId == ServerClientId) { Debug.LogWarning("[Netcode] Disconnecting the host's own client is not allowed; use Shutdown()"); return; }
-            if (clients.ContainsKey(clientId)) NetworkHost.DisconnectReasons[clientId] = reason ?? "";
-            RemoveClient(clientId);
-        }
-
         // ---- shared by StartHost and NetworkHost ----
         internal bool Approve(ulong clientId, byte[] payload, out ConnectionApprovalResponse response)
         {
@@ -204,14 +153,14 @@ namespace Unity.Netcode
             if (ConnectionApprovalCallback == null)
             { Debug.LogWarning("[Netcode] No ConnectionApproval callback defined. Connection approval will timeout"); response.Approved = false; return false; }
             response = new ConnectionApprovalResponse();
-            try { ConnectionApprovalCallback(new ConnectionApprovalRequest { ClientNetworkId = clientId, Payload = payload ?? Array.Empty<byte>() }, response); }
+            try { ConnectionApprovalCallback(new ConnectionApprovalRequest { Payload = payload ?? Array.Empty<byte>() }, response); }
             catch (Exception e) { EngineLoop.Report(e); response.Approved = false; }
             return response.Approved;
         }
 
         internal void AddClient(ulong clientId, ConnectionApprovalResponse response)
         {
-            clients[clientId] = new NetworkClient { ClientId = clientId, manager = this };
+            clients[clientId] = new NetworkClient();
             if (!clientIds.Contains(clientId)) clientIds.Add(clientId);
             if (response != null && response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
             {
@@ -246,22 +195,12 @@ namespace Unity.Netcode
             AddKnownClient(ServerClientId); AddKnownClient(localClientId);
         }
 
-        /// <summary>The host ends this client's connection: DisconnectReason, OnClientDisconnectCallback(local id), then Shutdown.</summary>
-        internal void LoseHost(string reason)
-        {
-            DisconnectReason = reason ?? "";
-            Raise(OnClientDisconnectCallback, LocalClientId);
-            Shutdown();
-        }
-
         internal void RaiseClientConnected(ulong clientId) => Raise(OnClientConnectedCallback, clientId);
         internal void AddKnownClient(ulong clientId)
         {
             if (clients.ContainsKey(clientId)) return;
-            clients[clientId] = new NetworkClient { ClientId = clientId, manager = this }; clientIds.Add(clientId);
+            clients[clientId] = new NetworkClient(); clientIds.Add(clientId);
         }
-
-        internal void TransportFailed() { Raise(OnTransportFailure); Shutdown(); }
 
         internal static void Raise(Action callback)
         {

@@ -17,39 +17,15 @@ namespace Unity.Netcode
         [field: NonSerialized] public ulong OwnerClientId { get; internal set; }
         [field: NonSerialized] public bool IsSpawned { get; internal set; }
         [field: NonSerialized] public bool IsPlayerObject { get; internal set; }
-        public bool? IsSceneObject => IsSpawned ? sceneObject : (bool?)null;
         public bool DontDestroyWithOwner;
-        public bool AutoObjectParentSync = true;
-        public bool SynchronizeTransform = true;
 
         public NetworkManager NetworkManager => manager != null ? manager : NetworkManager.Singleton;
         public bool IsOwner => IsSpawned && NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         private void Awake() => ClaimVariables();
         private void OnDestroy() { if (IsSpawned) DespawnInternal(false); }
 
-        public void Spawn(bool destroyWithScene = false) => ServerSpawn(NetworkManager.ServerClientId, false);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => ServerSpawn(clientId, false);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => ServerSpawn(clientId, true);
-
-        public void Despawn(bool destroy = true)
-        {
-            var m = NetworkManager;
-            if (m == null || !m.IsServer) throw new NotServerException("Only server can despawn objects");
-            if (!IsSpawned) { Debug.LogError("[Netcode] Object is not spawned"); return; }
-            DespawnInternal(destroy);
-        }
-
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            var m = NetworkManager;
-            if (m == null || !m.IsServer) throw new NotServerException("Only the server can change ownership");
-            if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
-            ChangeOwnerInternal(newOwnerClientId);
-        }
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
         private void ServerSpawn(ulong owner, bool player)
         {
@@ -143,14 +119,9 @@ namespace Unity.Netcode
         }
         public NetworkManager NetworkManager { get { var n = NetworkObject; return n != null ? n.NetworkManager : NetworkManager.Singleton; } }
         public bool IsOwner { get { var n = NetworkObject; return n != null && n.IsOwner; } }
-        public bool IsLocalPlayer { get { var n = NetworkObject; return n != null && n.IsLocalPlayer; } }
         public bool IsSpawned { get { var n = NetworkObject; return n != null && n.IsSpawned; } }
-        public bool IsOwnedByServer { get { var n = NetworkObject; return n != null && n.IsOwnedByServer; } }
         public ulong OwnerClientId { get { var n = NetworkObject; return n != null ? n.OwnerClientId : 0; } }
-        public ulong NetworkObjectId { get { var n = NetworkObject; return n != null ? n.NetworkObjectId : 0; } }
         public bool IsServer { get { var m = NetworkManager; return m != null && m.IsServer; } }
-        public bool IsClient { get { var m = NetworkManager; return m != null && m.IsClient; } }
-        public bool IsHost { get { var m = NetworkManager; return m != null && m.IsHost; } }
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
@@ -165,7 +136,7 @@ namespace Unity.Netcode
                 var v = (NetworkVariableBase)f.GetValue(this);
                 if (v == null) continue;
                 if (v.behaviour != null && !ReferenceEquals(v.behaviour, this)) { v = v.Fresh(); f.SetValue(this, v); }
-                v.behaviour = this; v.Name = f.Name;
+                v.behaviour = this;
             }
         }
 
@@ -191,12 +162,7 @@ namespace Unity.Netcode
         internal NetworkBehaviour behaviour;
         public NetworkVariableReadPermission ReadPerm;
         public NetworkVariableWritePermission WritePerm;
-        public string Name { get; internal set; }
         protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm) { ReadPerm = readPerm; WritePerm = writePerm; }
-        public NetworkBehaviour GetBehaviour() => behaviour;
-        public void Initialize(NetworkBehaviour networkBehaviour) => behaviour = networkBehaviour;
-        public bool CanClientRead(ulong clientId) => ReadPerm == NetworkVariableReadPermission.Everyone || clientId == NetworkManager.ServerClientId || (behaviour != null && behaviour.OwnerClientId == clientId);
-        public bool CanClientWrite(ulong clientId) => WritePerm == NetworkVariableWritePermission.Server ? clientId == NetworkManager.ServerClientId : behaviour != null && behaviour.OwnerClientId == clientId;
         internal abstract NetworkVariableBase Fresh();
         public virtual void Dispose() { }
     }
@@ -227,7 +193,6 @@ namespace Unity.Netcode
                 OnValueChanged?.Invoke(previous, value);
             }
         }
-        public void SetDirty(bool isDirty) { }
         internal override NetworkVariableBase Fresh() => new NetworkVariable<T>(initial, ReadPerm, WritePerm);
         public override string ToString() => value?.ToString() ?? "";
     }
@@ -237,14 +202,7 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public abstract partial class RpcAttribute : Attribute { public RpcDelivery Delivery = RpcDelivery.Reliable; }
     [AttributeUsage(AttributeTargets.Method)]
-    public partial class ServerRpcAttribute : RpcAttribute { public bool RequireOwnership = true; }
+    public partial class ServerRpcAttribute : RpcAttribute { }
     [AttributeUsage(AttributeTargets.Method)]
     public partial class ClientRpcAttribute : RpcAttribute { }
-
-    public partial struct ServerRpcSendParams { }
-    public partial struct ServerRpcReceiveParams { public ulong SenderClientId; }
-    public partial struct ServerRpcParams { public ServerRpcSendParams Send; public ServerRpcReceiveParams Receive; }
-    public partial struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
-    public partial struct ClientRpcReceiveParams { }
-    public partial struct ClientRpcParams { public ClientRpcSendParams Send; public ClientRpcReceiveParams Receive; }
 }

@@ -2,7 +2,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Text;
 using Unity.Collections;
 using UnityEngine;
 
@@ -16,7 +15,6 @@ namespace Unity.Netcode
     public partial interface IReaderWriter
     {
         bool IsReader { get; }
-        bool IsWriter { get; }
         FastBufferReader GetFastBufferReader();
         FastBufferWriter GetFastBufferWriter();
     }
@@ -26,7 +24,6 @@ namespace Unity.Netcode
         private readonly FastBufferReader reader;
         public BufferSerializerReader(FastBufferReader reader) { this.reader = reader; }
         public bool IsReader => true;
-        public bool IsWriter => false;
         public FastBufferReader GetFastBufferReader() => reader;
         public FastBufferWriter GetFastBufferWriter() => throw new InvalidOperationException("Cannot retrieve a FastBufferWriter from a serializer where IsWriter = false");
     }
@@ -36,7 +33,6 @@ namespace Unity.Netcode
         private readonly FastBufferWriter writer;
         public BufferSerializerWriter(FastBufferWriter writer) { this.writer = writer; }
         public bool IsReader => false;
-        public bool IsWriter => true;
         public FastBufferReader GetFastBufferReader() => throw new InvalidOperationException("Cannot retrieve a FastBufferReader from a serializer where IsReader = false");
         public FastBufferWriter GetFastBufferWriter() => writer;
     }
@@ -47,35 +43,14 @@ namespace Unity.Netcode
         private TReaderWriter impl;
         public BufferSerializer(TReaderWriter implementation) { impl = implementation; }
         public bool IsReader => impl.IsReader;
-        public bool IsWriter => impl.IsWriter;
-        public FastBufferReader GetFastBufferReader() => impl.GetFastBufferReader();
-        public FastBufferWriter GetFastBufferWriter() => impl.GetFastBufferWriter();
 
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
         { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out value); else impl.GetFastBufferWriter().WriteValueSafe(value); }
-        public void SerializeValue<T>(ref T[] value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out value); else impl.GetFastBufferWriter().WriteValueSafe(value); }
-        public void SerializeValue<T>(ref T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum
-        { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out value); else impl.GetFastBufferWriter().WriteValueSafe(value); }
-        public void SerializeValue<T>(ref T value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
-        { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out value); else impl.GetFastBufferWriter().WriteValueSafe(value); }
-        public void SerializeValue<T>(ref T[] value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
-        { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out value); else impl.GetFastBufferWriter().WriteValueSafe(value); }
-        public void SerializeNetworkSerializable<T>(ref T value) where T : INetworkSerializable, new() => SerializeValue(ref value);
-        public void SerializeValue(ref string s, bool oneByteChars = false)
-        { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out s, oneByteChars); else impl.GetFastBufferWriter().WriteValueSafe(s, oneByteChars); }
-        public void SerializeValue(ref FixedString64Bytes v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
         public void SerializeValue(ref Vector2 v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
         public void SerializeValue(ref Vector3 v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
-        public void SerializeValue(ref Vector4 v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
         public void SerializeValue(ref Quaternion v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
-        public void SerializeValue(ref Color v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
-        public void SerializeValue(ref Vector2[] v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
         public void SerializeValue(ref Vector3[] v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
-        public void SerializeValue(ref Vector4[] v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
         public void SerializeValue(ref Quaternion[] v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
-        public void SerializeValue(ref Color[] v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
-        public void SerializeValue(ref string[] v) { if (IsReader) impl.GetFastBufferReader().ReadValueSafe(out v); else impl.GetFastBufferWriter().WriteValueSafe(v); }
     }
 
     /// <summary>
@@ -86,8 +61,6 @@ namespace Unity.Netcode
     public partial struct FastBufferWriter : IDisposable
     {
         public struct ForPrimitives { }
-        public struct ForEnums { }
-        public struct ForStructs { }
         public struct ForNetworkSerializable { }
 
         internal sealed class Buffer { public byte[] Data; public int Position, Length, MaxCapacity; }
@@ -99,16 +72,9 @@ namespace Unity.Netcode
             buf = new Buffer { Data = new byte[size], MaxCapacity = maxSize < size ? size : maxSize };
         }
 
-        public bool IsInitialized => buf != null && buf.Data != null;
-        public int Position => buf.Position;
         public int Length => Math.Max(buf.Length, buf.Position);
-        public int Capacity => buf.Data.Length;
-        public int MaxCapacity => buf.MaxCapacity;
         public void Dispose() { if (buf != null) { buf.Data = null; buf.Position = buf.Length = 0; } }
-        public void Seek(int where) { buf.Length = Length; buf.Position = Math.Clamp(where, 0, buf.Length); }
-        public void Truncate(int where = -1) { if (where < 0) where = buf.Position; buf.Length = Math.Min(Length, where); if (buf.Position > buf.Length) buf.Position = buf.Length; }
         public byte[] ToArray() { var a = new byte[Length]; Array.Copy(buf.Data, a, a.Length); return a; }
-        internal ReadOnlySpan<byte> Written => buf.Data.AsSpan(0, Length);
 
         /// <summary>Makes room for the bytes (growing up to MaxCapacity); false if they do not fit.</summary>
         public bool TryBeginWrite(int bytes)
@@ -121,7 +87,6 @@ namespace Unity.Netcode
             Array.Resize(ref buf.Data, grown);
             return true;
         }
-        public bool TryBeginWriteValue<T>(in T value) where T : unmanaged => TryBeginWrite(Marshal.SizeOf<T>());
 
         private Span<byte> Reserve(int bytes)
         {
@@ -138,49 +103,18 @@ namespace Unity.Netcode
             if (!BitConverter.IsLittleEndian) span.Reverse();
         }
 
-        public void WriteByteSafe(byte value) => Raw(value);
-        public void WriteByte(byte value) => Raw(value);
         public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) => WriteBytesSafe(value.AsSpan(offset, size < 0 ? value.Length - offset : size));
-        public void WriteBytes(byte[] value, int size = -1, int offset = 0) => WriteBytesSafe(value, size, offset);
         public void WriteBytesSafe(ReadOnlySpan<byte> value) => value.CopyTo(Reserve(value.Length));
 
         public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => Raw(value);
-        public void WriteValue<T>(in T value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => Raw(value);
-        public void WriteValueSafe<T>(in T value, ForEnums unused = default) where T : unmanaged, Enum => Raw(value);
-        public void WriteValueSafe<T>(T[] value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) Raw(v); }
         public void WriteValueSafe<T>(in T value, ForNetworkSerializable unused = default) where T : INetworkSerializable
         { T copy = value; copy.NetworkSerialize(new BufferSerializer<BufferSerializerWriter>(new BufferSerializerWriter(this))); }
-        public void WriteNetworkSerializable<T>(in T value) where T : INetworkSerializable => WriteValueSafe(value);
-        public void WriteValueSafe<T>(T[] value, ForNetworkSerializable unused = default) where T : INetworkSerializable
-        { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
 
-        /// <summary>A uint character count, then UTF-16 code units (or one byte each with oneByteChars).</summary>
-        public void WriteValueSafe(string s, bool oneByteChars = false)
-        {
-            s ??= "";
-            Raw((uint)s.Length);
-            foreach (char c in s) { if (oneByteChars) Raw((byte)c); else Raw(c); }
-        }
-        public void WriteValue(string s, bool oneByteChars = false) => WriteValueSafe(s, oneByteChars);
-        public void WriteValueSafe(string[] value) { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
-        /// <summary>An int byte count, then the UTF-8 bytes.</summary>
-        public void WriteValueSafe(in FixedString64Bytes value) { Raw(value.Length); WriteBytesSafe(value.Bytes); }
         public void WriteValueSafe(in Vector2 v) { Raw(v.x); Raw(v.y); }
         public void WriteValueSafe(in Vector3 v) { Raw(v.x); Raw(v.y); Raw(v.z); }
-        public void WriteValueSafe(in Vector4 v) { Raw(v.x); Raw(v.y); Raw(v.z); Raw(v.w); }
         public void WriteValueSafe(in Quaternion v) { Raw(v.x); Raw(v.y); Raw(v.z); Raw(v.w); }
-        public void WriteValueSafe(in Color v) { Raw(v.r); Raw(v.g); Raw(v.b); Raw(v.a); }
-        public void WriteValue(in Vector2 v) => WriteValueSafe(v);
-        public void WriteValue(in Vector3 v) => WriteValueSafe(v);
-        public void WriteValue(in Vector4 v) => WriteValueSafe(v);
-        public void WriteValue(in Quaternion v) => WriteValueSafe(v);
-        public void WriteValue(in Color v) => WriteValueSafe(v);
-        public void WriteValueSafe(Vector2[] value) { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
         public void WriteValueSafe(Vector3[] value) { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
-        public void WriteValueSafe(Vector4[] value) { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
         public void WriteValueSafe(Quaternion[] value) { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
-        public void WriteValueSafe(Color[] value) { Raw(value?.Length ?? -1); if (value != null) foreach (var v in value) WriteValueSafe(v); }
     }
 
     /// <summary>Reads what FastBufferWriter wrote; reading past Length throws OverflowException.</summary>
@@ -195,16 +129,9 @@ namespace Unity.Netcode
             buf = new Buffer { Data = new byte[n], Length = n };
             Array.Copy(buffer, offset, buf.Data, 0, n);
         }
-        public FastBufferReader(ArraySegment<byte> buffer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(buffer.Array, copyAllocator, length < 0 ? buffer.Count - offset : length, buffer.Offset + offset) { }
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), copyAllocator, length, offset) { }
 
-        public bool IsInitialized => buf != null && buf.Data != null;
         public int Length => buf.Length;
         public int Position => buf.Position;
-        public void Seek(int where) => buf.Position = Math.Clamp(where, 0, buf.Length);
-        public byte[] ToArray() { var a = new byte[buf.Length]; Array.Copy(buf.Data, a, a.Length); return a; }
         public void Dispose() { if (buf != null) { buf.Data = null; buf.Position = buf.Length = 0; } }
 
         public bool TryBeginRead(int bytes)
@@ -212,7 +139,6 @@ namespace Unity.Netcode
             if (buf?.Data == null) throw new ObjectDisposedException(nameof(FastBufferReader));
             return bytes >= 0 && buf.Position + bytes <= buf.Length;
         }
-        public bool TryBeginReadValue<T>(in T value) where T : unmanaged => TryBeginRead(Marshal.SizeOf<T>());
 
         private ReadOnlySpan<byte> Take(int bytes)
         {
@@ -234,8 +160,6 @@ namespace Unity.Netcode
             return n;
         }
 
-        public void ReadByteSafe(out byte value) => value = Raw<byte>();
-        public void ReadByte(out byte value) => value = Raw<byte>();
         /// <summary>Reads size bytes into value at offset; a null or too small array is replaced by a larger copy.</summary>
         public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
         {
@@ -243,50 +167,15 @@ namespace Unity.Netcode
             if (value == null || value.Length < offset + size) { var grown = new byte[offset + size]; if (value != null) Array.Copy(value, grown, value.Length); value = grown; }
             src.CopyTo(value.AsSpan(offset));
         }
-        public void ReadBytes(ref byte[] value, int size, int offset = 0) => ReadBytesSafe(ref value, size, offset);
 
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => value = Raw<T>();
-        public void ReadValue<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => value = Raw<T>();
-        public void ReadValueSafe<T>(out T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum => value = Raw<T>();
-        public void ReadValueSafe<T>(out T[] value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        { int n = Count(Unsafe.SizeOf<T>()); value = n < 0 ? null : new T[n]; for (int i = 0; i < n; i++) value[i] = Raw<T>(); }
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
         { T v = new T(); v.NetworkSerialize(new BufferSerializer<BufferSerializerReader>(new BufferSerializerReader(this))); value = v; }
-        public void ReadNetworkSerializable<T>(out T value) where T : INetworkSerializable, new() => ReadValueSafe(out value);
-        public void ReadValueSafe<T>(out T[] value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
-        { int n = Count(0); value = n < 0 ? null : new T[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
-        {
-            uint n = Raw<uint>();
-            if (n > (uint)(buf.Length - buf.Position)) throw new OverflowException("Reading past the end of the buffer");
-            var sb = new StringBuilder((int)n);
-            for (uint i = 0; i < n; i++) sb.Append(oneByteChars ? (char)Raw<byte>() : Raw<char>());
-            s = sb.ToString();
-        }
-        public void ReadValue(out string s, bool oneByteChars = false) => ReadValueSafe(out s, oneByteChars);
-        public void ReadValueSafe(out string[] value) { int n = Count(4); value = n < 0 ? null : new string[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
-        public void ReadValueSafe(out FixedString64Bytes value)
-        {
-            int n = Raw<int>();
-            if (n < 0) throw new OverflowException("Invalid FixedString length");
-            var bytes = Take(n).ToArray();
-            value = FixedString64Bytes.FromBytes(bytes, 0, bytes.Length);
-        }
         public void ReadValueSafe(out Vector2 v) { float x = Raw<float>(), y = Raw<float>(); v = new Vector2(x, y); }
         public void ReadValueSafe(out Vector3 v) { float x = Raw<float>(), y = Raw<float>(), z = Raw<float>(); v = new Vector3(x, y, z); }
-        public void ReadValueSafe(out Vector4 v) { float x = Raw<float>(), y = Raw<float>(), z = Raw<float>(), w = Raw<float>(); v = new Vector4(x, y, z, w); }
         public void ReadValueSafe(out Quaternion v) { float x = Raw<float>(), y = Raw<float>(), z = Raw<float>(), w = Raw<float>(); v = new Quaternion(x, y, z, w); }
-        public void ReadValueSafe(out Color v) { float r = Raw<float>(), g = Raw<float>(), b = Raw<float>(), a = Raw<float>(); v = new Color(r, g, b, a); }
-        public void ReadValue(out Vector2 v) => ReadValueSafe(out v);
-        public void ReadValue(out Vector3 v) => ReadValueSafe(out v);
-        public void ReadValue(out Vector4 v) => ReadValueSafe(out v);
-        public void ReadValue(out Quaternion v) => ReadValueSafe(out v);
-        public void ReadValue(out Color v) => ReadValueSafe(out v);
-        public void ReadValueSafe(out Vector2[] value) { int n = Count(8); value = n < 0 ? null : new Vector2[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
         public void ReadValueSafe(out Vector3[] value) { int n = Count(12); value = n < 0 ? null : new Vector3[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
-        public void ReadValueSafe(out Vector4[] value) { int n = Count(16); value = n < 0 ? null : new Vector4[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
         public void ReadValueSafe(out Quaternion[] value) { int n = Count(16); value = n < 0 ? null : new Quaternion[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
-        public void ReadValueSafe(out Color[] value) { int n = Count(16); value = n < 0 ? null : new Color[n]; for (int i = 0; i < n; i++) ReadValueSafe(out value[i]); }
     }
 }

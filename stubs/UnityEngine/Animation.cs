@@ -26,15 +26,12 @@ namespace UnityEngine
     {
         public Avatar() { name = ""; }
         public bool isHuman { get; set; } = true;
-        public bool isValid { get; set; } = true;
     }
 
     public partial class RuntimeAnimatorController : Object
     {
-        AnimationClip[] clips = new AnimationClip[0];
         /// <summary>Host-side: a controller for the scene to hand to an Animator.</summary>
         public RuntimeAnimatorController() { name = ""; }
-        public AnimationClip[] animationClips { get => (AnimationClip[])clips.Clone(); set => clips = value == null ? new AnimationClip[0] : (AnimationClip[])value.Clone(); }
     }
 
     public partial class AnimationEvent
@@ -44,8 +41,6 @@ namespace UnityEngine
         public string stringParameter = "";
         public float floatParameter;
         public int intParameter;
-        public Object objectReferenceParameter;
-        public SendMessageOptions messageOptions = SendMessageOptions.RequireReceiver;
         public AnimationEvent() { }
         internal AnimationEvent Copy() => (AnimationEvent)MemberwiseClone();
     }
@@ -60,9 +55,6 @@ namespace UnityEngine
         public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
         public bool isLooping { get; set; }
-        public bool humanMotion { get; set; } = true;
-        public bool empty => length <= 0f && eventList.Count == 0;
-        public Bounds localBounds { get; set; }
 
         /// <summary>Copies of the events, by time.</summary>
         public AnimationEvent[] events
@@ -81,8 +73,6 @@ namespace UnityEngine
 
         /// <summary>The clip holds no curves, so sampling leaves the rig as it is.</summary>
         public void SampleAnimation(GameObject go, float time) { }
-        public void EnsureQuaternionContinuity() { }
-        public void ClearCurves() { }
     }
 
     public partial class Animator : Behaviour
@@ -111,24 +101,8 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool stabilizeFeet { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 velocity => Vector3.zero;
-        public float humanScale => 1f;
-        public bool hasRootMotion => false;
-        public bool isInitialized => true;
-        public int layerCount => 1;
-        public int parameterCount => S.values.Count;
-        /// <summary>Seconds the current state has played (advanced by Update and the loop, times speed).</summary>
-        public float currentStateTime => S.stateTime;
-        public int currentStateHash => S.stateHash;
 
         /// <summary>Humanoid when the avatar says so, or (without an avatar) when a descendant is named "Hips".</summary>
         public bool isHuman => avatar != null ? avatar.isHuman && FindBone("Hips") != null : FindBone("Hips") != null;
@@ -179,46 +153,8 @@ namespace UnityEngine
             float current = Get(id);
             Set(id, dampTime <= 0f ? value : current + (value - current) * (1f - Mathf.Exp(-Mathf.Max(0f, deltaTime) / dampTime)));
         }
-        public float GetFloat(string name) => Get(StringToHash(name));
-        public float GetFloat(int id) => Get(id);
-        public void SetBool(string name, bool value) => Set(Id(name), value ? 1f : 0f);
         public void SetBool(int id, bool value) => Set(id, value ? 1f : 0f);
-        public bool GetBool(string name) => Get(StringToHash(name)) != 0f;
-        public bool GetBool(int id) => Get(id) != 0f;
-        public void SetInteger(string name, int value) => Set(Id(name), value);
-        public void SetInteger(int id, int value) => Set(id, value);
-        public int GetInteger(string name) => (int)Get(StringToHash(name));
-        public int GetInteger(int id) => (int)Get(id);
-        public void SetTrigger(string name) => Set(Id(name), 1f);
-        public void SetTrigger(int id) => Set(id, 1f);
-        public void ResetTrigger(string name) => Set(Id(name), 0f);
-        public void ResetTrigger(int id) => Set(id, 0f);
-        public bool IsParameterControlledByCurve(string name) => false;
-        public bool IsParameterControlledByCurve(int id) => false;
 
-        public float GetLayerWeight(int layerIndex) => S.layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) => S.layerWeights[layerIndex] = weight;
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "";
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
-
-        public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
-        public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, 0f);
-        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
-        public void Play(int stateNameHash) => Play(stateNameHash, -1, 0f);
-        public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, 0f);
-        public void Play(int stateNameHash, int layer, float normalizedTime) { S.stateHash = stateNameHash; S.stateTime = float.IsInfinity(normalizedTime) ? 0f : normalizedTime; S.transition = 0f; }
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) { S.stateHash = StringToHash(stateName); S.stateTime = fixedTime; S.transition = 0f; }
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, -1, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) { S.stateHash = stateHashName; S.stateTime = float.IsInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset; S.transition = Mathf.Max(0f, normalizedTransitionDuration); }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) { S.stateHash = stateHashName; S.stateTime = fixedTimeOffset; S.transition = Mathf.Max(0f, fixedTransitionDuration); }
-        /// <summary>True while a CrossFade's duration has not yet run out.</summary>
-        public bool IsInTransition(int layerIndex) => S.transition > 0f;
-
-        /// <summary>Back to the default state and parameters.</summary>
-        public void Rebind() { S.values.Clear(); S.stateHash = 0; S.stateTime = 0f; S.transition = 0f; }
         /// <summary>Advances the current state's time by deltaTime × speed; no pose is written.</summary>
         public void Update(float deltaTime)
         {
@@ -226,8 +162,6 @@ namespace UnityEngine
             S.stateTime += dt;
             S.transition = Mathf.Max(0f, S.transition - dt);
         }
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void HookAnimators()

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
     public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
 
     public sealed partial class AudioClip : Object
@@ -23,14 +22,7 @@ namespace UnityEngine
         public int channels => channelCount;
         public int frequency => rate;
         public float length => rate > 0 ? sampleCount / (float)rate : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         public AudioClipLoadType loadType => isStream ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
-        public bool isReadyToPlay => true;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => Create(name, lengthSamples, channels, frequency, stream, null, null);
@@ -141,7 +133,6 @@ namespace UnityEngine
             if (rec.ended) return 0;
             return (int)(t % rec.clip.samples);
         }
-        public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
 
         /// <summary>Writes the tone for every sample recorded since the last call into the clip.</summary>
         internal static void Record(AudioClip clip)

@@ -5,20 +5,15 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-    public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
 
     public partial struct Keyframe
     {
-        public float time, value, inTangent, outTangent, inWeight, outWeight;
-        public WeightedMode weightedMode;
+        public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-            inWeight = outWeight = 1f / 3f; weightedMode = WeightedMode.None;
         }
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight)
-            : this(time, value, inTangent, outTangent) { this.inWeight = inWeight; this.outWeight = outWeight; }
     }
 
     [Serializable]
@@ -31,15 +26,6 @@ namespace UnityEngine
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) foreach (var k in keys) AddKey(k); }
 
-        public Keyframe[] keys
-        {
-            get => list.ToArray();
-            set { list.Clear(); if (value != null) foreach (var k in value) AddKey(k); }
-        }
-        public int length => list.Count;
-        public Keyframe this[int index] => list[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
         public int AddKey(Keyframe key)
         {
             int i = 0;
@@ -48,9 +34,6 @@ namespace UnityEngine
             list.Insert(i, key);
             return i;
         }
-        public int MoveKey(int index, Keyframe key) { list.RemoveAt(index); int i = AddKey(key); return i < 0 ? index : i; }
-        public void RemoveKey(int index) => list.RemoveAt(index);
-        public void ClearKeys() => list.Clear();
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -58,12 +41,6 @@ namespace UnityEngine
             float t = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
         }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
 
         public float Evaluate(float time)
         {

@@ -6,8 +6,6 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
     public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
-    public enum AudioVelocityUpdateMode { Auto = 0, Fixed = 1, Dynamic = 2 }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
     public partial class AudioSource : Behaviour
     {
@@ -15,7 +13,6 @@ namespace UnityEngine
         public float volume = 1f;
         float pitchValue = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
         public float spatialBlend;
         public float minDistance = 1f, maxDistance = 500f;
@@ -24,11 +21,7 @@ namespace UnityEngine
         public float spread;
         public int priority = 128;
         public float reverbZoneMix = 1f;
-        public float panStereo;
-        public bool spatialize, spatializePostEffects;
-        public bool bypassEffects, bypassListenerEffects, bypassReverbZones;
-        public bool ignoreListenerVolume, ignoreListenerPause;
-        public AudioVelocityUpdateMode velocityUpdateMode;
+        public bool spatialize;
         readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
 
         // Playback: position in clip seconds, advanced lazily from AudioSettings.dspTime.
@@ -42,7 +35,7 @@ namespace UnityEngine
         internal static void HookAudio()
         {
             EngineLoop.FrameEnd += PumpStreams;
-            EngineLoop.Resetting += () => { streaming.Clear(); AudioListener.volume = 1f; AudioListener.pause = false; };
+            EngineLoop.Resetting += () => { streaming.Clear(); AudioListener.volume = 1f; };
         }
 
         public float pitch { get => pitchValue; set { Advance(); pitchValue = value; } }
@@ -67,25 +60,16 @@ namespace UnityEngine
                 return (playing && !paused) || (!paused && AudioSettings.dspTime < oneShotsUntil);
             }
         }
-        public bool isVirtual => false;
 
         public float time
         {
             get { Advance(); if (clip == null) return 0f; double t = position; if (clip.length > 0) t %= clip.length; return (float)t; }
             set { Advance(); position = Math.Max(0, value); }
         }
-        public int timeSamples
-        {
-            get => clip == null ? 0 : (int)((double)time * clip.frequency) % Math.Max(1, clip.samples);
-            set { if (clip != null) time = value / (float)clip.frequency; }
-        }
 
         static void Announce(AudioClip c) { Console.WriteLine("[sound] " + c.name); }
 
         public void Play() => PlayAt(AudioSettings.dspTime);
-        public void Play(ulong delay) => PlayDelayed(clip != null ? delay / 44100f : 0f);
-        public void PlayDelayed(float delay) => PlayAt(AudioSettings.dspTime + Math.Max(0f, delay));
-        public void PlayScheduled(double time) => PlayAt(Math.Max(time, AudioSettings.dspTime));
         void PlayAt(double start)
         {
             if (clip == null) return;
@@ -98,10 +82,7 @@ namespace UnityEngine
             Announce(clip);
         }
         public void Stop() { Advance(); playing = false; paused = false; position = 0; oneShotsUntil = 0; streaming.Remove(this); }
-        public void Pause() { Advance(); paused = true; }
-        public void UnPause() { Advance(); paused = false; }
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
@@ -113,31 +94,7 @@ namespace UnityEngine
             Announce(clip);
         }
 
-        /// <summary>Plays the clip from a temporary object at the position, destroyed when the clip ends.</summary>
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var s = go.AddComponent<AudioSource>();
-            s.clip = clip; s.spatialBlend = 1f; s.volume = volume;
-            s.Play();
-            Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
-        }
-
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { curves[type] = curve; }
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type)
-        {
-            if (curves.TryGetValue(type, out var c) && c != null) return c;
-            switch (type)
-            {
-                case AudioSourceCurveType.SpatialBlend: return AnimationCurve.Constant(0f, 1f, spatialBlend);
-                case AudioSourceCurveType.ReverbZoneMix: return AnimationCurve.Constant(0f, 1f, reverbZoneMix);
-                case AudioSourceCurveType.Spread: return AnimationCurve.Constant(0f, 1f, spread);
-                default: return AnimationCurve.Linear(0f, 1f, 1f, 0f);
-            }
-        }
 
         void OnEnable() { if (playOnAwake && clip != null) Play(); }
         void OnDisable() { Stop(); }
@@ -162,18 +119,12 @@ namespace UnityEngine
     public partial class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
     }
 
     public static partial class AudioSettings
     {
-        public static int outputSampleRate => 48000;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
-        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
         /// <summary>Follows simulated time (Time.realtimeSinceStartupAsDouble).</summary>
         public static double dspTime => Time.realtimeSinceStartupAsDouble;
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
         /// <summary>No spatializer plugin is installed.</summary>
         public static string GetSpatializerPluginName() => "";
     }
@@ -182,6 +133,5 @@ namespace UnityEngine
     {
         public float cutoffFrequency { get; set; } = 5000f;
         public float lowpassResonanceQ { get; set; } = 1f;
-        public AnimationCurve customCutoffCurve { get; set; }
     }
 }

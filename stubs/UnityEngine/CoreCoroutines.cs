@@ -36,56 +36,17 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (until < 0) until = Time.realtimeSinceStartupAsDouble + waitTime;
-                if (Time.realtimeSinceStartupAsDouble < until - 1e-9) return true;
-                until = -1; return false;
-            }
-        }
-        public override void Reset() { until = -1; }
-    }
-
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     /// <summary>An operation that finishes later (scene loads, authorization requests).</summary>
     public partial class AsyncOperation : YieldInstruction
     {
         bool isDoneValue;
         Action<AsyncOperation> completedHandlers;
         public bool isDone => isDoneValue;
-        public float progress { get; internal set; }
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDoneValue) value?.Invoke(this); else completedHandlers += value; }
-            remove { completedHandlers -= value; }
-        }
         /// <summary>Marks the operation done and raises completed.</summary>
         internal void Complete()
         {
             if (isDoneValue) return;
-            isDoneValue = true; progress = 1f;
+            isDoneValue = true;
             var h = completedHandlers; completedHandlers = null;
             try { h?.Invoke(this); } catch (Exception e) { EngineLoop.Report(e); }
         }

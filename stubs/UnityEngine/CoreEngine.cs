@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum Space { World = 0, Self = 1 }
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
     public enum UserAuthorization { WebCam = 1, Microphone = 2 }
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16, Android = 11, IPhonePlayer = 8 }
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
     /// <summary>Simulated time: the loop sets it; each frame is 1/60 s.</summary>
@@ -26,61 +25,30 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static double unscaledTimeAsDouble { get; internal set; }
-        public static float smoothDeltaTime { get; internal set; }
-        public static float fixedTime { get; internal set; }
-        public static double fixedTimeAsDouble { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float timeSinceLevelLoad { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
-        internal static float levelLoadTime;
     }
 
     public partial class Application
     {
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isMobilePlatform => false;
-        public static bool isBatchMode => false;
-        public static string version => "1.0";
-        public static string productName => "Courtyard";
-        public static string companyName => "Courtyard";
-        public static string unityVersion => "6000.0.0f1";
-        public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static bool isFocused { get; internal set; } = true;
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
-        static string dataFolder;
-        /// <summary>A folder next to the PlayerPrefs file (created on first use).</summary>
-        public static string persistentDataPath { get { string d = dataFolder ?? Path.Combine(PlayerPrefs.StorageFolder, "data"); Directory.CreateDirectory(d); return d; } set { dataFolder = value; } }
-        public static string temporaryCachePath { get { string d = Path.Combine(Path.GetTempPath(), "courtyard-yard-cache"); Directory.CreateDirectory(d); return d; } }
-        public static string dataPath => AppContext.BaseDirectory;
         public static bool HasUserAuthorization(UserAuthorization mode) => true;
         public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) => AsyncOperation.Completed();
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
+        public static void Quit()
         {
             if (EngineLoop.QuitRequested) return;
-            if (wantsToQuit != null) foreach (Func<bool> f in wantsToQuit.GetInvocationList()) if (!f()) return;
             EngineLoop.QuitRequested = true;
-            EngineLoop.ExitCode = exitCode;
             EngineLoop.SendQuitMessages();
-            try { quitting?.Invoke(); } catch (Exception e) { EngineLoop.Report(e); }
         }
-        internal static void ResetStatics() { quitting = null; wantsToQuit = null; targetFrameRate = -1; runInBackground = false; isFocused = true; }
+        internal static void ResetStatics() { runInBackground = false; }
     }
 
     /// <summary>Debug output goes to stdout, one line per message.</summary>
     public partial class Debug
     {
-        public static bool isDebugBuild => true;
         static readonly object gate = new object();
         /// <summary>Host hook: every logged line also goes here (tests may capture).</summary>
         public static event Action<LogType, string> Logged;
@@ -92,27 +60,10 @@ namespace UnityEngine
         }
         static string S(object m) => m == null ? "Null" : m is float || m is double || m is decimal ? ((IFormattable)m).ToString(null, CultureInfo.InvariantCulture) : m.ToString();
         public static void Log(object message) => Write(LogType.Log, S(message));
-        public static void Log(object message, Object context) => Write(LogType.Log, S(message));
         public static void LogWarning(object message) => Write(LogType.Warning, S(message));
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, S(message));
         public static void LogError(object message) => Write(LogType.Error, S(message));
         public static void LogError(object message, Object context) => Write(LogType.Error, S(message));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception == null ? "Null" : exception.ToString());
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, S(message)); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest) { }
-        public static void Break() { }
     }
 
     /// <summary>Preferences kept in a text file "prefs.txt" under StorageFolder; loaded lazily, written on every Set and Save.</summary>
@@ -172,30 +123,15 @@ namespace UnityEngine
         public static void SetInt(string key, int value) { D[key] = ('i', value.ToString(CultureInfo.InvariantCulture)); Save(); }
         public static void SetFloat(string key, float value) { D[key] = ('f', value.ToString("R", CultureInfo.InvariantCulture)); Save(); }
         public static void SetString(string key, string value) { D[key] = ('s', value ?? ""); Save(); }
-        public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => D.TryGetValue(key, out var v) && v.kind == 'i' && int.TryParse(v.value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int r) ? r : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) => D.TryGetValue(key, out var v) && v.kind == 'f' && float.TryParse(v.value, NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => D.TryGetValue(key, out var v) && v.kind == 's' ? v.value : defaultValue;
-        public static bool HasKey(string key) => D.ContainsKey(key);
-        public static void DeleteKey(string key) { if (D.Remove(key)) Save(); }
-        public static void DeleteAll() { D.Clear(); Save(); }
     }
-
-    public partial struct Resolution { public int width, height; public double refreshRateValue => 60; public override string ToString() => width + " x " + height + " @ 60Hz"; }
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
 
     public partial class Screen
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution => new Resolution { width = width, height = height };
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
-        public static void SetResolution(int width, int height, FullScreenMode mode) { Screen.width = width; Screen.height = height; fullScreenMode = mode; }
     }
 
     public partial class Cursor
@@ -206,17 +142,8 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        static readonly string[] names = new string[32];
-        static LayerMask() { names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI"; }
         int mask;
-        public int value { get => mask; set => mask = value; }
-        public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        public static int NameToLayer(string layerName) { for (int i = 0; i < 32; i++) if (names[i] == layerName) return i; return -1; }
-        public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
-        /// <summary>Host: name a user layer (8..31).</summary>
-        public static void DefineLayer(int layer, string name) => names[layer] = name;
         public override string ToString() => mask.ToString(CultureInfo.InvariantCulture);
     }
 }

@@ -15,11 +15,9 @@ namespace UnityEngine
 
         protected Transform() { }
 
-        public bool hasChanged { get; set; } = true;
-        public Vector3 localPosition { get => lp; set { lp = value; hasChanged = true; } }
-        public Quaternion localRotation { get => lr; set { lr = value; hasChanged = true; } }
-        public Vector3 localScale { get => ls; set { ls = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => lp; set { lp = value; } }
+        public Quaternion localRotation { get => lr; set { lr = value; } }
+        public Vector3 localScale { get => ls; set { ls = value; } }
 
         public Vector3 position
         {
@@ -38,13 +36,7 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
-        public Matrix4x4 localToWorldMatrix => parentT == null ? Matrix4x4.TRS(lp, lr, ls) : parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = lp; localRotation = lr; }
 
         internal static float Div(float a, float b) => b == 0f ? 0f : a / b;
         internal static Vector3 DivScale(Vector3 v, Vector3 s) => new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
@@ -54,35 +46,23 @@ namespace UnityEngine
             Vector3 r = lp + lr * Vector3.Scale(ls, position);
             return parentT == null ? r : parentT.TransformPoint(r);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             if (parentT != null) position = parentT.InverseTransformPoint(position);
             return DivScale(Quaternion.Inverse(lr) * (position - lp), ls);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 vector)
         {
             Vector3 r = lr * Vector3.Scale(ls, vector);
             return parentT == null ? r : parentT.TransformVector(r);
         }
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
         public Vector3 InverseTransformVector(Vector3 vector)
         {
             if (parentT != null) vector = parentT.InverseTransformVector(vector);
             return DivScale(Quaternion.Inverse(lr) * vector, ls);
         }
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) { if (relativeTo == Space.World) position += translation; else position += TransformDirection(translation); }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo) { if (relativeTo != null) position += relativeTo.TransformDirection(translation); else position += translation; }
 
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
@@ -90,22 +70,6 @@ namespace UnityEngine
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = lr * q; else rotation = q * rotation;
         }
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -130,7 +94,6 @@ namespace UnityEngine
                 localScale = parent == null ? ws : DivScale(ws, parent.lossyScale);
                 rotation = wr; position = wp;
             }
-            hasChanged = true;
             EngineLoop.RefreshTree(go);
         }
         /// <summary>Moves in the tree without touching local values or running callbacks.</summary>
@@ -142,7 +105,6 @@ namespace UnityEngine
             if (parent != null) parent.children.Add(this);
             else { go.sceneHandle = sceneHandle; rootOrder = EngineLoop.NextRootOrder(); }
         }
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform parent)
         {
             if ((object)parent == null) return false;
@@ -164,24 +126,8 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         List<Transform> Siblings() => parentT != null ? parentT.children : EngineLoop.SceneRoots(go.sceneHandle);
         public int GetSiblingIndex() => Siblings().IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (parentT != null)
-            {
-                parentT.children.Remove(this);
-                parentT.children.Insert(System.Math.Clamp(index, 0, parentT.children.Count), this);
-                return;
-            }
-            var roots = EngineLoop.SceneRoots(go.sceneHandle);
-            roots.Remove(this);
-            roots.Insert(System.Math.Clamp(index, 0, roots.Count), this);
-            foreach (Transform r in roots) r.rootOrder = EngineLoop.NextRootOrder();
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 }

@@ -25,8 +25,6 @@ namespace UnityEngine
             public string[] Items;
             public float Min, Max;
             /// <summary>The control returned a host click this pass.</summary>
-            public bool Clicked;
-            public Rect Rect;
             public override string ToString() => Line(this);
         }
 
@@ -37,12 +35,6 @@ namespace UnityEngine
         static readonly Dictionary<int, float> pendingSlides = new Dictionary<int, float>(), activeSlides = new Dictionary<int, float>();
         static int fields, sliders;
 
-        /// <summary>The controls of the last finished GUI pass, in draw order.</summary>
-        public static IReadOnlyList<Control> Controls => last;
-        /// <summary>Whether every click queued for the last pass found its control.</summary>
-        public static bool LastClickMatched { get; private set; } = true;
-        /// <summary>Number of GUI passes run since boot/reset.</summary>
-        public static int Passes { get; private set; }
 
         /// <summary>Next GUI pass: the first enabled button, toggle or toolbar item whose text contains textPart is clicked.</summary>
         public static void QueueClick(string textPart) => pendingClicks.Add(textPart ?? "");
@@ -92,22 +84,20 @@ namespace UnityEngine
 
         internal static void End()
         {
-            LastClickMatched = activeClicks.Count == 0;
             activeClicks.Clear(); activeTypes.Clear(); activeSlides.Clear();
             last = current;
-            Passes++;
         }
 
         internal static void Clear()
         {
             current = new List<Control>(); last = new List<Control>();
             pendingClicks.Clear(); activeClicks.Clear(); pendingTypes.Clear(); activeTypes.Clear(); pendingSlides.Clear(); activeSlides.Clear();
-            fields = sliders = 0; LastClickMatched = true; Passes = 0;
+            fields = sliders = 0;
         }
 
         internal static Control Add(string kind, string text, Rect rect, string value = "")
         {
-            var c = new Control { Kind = kind, Text = text ?? "", Enabled = GUI.enabled, Value = value, Rect = rect };
+            var c = new Control { Kind = kind, Text = text ?? "", Enabled = GUI.enabled, Value = value };
             current.Add(c);
             return c;
         }
@@ -149,14 +139,14 @@ namespace UnityEngine
         {
             bool clicked = TakeClick(text);
             if (clicked) value = !value;
-            var c = Add("toggle", text, rect, value ? "true" : "false"); c.Clicked = clicked;
+            Add("toggle", text, rect, value ? "true" : "false");
             return value;
         }
 
         internal static bool Button(Rect rect, string text)
         {
             bool clicked = TakeClick(text);
-            Add("button", text, rect).Clicked = clicked;
+            Add("button", text, rect);
             return clicked;
         }
 
@@ -167,7 +157,7 @@ namespace UnityEngine
             for (int i = 0; i < items.Length && !clicked; i++)
                 if (TakeClick(items[i])) { selected = i; clicked = true; }
             var c = Add("toolbar", string.Join(" | ", items), rect, selected.ToString(CultureInfo.InvariantCulture));
-            c.Items = (string[])items.Clone(); c.Clicked = clicked;
+            c.Items = (string[])items.Clone();
             return selected;
         }
 
@@ -180,11 +170,9 @@ namespace UnityEngine
     public partial class GUI
     {
         static GUISkin defaultSkin, currentSkin;
-        public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
+        public static Color color = Color.white, backgroundColor = Color.white;
         public static bool enabled = true, changed;
-        public static int depth;
         public static Matrix4x4 matrix = Matrix4x4.identity;
-        public static string tooltip = "";
 
         public static GUISkin skin
         {
@@ -200,59 +188,40 @@ namespace UnityEngine
             EngineLoop.Resetting += () =>
             {
                 GUIHost.Clear(); BeginPass(); defaultSkin = currentSkin = null;
-                GUIUtility.hotControl = GUIUtility.keyboardControl = 0;
             };
         }
 
         internal static void BeginPass()
         {
-            color = backgroundColor = contentColor = Color.white;
-            enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; currentSkin = null;
+            color = backgroundColor = Color.white;
+            enabled = true; changed = false; matrix = Matrix4x4.identity; currentSkin = null;
             GUILayout.ResetLayout();
         }
 
         public static void Label(Rect position, string text) => GUIHost.Text("label", position, text);
         public static void Label(Rect position, string text, GUIStyle style) => GUIHost.Text("label", position, text);
-        public static void Label(Rect position, GUIContent content) => GUIHost.Text("label", position, content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => GUIHost.Text("label", position, content?.text);
 
         public static void Box(Rect position, string text) => GUIHost.Text("box", position, text);
         public static void Box(Rect position, string text, GUIStyle style) => GUIHost.Text("box", position, text);
-        public static void Box(Rect position, GUIContent content) => GUIHost.Text("box", position, content?.text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => GUIHost.Text("box", position, content?.text);
 
         public static bool Button(Rect position, string text) => GUIHost.Button(position, text);
         public static bool Button(Rect position, string text, GUIStyle style) => GUIHost.Button(position, text);
-        public static bool Button(Rect position, GUIContent content) => GUIHost.Button(position, content?.text);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => GUIHost.Button(position, content?.text);
 
         public static bool Toggle(Rect position, bool value, string text) => Changed(value, GUIHost.Toggle(position, value, text));
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Changed(value, GUIHost.Toggle(position, value, text));
-        public static bool Toggle(Rect position, bool value, GUIContent content) => Changed(value, GUIHost.Toggle(position, value, content?.text));
 
         public static int Toolbar(Rect position, int selected, string[] texts) => Changed(selected, GUIHost.Toolbar(position, selected, texts));
-        public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => Changed(selected, GUIHost.Toolbar(position, selected, texts));
 
-        public static string TextField(Rect position, string text) => Changed(text, GUIHost.Field(position, text, -1));
-        public static string TextField(Rect position, string text, int maxLength) => Changed(text, GUIHost.Field(position, text, maxLength));
-        public static string TextField(Rect position, string text, GUIStyle style) => Changed(text, GUIHost.Field(position, text, -1));
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Changed(text, GUIHost.Field(position, text, maxLength));
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
             => Changed(value, GUIHost.Slider(position, value, leftValue, rightValue));
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
-            => Changed(value, GUIHost.Slider(position, value, leftValue, rightValue));
 
-        /// <summary>Recorded as a "texture" control (in Controls, not in Screen()).</summary>
+        /// <summary>Recorded as a "texture" control (not shown by Screen()).</summary>
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
         {
             if (image != null) GUIHost.Add("texture", image.name, position);
         }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode);
-
-        public static void BeginGroup(Rect position) { }
-        public static void EndGroup() { }
 
         static T Changed<T>(T before, T after)
         {
@@ -263,8 +232,7 @@ namespace UnityEngine
 
     public sealed partial class GUILayoutOption
     {
-        internal readonly string kind; internal readonly float value;
-        internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
+        internal GUILayoutOption(string kind, float value) { }
     }
 
     /// <summary>Automatic layout: controls are recorded like GUI's, with an empty rect (no layout is computed).</summary>
@@ -275,60 +243,32 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
-        public static GUILayoutOption MinWidth(float width) => new GUILayoutOption("minWidth", width);
-        public static GUILayoutOption MaxWidth(float width) => new GUILayoutOption("maxWidth", width);
-        public static GUILayoutOption MinHeight(float height) => new GUILayoutOption("minHeight", height);
-        public static GUILayoutOption MaxHeight(float height) => new GUILayoutOption("maxHeight", height);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand ? 1 : 0);
 
         static Rect None => new Rect(0, 0, 0, 0);
 
-        public static void Label(string text, params GUILayoutOption[] options) => GUIHost.Text("label", None, text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Text("label", None, text);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Text("label", None, content?.text);
-        public static void Box(string text, params GUILayoutOption[] options) => GUIHost.Text("box", None, text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Text("box", None, text);
 
-        public static bool Button(string text, params GUILayoutOption[] options) => GUIHost.Button(None, text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Button(None, text);
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUIHost.Button(None, content?.text);
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(None, value, text);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggle(None, value, text);
-
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.Toolbar(None, selected, texts);
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => GUI.Toolbar(None, selected, texts);
-
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TextField(None, text);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.TextField(None, text, maxLength);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.TextField(None, text);
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
             => GUI.HorizontalSlider(None, value, leftValue, rightValue);
 
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
 
         public static void BeginArea(Rect screenRect) { areas++; }
-        public static void BeginArea(Rect screenRect, GUIStyle style) { areas++; }
         public static void EndArea() { if (areas > 0) areas--; }
         public static void BeginHorizontal(params GUILayoutOption[] options) { groups++; }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { groups++; }
         public static void EndHorizontal() { if (groups > 0) groups--; }
-        public static void BeginVertical(params GUILayoutOption[] options) { groups++; }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { groups++; }
-        public static void EndVertical() { if (groups > 0) groups--; }
         /// <summary>Returns the scroll position unchanged: everything inside is recorded (nothing is clipped).</summary>
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { groups++; return scrollPosition; }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { groups++; return scrollPosition; }
         public static void EndScrollView() { if (groups > 0) groups--; }
     }
 
     public partial class GUIUtility
     {
         static string copyBuffer = "";
-        public static int hotControl, keyboardControl;
 
         /// <summary>Setting it prints "[clipboard] TEXT" on stdout.</summary>
         public static string systemCopyBuffer

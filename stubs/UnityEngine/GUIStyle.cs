@@ -1,5 +1,4 @@
 // Stand-in for Unity's IMGUI styles (GUIStyle, GUIStyleState, GUIContent, GUISkin and their enums): plain values, sizes estimated from the font size.
-using System;
 
 namespace UnityEngine
 {
@@ -8,7 +7,6 @@ namespace UnityEngine
     public enum TextClipping { Overflow, Clip, Ellipsis }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum FocusType { Passive = 2, Keyboard = 1 }
 
     public partial class GUIStyleState
     {
@@ -16,21 +14,6 @@ namespace UnityEngine
         public Texture2D background;
         public GUIStyleState() { }
         public GUIStyleState(GUIStyleState other) { textColor = other.textColor; background = other.background; }
-    }
-
-    public partial class GUIContent
-    {
-        public static readonly GUIContent none = new GUIContent("");
-        public string text = "";
-        public Texture image;
-        public string tooltip = "";
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
-        public override string ToString() => text;
     }
 
     public partial class GUIStyle
@@ -50,8 +33,6 @@ namespace UnityEngine
             focused = new GUIStyleState(), onNormal = new GUIStyleState(), onHover = new GUIStyleState(),
             onActive = new GUIStyleState(), onFocused = new GUIStyleState();
 
-        public static GUIStyle none => new GUIStyle();
-
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
@@ -65,44 +46,16 @@ namespace UnityEngine
             focused = new GUIStyleState(other.focused); onNormal = new GUIStyleState(other.onNormal); onHover = new GUIStyleState(other.onHover);
             onActive = new GUIStyleState(other.onActive); onFocused = new GUIStyleState(other.onFocused);
         }
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.FindStyle(styleName) ?? new GUIStyle { name = styleName };
 
         static RectOffset Copy(RectOffset o) => o == null ? new RectOffset(0, 0, 0, 0) : new RectOffset(o.left, o.right, o.top, o.bottom);
-
-        /// <summary>Size of one line: the font size (13 when 0) times 1.2, rounded.</summary>
-        public float lineHeight => Mathf.Round((fontSize > 0 ? fontSize : 13) * 1.2f);
-
-        /// <summary>Estimated size: 0.55 × font size per character of the longest line, lineHeight per line, plus padding.</summary>
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string[] lines = (content?.text ?? "").Split('\n');
-            int longest = 0;
-            foreach (var l in lines) longest = Math.Max(longest, l.Length);
-            float w = fixedWidth > 0 ? fixedWidth : Mathf.Ceil(longest * 0.55f * (fontSize > 0 ? fontSize : 13)) + padding.left + padding.right;
-            float h = fixedHeight > 0 ? fixedHeight : lines.Length * lineHeight + padding.top + padding.bottom;
-            return new Vector2(w, h);
-        }
-
-        /// <summary>Height of the content wrapped (when wordWrap) into the given width.</summary>
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0) return fixedHeight;
-            float charWidth = 0.55f * (fontSize > 0 ? fontSize : 13);
-            float inner = Math.Max(charWidth, width - padding.left - padding.right);
-            int rows = 0;
-            foreach (var l in (content?.text ?? "").Split('\n'))
-                rows += wordWrap ? Math.Max(1, (int)Math.Ceiling(l.Length * charWidth / inner)) : 1;
-            return rows * lineHeight + padding.top + padding.bottom;
-        }
 
         public override string ToString() => name;
     }
 
     public partial class GUISkin
     {
-        public string name = "DefaultSkin";
-        public GUIStyle box, button, toggle, label, textField, textArea, window, horizontalSlider, horizontalSliderThumb,
-            verticalSlider, verticalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView;
+        public GUIStyle box, button, toggle, label, textField, textArea, horizontalSlider, horizontalSliderThumb,
+            verticalSlider, verticalSliderThumb;
 
         public GUISkin()
         {
@@ -113,14 +66,10 @@ namespace UnityEngine
             toggle = Make("toggle", TextAnchor.UpperLeft, 15, 0, 3, 0, light);
             textField = Make("textfield", TextAnchor.UpperLeft, 3, 3, 3, 3, light); textField.clipping = TextClipping.Clip;
             textArea = Make("textarea", TextAnchor.UpperLeft, 3, 3, 3, 3, light); textArea.wordWrap = true;
-            window = Make("window", TextAnchor.UpperCenter, 8, 8, 20, 8, light);
             horizontalSlider = Make("horizontalslider", TextAnchor.MiddleLeft, 0, 0, 0, 0, light); horizontalSlider.fixedHeight = 12;
             horizontalSliderThumb = Make("horizontalsliderthumb", TextAnchor.MiddleCenter, 0, 0, 0, 0, light); horizontalSliderThumb.fixedWidth = 12;
             verticalSlider = Make("verticalslider", TextAnchor.MiddleCenter, 0, 0, 0, 0, light); verticalSlider.fixedWidth = 12;
             verticalSliderThumb = Make("verticalsliderthumb", TextAnchor.MiddleCenter, 0, 0, 0, 0, light); verticalSliderThumb.fixedHeight = 12;
-            horizontalScrollbar = Make("horizontalscrollbar", TextAnchor.MiddleLeft, 0, 0, 0, 0, light);
-            verticalScrollbar = Make("verticalscrollbar", TextAnchor.MiddleCenter, 0, 0, 0, 0, light);
-            scrollView = Make("scrollview", TextAnchor.UpperLeft, 0, 0, 0, 0, light);
         }
 
         static GUIStyle Make(string name, TextAnchor anchor, int l, int r, int t, int b, Color text)
@@ -130,14 +79,5 @@ namespace UnityEngine
             s.onNormal.textColor = s.onHover.textColor = s.onActive.textColor = s.onFocused.textColor = text;
             return s;
         }
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in new[] { box, button, toggle, label, textField, textArea, window, horizontalSlider, horizontalSliderThumb,
-                verticalSlider, verticalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView })
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle { name = styleName };
     }
 }

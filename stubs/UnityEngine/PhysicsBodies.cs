@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
     public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
     [Flags]
     public enum RigidbodyConstraints
@@ -20,7 +19,6 @@ namespace UnityEngine
         /// <summary>Points from the other collider towards this one.</summary>
         public Vector3 normal { get; internal set; }
         public Vector3 impulse { get; internal set; }
-        public float separation { get; internal set; }
         public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
     }
@@ -31,20 +29,10 @@ namespace UnityEngine
         internal ContactPoint[] points = Array.Empty<ContactPoint>();
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody { get; internal set; }
-        public Component body => rigidbody;
-        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider != null ? collider.gameObject : null;
-        public Transform transform => gameObject != null ? gameObject.transform : null;
         public Vector3 relativeVelocity { get; internal set; }
         public Vector3 impulse { get; internal set; }
         public int contactCount => points.Length;
-        public ContactPoint[] contacts => (ContactPoint[])points.Clone();
         public ContactPoint GetContact(int index) => points[index];
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(points.Length, contacts.Length);
-            Array.Copy(points, contacts, n);
-            return n;
-        }
     }
 
     public partial class Rigidbody : Component
@@ -62,18 +50,13 @@ namespace UnityEngine
             set { if (kinematic == value) return; kinematic = value; if (value) PhysicsWorld.Forget(this); else WakeUp(); }
         }
         public Vector3 linearVelocity { get => v; set { v = value; if (value.sqrMagnitude > 0) WakeUp(); } }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => w; set { w = value; if (value.sqrMagnitude > 0) WakeUp(); } }
         public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
         public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public float maxAngularVelocity { get; set; } = 7f;
         public float maxLinearVelocity { get; set; } = 1e16f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
         public int solverIterations { get; set; } = 6;
         public int solverVelocityIterations { get; set; } = 1;
-        public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public bool detectCollisions { get; set; } = true;
@@ -89,27 +72,18 @@ namespace UnityEngine
             }
             set { com = value; customCom = true; }
         }
-        public void ResetCenterOfMass() => customCom = false;
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        /// <summary>A solid sphere of the colliders' size: 0.4·m·r² on every axis.</summary>
-        public Vector3 inertiaTensor { get { float i = Inertia(); return new Vector3(i, i, i); } }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
 
         public void Sleep() { sleeping = true; v = w = force = torque = accel = angularAccel = Vector3.zero; }
         public void WakeUp() { sleeping = false; restSteps = 0; }
         public bool IsSleeping() => sleeping;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => Apply(force, Vector3.zero, mode);
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => Apply(new Vector3(x, y, z), Vector3.zero, mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => Apply(Vector3.zero, torque, mode);
         /// <summary>The force also turns the body about its centre of mass.</summary>
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
             => Apply(force, Vector3.Cross(position - worldCenterOfMass, force), mode);
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
 
         void Apply(Vector3 f, Vector3 t, ForceMode mode)
         {
@@ -244,8 +218,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct SoftJointLimit { public float limit, bounciness, contactDistance; }
-    public partial struct SoftJointLimitSpring { public float spring, damper; }
+    public partial struct SoftJointLimit { public float limit; }
 
     /// <summary>Joints keep the anchor of their body at the connected body's anchor after each physics step (projection).</summary>
     [RequireComponent(typeof(Rigidbody))]
@@ -263,14 +236,8 @@ namespace UnityEngine
         }
         public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
 
         /// <summary>True when a joint on a's object links it to b with collision between them off.</summary>
         internal static bool Unlinked(Rigidbody a, Rigidbody b)
@@ -282,13 +249,10 @@ namespace UnityEngine
 
     public partial class CharacterJoint : Joint
     {
-        public Vector3 swingAxis { get; set; } = Vector3.up;
         public SoftJointLimit lowTwistLimit { get; set; }
         public SoftJointLimit highTwistLimit { get; set; }
         public SoftJointLimit swing1Limit { get; set; }
         public SoftJointLimit swing2Limit { get; set; }
-        public SoftJointLimitSpring twistLimitSpring { get; set; }
-        public SoftJointLimitSpring swingLimitSpring { get; set; }
         public bool enableProjection { get; set; }
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;

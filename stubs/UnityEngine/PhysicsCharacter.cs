@@ -12,9 +12,6 @@ namespace UnityEngine
     {
         public CharacterController controller { get; internal set; }
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public Vector3 moveDirection { get; internal set; }
@@ -23,7 +20,6 @@ namespace UnityEngine
 
     public partial class CharacterController : Collider
     {
-        float fallSpeed;
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
@@ -31,11 +27,7 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public float slopeLimit { get; set; } = 45f;
         public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         /// <summary>The capsule stays upright whatever the rotation; its centre follows the transform.</summary>
         internal override void WorldBox(out Vector3 min, out Vector3 max)
@@ -120,10 +112,7 @@ namespace UnityEngine
             }
 
             transform.position = start + offset;
-            collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
-            float dt = Time.deltaTime;
-            velocity = dt > 0 ? offset / dt : Vector3.zero;
             WorldBox(out min, out max);
             Vector3 centre = (min + max) * 0.5f;
             foreach (var (c, n) in hits)
@@ -132,15 +121,6 @@ namespace UnityEngine
                 gameObject.SendMessage("OnControllerColliderHit", hit, SendMessageOptions.DontRequireReceiver);
             }
             return flags;
-        }
-
-        /// <summary>Moves at <paramref name="speed"/> (y ignored) with gravity applied; returns isGrounded.</summary>
-        public bool SimpleMove(Vector3 speed)
-        {
-            float dt = Time.deltaTime;
-            fallSpeed = isGrounded ? Physics.gravity.y * dt : fallSpeed + Physics.gravity.y * dt;
-            Move(new Vector3(speed.x, fallSpeed, speed.z) * dt);
-            return isGrounded;
         }
     }
 }

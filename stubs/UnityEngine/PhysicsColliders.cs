@@ -4,14 +4,11 @@ using System;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
 
     /// <summary>Surface values of a collider; the name is free (Unity: PhysicsMaterial).</summary>
     public partial class PhysicsMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicsMaterialCombine frictionCombine, bounceCombine;
-        public PhysicsMaterial() { }
+        public float dynamicFriction = 0.6f, bounciness;
         public PhysicsMaterial(string name) { this.name = name; }
     }
 
@@ -20,14 +17,9 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
         internal Collider hitCollider;
         public Collider collider => hitCollider;
-        public Component colliderInstance => hitCollider;
         public Transform transform => hitCollider != null ? hitCollider.transform : null;
-        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
     }
 
     /// <summary>Base of every collider. World bounds come from the transform (position, rotation, lossyScale).</summary>
@@ -36,19 +28,11 @@ namespace UnityEngine
         bool isEnabled = true;
         public bool enabled { get => isEnabled; set => isEnabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial("Default (Instance)"); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>World-space axis-aligned box of the shape.</summary>
         internal abstract void WorldBox(out Vector3 min, out Vector3 max);
-
-        public Bounds bounds
-        {
-            get { WorldBox(out var min, out var max); return new Bounds((min + max) * 0.5f, max - min); }
-        }
 
         /// <summary>Nearest point of the bounds; a point inside is returned unchanged.</summary>
         public Vector3 ClosestPoint(Vector3 position)
@@ -56,8 +40,6 @@ namespace UnityEngine
             WorldBox(out var min, out var max);
             return PhysicsMath.Clamp(position, min, max);
         }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => ClosestPoint(position);
 
         /// <summary>Ray against this collider only (a ray starting inside does not hit it).</summary>
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -118,14 +100,5 @@ namespace UnityEngine
             Vector3 rr = new Vector3(r, r, r);
             min = Vector3.Min(a, b) - rr; max = Vector3.Max(a, b) + rr;
         }
-    }
-
-    /// <summary>Mesh collider stand-in: a box of <see cref="size"/> around <see cref="center"/> (local units), as no mesh is read.</summary>
-    public partial class MeshCollider : Collider
-    {
-        public bool convex { get; set; }
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        internal override void WorldBox(out Vector3 min, out Vector3 max) => LocalBoxToWorld(center, size * 0.5f, out min, out max);
     }
 }

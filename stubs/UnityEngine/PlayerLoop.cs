@@ -37,9 +37,6 @@ namespace UnityEngine
             return l;
         }
 
-        /// <summary>True while a scene builder runs (Awake/OnEnable wait until it returns).</summary>
-        public static bool LoadingScene => building;
-        static bool building;
 
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
@@ -389,7 +386,7 @@ namespace UnityEngine
         }
 
         // ================= scenes =================
-        public sealed class SceneInfo { public int handle, buildIndex; public string name, path; public bool loaded; }
+        public sealed class SceneInfo { public int handle, buildIndex; public string path; }
         const int DontDestroyHandle = 1, EmptySceneHandle = 2;
         static readonly Dictionary<int, SceneInfo> scenes = new Dictionary<int, SceneInfo>();
         static readonly Dictionary<int, (string name, Action build)> builders = new Dictionary<int, (string, Action)>();
@@ -401,18 +398,12 @@ namespace UnityEngine
         static void InitScenes()
         {
             scenes.Clear();
-            scenes[DontDestroyHandle] = new SceneInfo { handle = DontDestroyHandle, buildIndex = -1, name = "DontDestroyOnLoad", path = "", loaded = true };
-            scenes[EmptySceneHandle] = new SceneInfo { handle = EmptySceneHandle, buildIndex = -1, name = "Untitled", path = "", loaded = true };
+            scenes[DontDestroyHandle] = new SceneInfo { handle = DontDestroyHandle, buildIndex = -1, path = "" };
+            scenes[EmptySceneHandle] = new SceneInfo { handle = EmptySceneHandle, buildIndex = -1, path = "" };
             sceneCounter = EmptySceneHandle;
             ActiveSceneHandle = EmptySceneHandle;
         }
         internal static SceneInfo GetSceneInfo(int handle) => scenes.TryGetValue(handle, out var s) ? s : null;
-        internal static int SceneBuilderCount => builders.Count;
-        internal static int SceneIndexByName(string name)
-        {
-            foreach (var kv in builders) if (kv.Value.name == name || "Assets/Scenes/" + kv.Value.name + ".unity" == name) return kv.Key;
-            return -1;
-        }
 
         /// <summary>Root transforms of a scene, in hierarchy order (a fresh list).</summary>
         internal static List<Transform> SceneRoots(int handle)
@@ -421,13 +412,6 @@ namespace UnityEngine
             foreach (GameObject g in objects) if (!g.destroyed && g.transform.parentT == null && g.sceneHandle == handle) l.Add(g.transform);
             l.Sort((a, b) => a.rootOrder.CompareTo(b.rootOrder));
             return l;
-        }
-
-        internal static void MarkDontDestroy(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.go;
-            if ((object)go == null || go.destroyed) return;
-            go.transform.root.go.sceneHandle = DontDestroyHandle;
         }
 
         /// <summary>Registers the code that builds scene buildIndex (name defaults to "Scene" + index). Builders survive Reset.</summary>
@@ -457,16 +441,15 @@ namespace UnityEngine
                 if (!any) break;
             }
             Compact();
-            if (scenes.TryGetValue(old.handle, out var oldInfo) && old.handle != DontDestroyHandle) { oldInfo.loaded = false; scenes.Remove(old.handle); }
+            if (scenes.TryGetValue(old.handle, out var oldInfo) && old.handle != DontDestroyHandle) scenes.Remove(old.handle);
             SceneManager.RaiseUnloaded(old);
-            var info = new SceneInfo { handle = ++sceneCounter, buildIndex = index, name = name, path = "Assets/Scenes/" + name + ".unity", loaded = true };
+            var info = new SceneInfo { handle = ++sceneCounter, buildIndex = index, path = "Assets/Scenes/" + name + ".unity" };
             scenes[info.handle] = info;
             ActiveSceneHandle = info.handle;
-            Time.levelLoadTime = Time.time; Time.timeSinceLevelLoad = 0f;
-            deferDepth++; building = true;
+            deferDepth++;
             try { build?.Invoke(); }
             catch (Exception e) { Report(e); }
-            finally { deferDepth--; building = false; }
+            finally { deferDepth--; }
             foreach (Component c in ordered.ToArray()) Refresh(c);
             var scene = new Scene(info.handle);
             SceneManager.RaiseActiveChanged(old, scene);
@@ -476,8 +459,6 @@ namespace UnityEngine
         // ================= boot, frames, reset =================
         /// <summary>Set by Application.Quit (after OnApplicationQuit ran). Run stops when set.</summary>
         public static bool QuitRequested { get; internal set; }
-        public static int ExitCode { get; internal set; }
-        public static bool Booted => booted;
 
         static void RunInitializers(RuntimeInitializeLoadType kind, List<MethodInfo> all)
         {
@@ -541,7 +522,6 @@ namespace UnityEngine
         }
 
         static double gameTime, unscaledTime, fixedTime, fixedAccum;
-        public const float FrameSeconds = 1f / 60f;
 
         static void Raise(Action a) { if (a == null) return; foreach (Action d in a.GetInvocationList()) { try { d(); } catch (Exception e) { Report(e); } } }
         static void Raise(Action<float> a, float v) { if (a == null) return; foreach (Action<float> d in a.GetInvocationList()) { try { d(v); } catch (Exception e) { Report(e); } } }
@@ -554,12 +534,10 @@ namespace UnityEngine
             Time.frameCount++;
             unscaledTime += dt;
             Time.unscaledDeltaTime = (float)dt; Time.unscaledTime = (float)unscaledTime; Time.unscaledTimeAsDouble = unscaledTime;
-            Time.realtimeSinceStartup = (float)unscaledTime; Time.realtimeSinceStartupAsDouble = unscaledTime;
+            Time.realtimeSinceStartupAsDouble = unscaledTime;
             double sdt = Math.Min(dt, Time.maximumDeltaTime) * Math.Max(0f, Time.timeScale);
             gameTime += sdt;
             SetFrameTime(sdt);
-            Time.smoothDeltaTime = (float)sdt;
-            Time.timeSinceLevelLoad = (float)(gameTime - Time.levelLoadTime);
 
             Raise(FrameStart);
             StartPass();
@@ -568,12 +546,10 @@ namespace UnityEngine
             while (fdt > 0 && fixedAccum + 1e-9 >= fdt)
             {
                 fixedAccum -= fdt; fixedTime += fdt; fixedSteps++;
-                Time.fixedTime = (float)fixedTime; Time.fixedTimeAsDouble = fixedTime; Time.fixedUnscaledTime = (float)fixedTime;
-                Time.deltaTime = (float)fdt; Time.time = (float)fixedTime; Time.timeAsDouble = fixedTime; Time.inFixedTimeStep = true;
+                Time.deltaTime = (float)fdt; Time.time = (float)fixedTime; Time.timeAsDouble = fixedTime;
                 Pass("FixedUpdate");
                 Raise(PhysicsStep, (float)fdt);
                 ResumeWhere(co => co.waitingOn is WaitForFixedUpdate && co.yieldFixed < fixedSteps);
-                Time.inFixedTimeStep = false;
             }
             SetFrameTime(sdt);
             StartPass();
@@ -597,13 +573,6 @@ namespace UnityEngine
             Time.deltaTime = (float)sdt; Time.time = (float)gameTime; Time.timeAsDouble = gameTime;
         }
 
-        /// <summary>Runs frames for that many seconds (60 a second); stops early when Application.Quit was called.</summary>
-        public static void Run(float seconds)
-        {
-            int frames = (int)Math.Round(seconds * 60.0);
-            for (int i = 0; i < frames && !QuitRequested; i++) Step();
-        }
-
         /// <summary>Destroys every object (DontDestroyOnLoad ones too, with OnDisable/OnDestroy), clears queues and coroutines,
         /// sets time back to 0, raises Resetting and clears Exceptions. Scene builders stay registered.</summary>
         public static void Reset()
@@ -611,15 +580,14 @@ namespace UnityEngine
             foreach (GameObject g in objects.ToArray()) if (!g.destroyed && !g.dying && g.transform.parentT == null) DestroyGameObject(g);
             foreach (GameObject g in objects.ToArray()) if (!g.destroyed && !g.dying) DestroyGameObject(g);
             objects.Clear(); comps.Clear(); ordered.Clear(); startQueue.Clear(); routines.Clear(); pendingDestroys.Clear(); allCache.Clear();
-            pendingLoad = null; dirty = false; version++; deferDepth = 0; building = false;
+            pendingLoad = null; dirty = false; version++; deferDepth = 0;
             idCounter = 0; seqCounter = 0; rootCounter = 0; fixedSteps = 0;
             InitScenes();
             gameTime = unscaledTime = fixedTime = fixedAccum = 0;
-            Time.time = Time.deltaTime = Time.unscaledDeltaTime = Time.unscaledTime = Time.smoothDeltaTime = 0f;
-            Time.fixedTime = Time.fixedUnscaledTime = Time.realtimeSinceStartup = Time.timeSinceLevelLoad = Time.levelLoadTime = 0f;
-            Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.fixedTimeAsDouble = Time.realtimeSinceStartupAsDouble = 0;
-            Time.frameCount = 0; Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f; Time.maximumDeltaTime = 0.3333333f; Time.inFixedTimeStep = false;
-            QuitRequested = false; ExitCode = 0; booted = false;
+            Time.time = Time.deltaTime = Time.unscaledDeltaTime = Time.unscaledTime = 0f;
+            Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.realtimeSinceStartupAsDouble = 0;
+            Time.frameCount = 0; Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f; Time.maximumDeltaTime = 0.3333333f;
+            QuitRequested = false; booted = false;
             Application.ResetStatics(); SceneManager.ClearEvents();
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
             Screen.width = 1920; Screen.height = 1080;

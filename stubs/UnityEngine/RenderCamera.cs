@@ -5,8 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
 
     public partial class Camera : Behaviour
     {
@@ -20,17 +18,8 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public CameraType cameraType { get; set; } = CameraType.Game;
-        public int targetDisplay { get; set; }
-        public bool stereoEnabled => false;
 
         float TargetWidth => targetTexture != null ? targetTexture.width : Screen.width;
         float TargetHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -41,14 +30,11 @@ namespace UnityEngine
         }
         public int pixelWidth => Mathf.RoundToInt(rect.width * TargetWidth);
         public int pixelHeight => Mathf.RoundToInt(rect.height * TargetHeight);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect
         {
             get => aspectOverride ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => aspectOverride = value;
         }
-        public void ResetAspect() => aspectOverride = null;
 
         // Camera space: the transform's position and rotation without scale; +z looks forward (Unity's view matrix flips z).
         Vector3 ToCamera(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
@@ -73,24 +59,7 @@ namespace UnityEngine
             return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
-            return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z);
-        }
-
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-
-        /// <summary>The world point at viewport (x, y) and z units in front of the camera.</summary>
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float x = position.x * 2f - 1f, y = position.y * 2f - 1f, z = position.z;
-            if (orthographic) return FromCamera(new Vector3(x * orthographicSize * aspect, y * orthographicSize, z));
-            float t = TanHalf;
-            return FromCamera(new Vector3(x * t * aspect * z, y * t * z, z));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         /// <summary>A ray from the near plane through the viewport point.</summary>
         public Ray ViewportPointToRay(Vector3 position)
@@ -106,8 +75,6 @@ namespace UnityEngine
             Vector3 origin = FromCamera(local * nearClipPlane);
             return new Ray(origin, (transform.rotation * local).normalized);
         }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
 
         /// <summary>Enabled cameras on active objects, by depth then creation.</summary>
         internal static List<Camera> Rendering()
@@ -129,10 +96,5 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        /// <summary>The camera whose rendering events are being raised (null outside them).</summary>
-        public static Camera current { get; internal set; }
-        public static Camera[] allCameras => Rendering().ToArray();
-        public static int allCamerasCount => Rendering().Count;
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
         static bool Fits(string file, Type type) { var t = TypeOf(file); return t != null && type.IsAssignableFrom(t); }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         /// <summary>The asset at path (relative to Resources, without extension) of the given type, or null.</summary>
         public static Object Load(string path, Type systemTypeInstance)
@@ -60,7 +59,6 @@ namespace UnityEngine
             foreach (var o in LoadAll(path, typeof(T))) list.Add((T)o);
             return list.ToArray();
         }
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
 
         /// <summary>Every asset of the type in the folder and its subfolders, by path.</summary>
         public static Object[] LoadAll(string path, Type systemTypeInstance)
@@ -74,8 +72,6 @@ namespace UnityEngine
                 if (Fits(f, systemTypeInstance)) { var o = Read(f); if (o != null) list.Add(o); }
             return list.ToArray();
         }
-
-        public static void UnloadAsset(Object assetToUnload) { lock (cache) { foreach (var p in cache) if (ReferenceEquals(p.Value, assetToUnload)) { cache.Remove(p.Key); break; } } }
 
         /// <summary>The same object for the same file until it is destroyed or the engine resets.</summary>
         static Object Read(string file)

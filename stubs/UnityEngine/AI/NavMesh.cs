@@ -15,26 +15,19 @@ namespace UnityEngine.AI
     {
         public Vector3 center;
         public Vector2 size;
-        public NavMeshData() { }
         public NavMeshData(Vector3 center, Vector2 size) { this.center = center; this.size = size; }
-        public Bounds sourceBounds => new Bounds(center, new Vector3(size.x, 0, size.y));
     }
 
     public partial struct NavMeshDataInstance
     {
         internal int id;
         public bool valid => id != 0 && NavMesh.Find(id) != null;
-        public Object owner { get; set; }
         public void Remove() => NavMesh.RemoveNavMeshData(this);
     }
 
     public partial struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public partial class NavMeshPath
@@ -43,12 +36,6 @@ namespace UnityEngine.AI
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
         /// <summary>A copy of the corner points, from the start to the end.</summary>
         public Vector3[] corners => (Vector3[])points.Clone();
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(points.Length, results.Length);
-            Array.Copy(points, results, n);
-            return n;
-        }
         public void ClearCorners() { points = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
     }
 
@@ -79,7 +66,6 @@ namespace UnityEngine.AI
                 Vector3 l = ToLocal(p);
                 return Math.Abs(l.x) <= HalfX + 1e-4f && Math.Abs(l.z) <= HalfZ + 1e-4f && Math.Abs(l.y) <= reach;
             }
-            public Vector3 Up => rotation * Vector3.up;
         }
 
         static readonly List<Area> areas = new List<Area>();
@@ -99,15 +85,14 @@ namespace UnityEngine.AI
             return new NavMeshDataInstance { id = area.id };
         }
         public static void RemoveNavMeshData(NavMeshDataInstance handle) => areas.RemoveAll(a => a.id == handle.id);
-        public static void RemoveAllNavMeshData() => areas.Clear();
 
         /// <summary>The nearest point of any rectangle within maxDistance.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = Vector3.positiveInfinity, distance = float.PositiveInfinity };
+            hit = new NavMeshHit { position = Vector3.positiveInfinity };
             Area area = Nearest(sourcePosition, maxDistance, out Vector3 point, out float distance);
             if (area == null) return false;
-            hit = new NavMeshHit { position = point, normal = area.Up, distance = distance, mask = 1, hit = true };
+            hit = new NavMeshHit { position = point };
             return true;
         }
 
@@ -148,7 +133,7 @@ namespace UnityEngine.AI
             foreach (Area a in areas) if (a.data != null && a.Holds(sourcePosition, VerticalReach)) { area = a; break; }
             if (area == null)
             {
-                hit = new NavMeshHit { position = sourcePosition, normal = Vector3.zero, distance = 0, mask = 0, hit = true };
+                hit = new NavMeshHit { position = sourcePosition };
                 return true;
             }
             Vector3 a0 = area.ToLocal(sourcePosition), a1 = area.ToLocal(targetPosition);
@@ -162,7 +147,7 @@ namespace UnityEngine.AI
             s = Math.Max(0, s);
             Vector3 at = area.ToWorld(a0 + d * s);
             bool blocked = edge != Vector3.zero;
-            hit = new NavMeshHit { position = at, normal = blocked ? area.rotation * edge : Vector3.zero, distance = (at - area.ToWorld(a0)).magnitude, mask = 1, hit = blocked };
+            hit = new NavMeshHit { position = at };
             return blocked;
         }
     }

@@ -4,52 +4,30 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
-
     public partial class NavMeshAgent : Behaviour
     {
         Vector3[] corners;
         int cornerIndex;
         bool placed;
-        Vector3 simulated, written, target;
+        Vector3 simulated, written;
 
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool autoTraverseOffMeshLink { get; set; } = true;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public float baseOffset { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
-        public int agentTypeID { get; set; }
-        public int avoidancePriority { get; set; } = 50;
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 desiredVelocity { get; private set; }
         public bool pathPending => false;
-        public bool isPathStale => false;
-        public bool isOnOffMeshLink => false;
         public bool isOnNavMesh => placed && enabled && gameObject.activeInHierarchy;
         public bool hasPath => corners != null;
-        public NavMeshPathStatus pathStatus { get; private set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3 steeringTarget => corners != null ? corners[Math.Min(cornerIndex, corners.Length - 1)] : simulated;
-        public Vector3 nextPosition
-        {
-            get => simulated;
-            set { if (NavMesh.Nearest(value, float.PositiveInfinity, out Vector3 p, out _) != null) simulated = p; }
-        }
-        public Vector3 destination
-        {
-            get => corners != null ? corners[corners.Length - 1] : target;
-            set => SetDestination(value);
-        }
         /// <summary>Distance left along the path's corners; 0 without a path.</summary>
         public float remainingDistance
         {
@@ -60,11 +38,6 @@ namespace UnityEngine.AI
                 for (int i = cornerIndex; i < corners.Length - 1; i++) d += Vector3.Distance(corners[i], corners[i + 1]);
                 return d;
             }
-        }
-        public NavMeshPath path
-        {
-            get { var p = new NavMeshPath(); if (corners != null) { p.points = (Vector3[])corners.Clone(); p.status = pathStatus; } return p; }
-            set => SetPath(value);
         }
 
         Vector3 Feet => transform.position - Vector3.up * baseOffset;
@@ -85,12 +58,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public bool Warp(Vector3 newPosition)
-        {
-            corners = null;
-            return Place(newPosition);
-        }
-
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
         {
             if (!isOnNavMesh) { path.ClearCorners(); return false; }
@@ -100,7 +67,6 @@ namespace UnityEngine.AI
         /// <summary>Computes a path to the target (complete or partial) and follows it.</summary>
         public bool SetDestination(Vector3 target)
         {
-            this.target = target;
             if (!isOnNavMesh) return false;
             var p = new NavMeshPath();
             if (!NavMesh.CalculatePath(simulated, target, areaMask, p)) return false;
@@ -112,18 +78,10 @@ namespace UnityEngine.AI
             if (!isOnNavMesh || path == null || path.points.Length == 0 || path.status == NavMeshPathStatus.PathInvalid) return false;
             corners = (Vector3[])path.points.Clone();
             cornerIndex = corners.Length > 1 ? 1 : 0;
-            pathStatus = path.status;
             return true;
         }
 
-        public void ResetPath() { corners = null; pathStatus = NavMeshPathStatus.PathInvalid; }
-
-        public void Move(Vector3 offset)
-        {
-            if (!isOnNavMesh) return;
-            nextPosition = simulated + offset;
-            if (updatePosition) { transform.position = simulated + Vector3.up * baseOffset; written = transform.position; }
-        }
+        public void ResetPath() { corners = null; }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Hook() => EngineLoop.AfterUpdate += StepAll;

@@ -34,9 +34,6 @@ namespace UnityEngine.InputSystem
 
     public abstract partial class InputDevice : InputControl
     {
-        public int deviceId { get; internal set; }
-        public bool added => true;
-        public bool enabled => true;
     }
 
     public partial class Keyboard : InputDevice
@@ -46,7 +43,7 @@ namespace UnityEngine.InputSystem
 
         internal Keyboard()
         {
-            name = "Keyboard"; device = this; deviceId = 1;
+            name = "Keyboard"; device = this;
             var values = (Key[])Enum.GetValues(typeof(Key));
             keys = new KeyControl[(int)Key.OEM5 + 1];
             foreach (var k in values)
@@ -59,79 +56,25 @@ namespace UnityEngine.InputSystem
 
         public KeyControl this[Key key] => key > Key.None && (int)key < keys.Length && keys[(int)key] != null ? keys[(int)key]
             : throw new ArgumentOutOfRangeException(nameof(key));
-        public IReadOnlyList<KeyControl> allKeys { get { var l = new List<KeyControl>(All); return l; } }
         public AnyKeyControl anyKey { get; }
 
         public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl backquoteKey => this[Key.Backquote];
-        public KeyControl minusKey => this[Key.Minus];
-        public KeyControl equalsKey => this[Key.Equals];
         public KeyControl aKey => this[Key.A];
         public KeyControl bKey => this[Key.B];
         public KeyControl cKey => this[Key.C];
         public KeyControl dKey => this[Key.D];
         public KeyControl eKey => this[Key.E];
-        public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G];
-        public KeyControl hKey => this[Key.H];
         public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J];
-        public KeyControl kKey => this[Key.K];
         public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M];
-        public KeyControl nKey => this[Key.N];
-        public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P];
         public KeyControl qKey => this[Key.Q];
-        public KeyControl rKey => this[Key.R];
         public KeyControl sKey => this[Key.S];
-        public KeyControl tKey => this[Key.T];
-        public KeyControl uKey => this[Key.U];
         public KeyControl vKey => this[Key.V];
         public KeyControl wKey => this[Key.W];
-        public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y];
-        public KeyControl zKey => this[Key.Z];
-        public KeyControl digit1Key => this[Key.Digit1];
-        public KeyControl digit2Key => this[Key.Digit2];
-        public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4];
-        public KeyControl digit5Key => this[Key.Digit5];
-        public KeyControl digit6Key => this[Key.Digit6];
-        public KeyControl digit7Key => this[Key.Digit7];
-        public KeyControl digit8Key => this[Key.Digit8];
-        public KeyControl digit9Key => this[Key.Digit9];
-        public KeyControl digit0Key => this[Key.Digit0];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
         public KeyControl rightCtrlKey => this[Key.RightCtrl];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
-        public KeyControl f1Key => this[Key.F1];
-
-        /// <summary>Any key: a shift/ctrl/alt etc. combination counts as well.</summary>
-        public ButtonControl shiftKey => anyShift ??= new CombinedButton(this, "shift", Key.LeftShift, Key.RightShift);
-        public ButtonControl ctrlKey => anyCtrl ??= new CombinedButton(this, "ctrl", Key.LeftCtrl, Key.RightCtrl);
-        public ButtonControl altKey => anyAlt ??= new CombinedButton(this, "alt", Key.LeftAlt, Key.RightAlt);
-        ButtonControl anyShift, anyCtrl, anyAlt;
-
-        sealed class CombinedButton : ButtonControl
-        {
-            readonly Keyboard kb; readonly Key a, b;
-            internal CombinedButton(Keyboard kb, string n, Key a, Key b) { this.kb = kb; this.a = a; this.b = b; name = n; device = kb; }
-            internal override bool Now => kb[a].Now || kb[b].Now;
-            internal override bool Before => kb[a].Before || kb[b].Before;
-        }
     }
 
     public partial class Pointer : InputDevice
@@ -154,36 +97,26 @@ namespace UnityEngine.InputSystem
 
         internal Mouse()
         {
-            name = "Mouse"; device = this; deviceId = 2;
+            name = "Mouse"; device = this;
             foreach (var c in new InputControl[] { position, delta, press, leftButton, rightButton, middleButton, forwardButton, backButton, scroll }) c.device = this;
         }
-
-        /// <summary>Moves the pointer (stand-in for Unity's WarpCursorPosition); applies at once.</summary>
-        public void WarpCursorPosition(Vector2 position) => this.position.value = InputHost.Clamp(position);
     }
 
     /// <summary>The type exists for the code that checks for a pad; Gamepad.current stays null (no pad is connected).</summary>
     public partial class Gamepad : InputDevice
     {
         public static Gamepad current => null;
-        public static IReadOnlyList<Gamepad> all => Array.Empty<Gamepad>();
         public StickControl leftStick { get; } = new StickControl { name = "leftStick" };
         public StickControl rightStick { get; } = new StickControl { name = "rightStick" };
         public DpadControl dpad { get; } = new DpadControl { name = "dpad" };
         public ButtonControl buttonSouth { get; } = new ButtonControl { name = "buttonSouth" };
         public ButtonControl buttonEast { get; } = new ButtonControl { name = "buttonEast" };
         public ButtonControl buttonWest { get; } = new ButtonControl { name = "buttonWest" };
-        public ButtonControl buttonNorth { get; } = new ButtonControl { name = "buttonNorth" };
-        public ButtonControl leftShoulder { get; } = new ButtonControl { name = "leftShoulder" };
         public ButtonControl rightShoulder { get; } = new ButtonControl { name = "rightShoulder" };
         public ButtonControl leftTrigger { get; } = new ButtonControl { name = "leftTrigger" };
         public ButtonControl rightTrigger { get; } = new ButtonControl { name = "rightTrigger" };
         public ButtonControl leftStickButton { get; } = new ButtonControl { name = "leftStickButton" };
         public ButtonControl rightStickButton { get; } = new ButtonControl { name = "rightStickButton" };
-        public ButtonControl startButton { get; } = new ButtonControl { name = "start" };
-        public ButtonControl selectButton { get; } = new ButtonControl { name = "select" };
-        public void SetMotorSpeeds(float lowFrequency, float highFrequency) { }
-        public void ResetHaptics() { }
     }
 
     /// <summary>Host side of the Input System stand-in. Changes apply at the next EngineLoop.FrameStart.</summary>
@@ -224,9 +157,6 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>Whether the host holds the key/button down (as set, before it applies).</summary>
-        public static bool IsHeld(string name)
-            => name != null && (buttonsDown.Contains(name) || TryKey(name.EndsWith("Key") ? name.Substring(0, name.Length - 3) : name, out var k) && keysDown.Contains(k));
-
         /// <summary>Mouse motion for the next frame (pixels; y up). Adds up until the frame starts.</summary>
         public static void AddMouseDelta(Vector2 d) => pendingDelta += d;
         /// <summary>Wheel motion for the next frame (raw: 120 is one notch on Windows).</summary>
@@ -292,7 +222,6 @@ namespace UnityEngine.InputSystem.Controls
         internal virtual bool Now => now;
         internal virtual bool Before => before;
         internal void Set(bool down) { before = now; now = down; }
-        public float pressPoint = 0.5f;
         public bool isPressed => Now;
         public bool wasPressedThisFrame => Now && !Before;
         public bool wasReleasedThisFrame => !Now && Before;
@@ -302,7 +231,6 @@ namespace UnityEngine.InputSystem.Controls
     public partial class KeyControl : ButtonControl
     {
         public Key keyCode { get; internal set; }
-        public string displayName => name;
     }
 
     public partial class AnyKeyControl : ButtonControl

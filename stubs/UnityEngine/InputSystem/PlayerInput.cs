@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.InputSystem
 {
     public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
     public enum PlayerNotifications { SendMessages, BroadcastMessages, InvokeUnityEvents, InvokeCSharpEvents }
 
     /// <summary>An action read from the stand-in devices; PlayerInput's frame update tracks its changes.</summary>
@@ -14,7 +13,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
-        public Guid id { get; } = Guid.NewGuid();
         public bool enabled { get; private set; }
         /// <summary>"&lt;Keyboard&gt;/wasd" (2D vector, normalized), "&lt;Mouse&gt;/delta", "&lt;Mouse&gt;/scroll", "&lt;Mouse&gt;/leftButton" …, or "&lt;Keyboard&gt;/KEY" (a Keyboard property name without "Key").</summary>
         public string binding { get; }
@@ -53,13 +51,8 @@ namespace UnityEngine.InputSystem
         void Sync() { if (updatedFrame != InputHost.Frames) Tick(); }
 
         public TValue ReadValue<TValue>() where TValue : struct => InputValue.Convert<TValue>(Raw);
-        public object ReadValueAsObject() => Raw;
-        public bool IsPressed() => enabled && Actuated(Raw);
         public bool WasPressedThisFrame() { Sync(); return Actuated(now) && !Actuated(previous); }
         public bool WasReleasedThisFrame() { Sync(); return !Actuated(now) && Actuated(previous); }
-        public bool WasPerformedThisFrame() { Sync(); return type == InputActionType.Button ? WasPressedThisFrame() : Actuated(now) && !Equals(now, previous); }
-        public bool triggered => WasPerformedThisFrame();
-        public InputActionPhase phase => !enabled ? InputActionPhase.Disabled : IsPressed() ? InputActionPhase.Performed : InputActionPhase.Waiting;
         public override string ToString() => (actionMap != null ? actionMap.name + "/" : "") + name;
     }
 
@@ -68,7 +61,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         readonly List<InputAction> list = new List<InputAction>();
         public IReadOnlyList<InputAction> actions => list;
-        public InputActionAsset asset { get; internal set; }
         public bool enabled { get; private set; }
         public InputActionMap(string name) { this.name = name; }
         public InputAction AddAction(InputAction action) { action.actionMap = this; list.Add(action); if (enabled) action.Enable(); return action; }
@@ -78,7 +70,6 @@ namespace UnityEngine.InputSystem
             if (throwIfNotFound) throw new ArgumentException("Cannot find action '" + actionName + "' in map '" + name + "'");
             return null;
         }
-        public InputAction this[string actionName] => FindAction(actionName, true);
         public void Enable() { enabled = true; foreach (var a in list) a.Enable(); }
         public void Disable() { enabled = false; foreach (var a in list) a.Disable(); }
         public override string ToString() => name;
@@ -86,13 +77,11 @@ namespace UnityEngine.InputSystem
 
     public sealed partial class InputActionAsset
     {
-        public string name = "StarterAssets";
         readonly List<InputActionMap> maps = new List<InputActionMap>();
         internal PlayerInput owner;
         public IReadOnlyList<InputActionMap> actionMaps => maps;
-        public bool enabled { get { foreach (var m in maps) if (m.enabled) return true; return false; } }
 
-        public void AddActionMap(InputActionMap map) { map.asset = this; maps.Add(map); }
+        public void AddActionMap(InputActionMap map) { maps.Add(map); }
         public InputActionMap FindActionMap(string mapName, bool throwIfNotFound = false)
         {
             foreach (var m in maps) if (string.Equals(m.name, mapName, StringComparison.OrdinalIgnoreCase)) return m;
@@ -109,9 +98,6 @@ namespace UnityEngine.InputSystem
             if (found == null && throwIfNotFound) throw new ArgumentException("Cannot find action '" + actionNameOrId + "'");
             return found;
         }
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
-        public void Enable() { foreach (var m in maps) m.Enable(); }
-        public void Disable() { foreach (var m in maps) m.Disable(); }
 
         /// <summary>The Starter Assets actions: map "Player" with Move (WASD, 2D vector, normalized), Look (mouse delta), Jump (Space), Sprint (Left Shift).</summary>
         public static InputActionAsset StarterAssets()
@@ -132,7 +118,6 @@ namespace UnityEngine.InputSystem
     {
         readonly object value;
         public InputValue(object value) { this.value = value; }
-        public object Get() => value;
         public TValue Get<TValue>() where TValue : struct => Convert<TValue>(value);
         public bool isPressed => Get<float>() >= 0.5f;
 
@@ -153,15 +138,12 @@ namespace UnityEngine.InputSystem
     public partial class PlayerInput : MonoBehaviour
     {
         static readonly List<PlayerInput> live = new List<PlayerInput>();
-        public static IReadOnlyList<PlayerInput> all => live;
 
         InputActionAsset asset;
         InputActionMap map;
         readonly Dictionary<InputAction, object> sent = new Dictionary<InputAction, object>();
         public PlayerNotifications notificationBehavior = PlayerNotifications.SendMessages;
         public string defaultActionMap = "Player";
-        public string defaultControlScheme = "KeyboardMouse";
-        public bool neverAutoSwitchControlSchemes;
 
         /// <summary>This component's own copy of the Starter Assets actions (created on first use).</summary>
         public InputActionAsset actions
@@ -179,12 +161,8 @@ namespace UnityEngine.InputSystem
             get => map ??= actions.FindActionMap(defaultActionMap) ?? (actions.actionMaps.Count > 0 ? actions.actionMaps[0] : null);
             set { if (map != null && map != value && inputIsActive) map.Disable(); map = value; if (map != null && inputIsActive) map.Enable(); sent.Clear(); }
         }
-        public void SwitchCurrentActionMap(string mapNameOrId) => currentActionMap = actions.FindActionMap(mapNameOrId, true);
 
-        public string currentControlScheme => "KeyboardMouse";
-        public int playerIndex => live.IndexOf(this);
         public bool inputIsActive => currentActionMap != null && currentActionMap.enabled;
-        public IReadOnlyList<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
 
         public void ActivateInput() { currentActionMap?.Enable(); sent.Clear(); }
         public void DeactivateInput() { currentActionMap?.Disable(); }

@@ -6,22 +6,14 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
     public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
-    public enum ReflectionProbeRefreshMode { OnAwake = 0, EveryFrame = 1, ViaScripting = 2 }
-    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, IndividualFaces = 1, NoTimeSlicing = 2 }
-    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor = 2 }
 
     /// <summary>The render context handed to the camera events; it records nothing.</summary>
     public partial struct ScriptableRenderContext
     {
-        public void Submit() { }
     }
 
     public static partial class RenderPipelineManager
@@ -38,7 +30,7 @@ namespace UnityEngine.Rendering
         internal static void HookRendering()
         {
             EngineLoop.Render += RenderFrame;
-            EngineLoop.Resetting += () => { FramesRendered = 0; Camera.current = null; };
+            EngineLoop.Resetting += () => { FramesRendered = 0; };
         }
 
         /// <summary>One frame: context begin, then begin/end for each enabled camera on an active object (by depth), then context end.</summary>
@@ -52,10 +44,8 @@ namespace UnityEngine.Rendering
             {
                 // A handler may disable or destroy a camera that comes later in the list.
                 if (camera == null || !camera.isActiveAndEnabled) continue;
-                Camera.current = camera;
                 Raise(beginCameraRendering, context, camera);
                 Raise(endCameraRendering, context, camera);
-                Camera.current = null;
             }
             Raise(endContextRendering, context, cameras);
         }
