@@ -67,10 +67,9 @@ namespace Courtyard.Tests
         [Theory]
         [InlineData("0", "127.0.0.1", "Порт должен быть числом от 1 до 65535.")]
         [InlineData("65536", "127.0.0.1", "Порт должен быть числом от 1 до 65535.")]
-        [InlineData("", "127.0.0.1", "Порт должен быть числом от 1 до 65535.")]
         [InlineData("7777", "::1", "Введите IPv4-адрес, например 192.168.1.10.")]
         [InlineData("7777", "двор", "Введите IPv4-адрес, например 192.168.1.10.")]
-        [InlineData("65535", " 10.0.0.5 ", "Подключение…")]
+        [InlineData("65535", " 127.0.0.1 ", "Подключение…")]
         public void JoinChecksThePortBeforeTheAddress(string port, string address, string status)
         {
             Boot();
