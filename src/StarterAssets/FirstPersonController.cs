@@ -21,7 +21,6 @@ namespace StarterAssets
 
         [Space(10)]
         public float JumpTimeout = 0.1f;
-        public float FallTimeout = 0.15f;
 
         [Header("Player Grounded")]
         public bool Grounded = true;
@@ -36,7 +35,6 @@ namespace StarterAssets
         private float verticalVelocity;
         private const float TerminalVelocity = 53.0f;
         private float jumpTimeoutDelta;
-        private float fallTimeoutDelta;
 
         private CharacterController controller;
         private StarterAssetsInputs input;
@@ -75,7 +73,6 @@ namespace StarterAssets
         private void Start()
         {
             jumpTimeoutDelta = JumpTimeout;
-            fallTimeoutDelta = FallTimeout;
         }
 
         private void Update()
@@ -119,7 +116,6 @@ namespace StarterAssets
         {
             if (Grounded)
             {
-                fallTimeoutDelta = FallTimeout;
                 // A small downward speed keeps the controller pressed onto the ground.
                 if (verticalVelocity < 0f) verticalVelocity = -2f;
                 if (input.jump && jumpTimeoutDelta <= 0f && !IsRagdoll)
@@ -129,7 +125,6 @@ namespace StarterAssets
             else
             {
                 jumpTimeoutDelta = JumpTimeout;
-                if (fallTimeoutDelta >= 0f) fallTimeoutDelta -= Time.deltaTime;
                 // Jump only counts while grounded.
                 input.jump = false;
             }
