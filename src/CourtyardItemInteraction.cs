@@ -428,11 +428,11 @@ namespace ZenteTro
 
         bool IsFree(Vector3 position, float radius)
         {
-            // Any collider in the sphere counts as occupied, and a full buffer is also treated as
-            // occupied.
+            // Any collider in the sphere counts as occupied, except the player's own, and a full
+            // buffer is also treated as occupied.
             int count = Physics.OverlapSphereNonAlloc(position, radius, nearby, ~0, QueryTriggerInteraction.Ignore);
             for (int index = 0; index < count; index++)
-                if (nearby[index] != null) return false;
+                if (nearby[index] != null && !nearby[index].transform.IsChildOf(transform)) return false;
             return count < nearby.Length;
         }
 
