@@ -61,6 +61,8 @@ namespace StarterAssets
             IsSeated = value;
             speed = 0f;
             verticalVelocity = 0f;
+            // The press that stands the player up is used up and does not also jump.
+            if (!value && input != null) input.jump = false;
         }
 
         private void Awake()
