@@ -1,4 +1,4 @@
-// Stand-in for Unity's animation (Animator, HumanBodyBones, Avatar, RuntimeAnimatorController, AnimationClip, AnimationEvent): the Animator keeps its parameters and state and finds humanoid bones by name; clips hold length and events; sampling leaves the rig as it is.
+// Stand-in for Unity's animation (Animator, HumanBodyBones, Avatar, RuntimeAnimatorController, AnimationClip, AnimationEvent): the Animator keeps its parameters and state and finds humanoid bones by name; clips hold length and events; a clip has no curves, so sampling puts the rig back in the pose it had when it was first sampled.
 using System;
 using System.Collections.Generic;
 
@@ -71,8 +71,25 @@ namespace UnityEngine
             eventList.Insert(i, e);
         }
 
-        /// <summary>The clip holds no curves, so sampling leaves the rig as it is.</summary>
-        public void SampleAnimation(GameObject go, float time) { }
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<GameObject, List<(Transform bone, Vector3 position, Quaternion rotation, Vector3 scale)>> firstPoses =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<GameObject, List<(Transform, Vector3, Quaternion, Vector3)>>();
+
+        /// <summary>
+        /// The clip holds no curves, so it holds one pose: sampling puts the rig back in the pose
+        /// it had when that rig was first sampled.
+        /// </summary>
+        public void SampleAnimation(GameObject go, float time)
+        {
+            if (firstPoses.TryGetValue(go, out var pose))
+            {
+                foreach (var b in pose)
+                    if (b.bone != null) { b.bone.localPosition = b.position; b.bone.localRotation = b.rotation; b.bone.localScale = b.scale; }
+                return;
+            }
+            pose = new List<(Transform, Vector3, Quaternion, Vector3)>();
+            foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) pose.Add((t, t.localPosition, t.localRotation, t.localScale));
+            firstPoses.Add(go, pose);
+        }
     }
 
     public partial class Animator : Behaviour
