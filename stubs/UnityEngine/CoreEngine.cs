@@ -74,7 +74,7 @@ namespace UnityEngine
         /// <summary>Host: the folder of the prefs file (tests set a temporary one). Setting it drops the loaded values.</summary>
         public static string StorageFolder
         {
-            get => folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "courtyard-yard");
+            get => folder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "courtyard-yard");
             set { folder = value; data = null; }
         }
         static string FilePath => Path.Combine(StorageFolder, "prefs.txt");
