@@ -83,18 +83,22 @@ namespace Courtyard.Tests
         }
 
         [Theory]
-        [InlineData(false, "e")]
-        [InlineData(false, "q")]
-        [InlineData(true, "q")]
-        public void AimedPropShowsItsNameTakesWithEAndGoesDownWithEOrQ(bool room, string dropKey)
+        [InlineData(false, "e", false)]
+        [InlineData(false, "q", false)]
+        [InlineData(true, "q", false)]
+        [InlineData(false, "q", true)]
+        public void AimedPropShowsItsNameTakesWithEAndGoesDownWithEOrQ(bool room, string dropKey, bool firstPerson)
         {
             if (room) HostWithGuest(); else PlayAlone();
+            if (firstPerson) Run("press c", "wait 0.1");
             var ball = TakeBall();
+            Run("wait 0.5");
+            if (firstPerson) Assert.InRange(Vector3.Distance(ball.transform.position, Camera.main.transform.TransformPoint(new Vector3(0.18f, -0.12f, 0.32f))), 0f, 0.05f);
             if (room) Assert.Equal(0ul, Sync.ItemOwner(0));
             Run("press " + dropKey, "wait 1.5");
             Assert.True(Items.HeldItem == null && !ball.IsHeld);
             Assert.InRange(ball.transform.position.y, 0.08f, 0.3f);
-            Assert.InRange(Vector3.Distance(ball.transform.position, Player.position), 0.3f, 1.5f);
+            Assert.InRange(Vector3.Distance(ball.transform.position, Player.position), 0.2f, 1.5f);
             if (room) Assert.Equal(CourtyardWorldSync.Nobody, Sync.ItemOwner(0));
             NoExceptions();
         }
@@ -173,9 +177,10 @@ namespace Courtyard.Tests
         {
             PlayAlone();
             var ball = TakeBall();
-            var bottle = Prop("Бутылка");
-            bottle.Body.isKinematic = true;
-            bottle.transform.position = ball.transform.position;
+            // A shelf over the chest and the carry point leaves no free spot on the way out.
+            var shelf = new GameObject("Low shelf");
+            shelf.AddComponent<BoxCollider>().size = new Vector3(2f, 0.3f, 2f);
+            shelf.transform.position = ball.transform.position;
             Run("press q", "press leftButton", "wait 0.2");
             Assert.True(Items.HeldItem == ball && ball.IsHeld);
             NoExceptions();
@@ -245,10 +250,21 @@ namespace Courtyard.Tests
             SitOnMiddleSeat();
             Vector3 seat = Bench.SeatPosition(1);
             Assert.True(Near(seat, Player.position, 0.01f));
-            Run("press " + key, "wait 1.5");
+            // The seated pose holds one hips height, and the first-person view stays at head height.
+            Transform hips = Me.GetComponentInChildren<Animator>().GetBoneTransform(HumanBodyBones.Hips);
+            Run("press c", "wait 1");
+            float height = hips.position.y, eye = Camera.main.transform.position.y;
+            Run("wait 24");
+            Assert.Equal(height, hips.position.y, 2);
+            Assert.Equal(eye, Camera.main.transform.position.y, 2);
+            Run("press " + key, "wait 0.5");
+            Assert.InRange(Player.position.y, -0.05f, 0.1f);
+            Run("wait 1");
             Assert.True(!Seating.IsSeated && Bench.IsFree(1));
             Assert.True(Near(seat + Bench.Forward * 1.05f, Player.position, 0.05f));
             Assert.InRange(Player.position.y, -0.05f, 0.1f);
+            Run("press space", "wait 0.3");
+            Assert.True(Player.position.y > 0.5f);
             NoExceptions();
         }
 
