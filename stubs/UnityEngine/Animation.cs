@@ -1,6 +1,7 @@
 // Stand-in for Unity's animation (Animator, HumanBodyBones, Avatar, RuntimeAnimatorController, AnimationClip, AnimationEvent): the Animator keeps its parameters and state and finds humanoid bones by name; clips hold length and events; a clip has no curves, so sampling puts the rig back in the pose it had when it was first sampled.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -71,8 +72,8 @@ namespace UnityEngine
             eventList.Insert(i, e);
         }
 
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<GameObject, List<(Transform bone, Vector3 position, Quaternion rotation, Vector3 scale)>> firstPoses =
-            new System.Runtime.CompilerServices.ConditionalWeakTable<GameObject, List<(Transform, Vector3, Quaternion, Vector3)>>();
+        static readonly ConditionalWeakTable<GameObject, List<(Transform bone, Vector3 position, Quaternion rotation, Vector3 scale)>> firstPoses =
+            new ConditionalWeakTable<GameObject, List<(Transform, Vector3, Quaternion, Vector3)>>();
 
         /// <summary>
         /// The clip holds no curves, so it holds one pose: sampling puts the rig back in the pose
