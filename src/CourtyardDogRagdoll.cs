@@ -71,10 +71,6 @@ namespace ZenteTro
             Add("DEF-front_shin.L", "DEF-front_toe.L", 7, 0.035f, 0.75f);
             Add("DEF-front_thigh.R", "DEF-front_shin.R", 1, 0.045f, 1f);
             Add("DEF-front_shin.R", "DEF-front_toe.R", 9, 0.035f, 0.75f);
-            // Segments of the same dog never collide with one another; only the world stops them.
-            for (var i = 0; i < colliders.Count; i++)
-                for (var j = i + 1; j < colliders.Count; j++)
-                    Physics.IgnoreCollision(colliders[i], colliders[j]);
         }
 
         private void Add(string name, string endName, int parent, float radius, float mass)
@@ -115,8 +111,8 @@ namespace ZenteTro
                 j.projectionAngle = 12f;
                 j.lowTwistLimit = new SoftJointLimit { limit = -30f };
                 j.highTwistLimit = new SoftJointLimit { limit = 30f };
-                // Joints on the two spine segments swing 45 degrees; limbs and head swing 65.
-                j.swing1Limit = new SoftJointLimit { limit = parent < 2 ? 45f : 65f };
+                // The joint between the two spine segments swings 45 degrees; limbs and head swing 65.
+                j.swing1Limit = new SoftJointLimit { limit = bodies.Count < 2 ? 45f : 65f };
                 j.swing2Limit = new SoftJointLimit { limit = 35f };
             }
             bodies.Add(body);
@@ -152,6 +148,12 @@ namespace ZenteTro
                 // direction.
                 bodies[i].angularVelocity = Vector3.Cross(Vector3.up, impulse.normalized) * 4f;
             }
+            // Segments of the same dog never collide with one another; only the world stops them.
+            // Disabling a collider drops its ignore pairs, so they are set on every fall, once the
+            // capsules are enabled.
+            for (var i = 0; i < colliders.Count; i++)
+                for (var j = i + 1; j < colliders.Count; j++)
+                    Physics.IgnoreCollision(colliders[i], colliders[j]);
         }
 
         private void Update()

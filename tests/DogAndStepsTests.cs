@@ -160,6 +160,9 @@ namespace Courtyard.Tests
             string said = Run("press leftButton", "wait 0.2");
             Assert.Equal(DogMood.Down, dog.Mood);
             Assert.True(ragdoll.Active);
+            // The falling segments pass through one another.
+            var segments = dog.GetComponentsInChildren<CapsuleCollider>().Where(c => c.name == "Dog ragdoll collider").ToArray();
+            Assert.True(segments.Length == 11 && Physics.GetIgnoreCollision(segments[0], segments[10]));
             Assert.Equal(1, dog.ProvocationCount);
             Assert.Contains("[sound] Whine", said);
             Assert.Contains("[sound] BodyImpact_", said);

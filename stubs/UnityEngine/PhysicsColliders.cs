@@ -26,7 +26,7 @@ namespace UnityEngine
     public abstract partial class Collider : Component
     {
         bool isEnabled = true;
-        public bool enabled { get => isEnabled; set => isEnabled = value; }
+        public bool enabled { get => isEnabled; set { if (isEnabled && !value) Physics.ForgetIgnored(this); isEnabled = value; } }
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();

@@ -21,11 +21,21 @@ namespace UnityEngine
             return x < y ? (x << 32) | y : (y << 32) | x;
         }
 
-        /// <summary>Rigidbodies and character controllers pass through each other's colliders while ignored.</summary>
+        /// <summary>
+        /// Rigidbodies and character controllers pass through each other's colliders while ignored.
+        /// Both colliders must be enabled, and disabling either one drops the pair.
+        /// </summary>
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (collider1 == null || collider2 == null) return;
+            if (!Usable(collider1) || !Usable(collider2)) { Debug.LogWarning("Physics.IgnoreCollision: both colliders must be enabled and active"); return; }
             if (ignore) ignored.Add(PairKey(collider1, collider2)); else ignored.Remove(PairKey(collider1, collider2));
+        }
+
+        internal static void ForgetIgnored(Collider collider)
+        {
+            long id = (uint)collider.GetInstanceID();
+            ignored.RemoveWhere(key => key >> 32 == id || (key & 0xFFFFFFFFL) == id);
         }
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
