@@ -143,6 +143,10 @@ namespace ZenteTro
         {
             foreach (Transform child in source)
             {
+                // With the Animator on the player's root the rig is one of its children; it is
+                // not copied into itself.
+                if (child == destination)
+                    continue;
                 var copy = new GameObject(child.name).transform;
                 copy.SetParent(destination, false);
                 copy.localPosition = child.localPosition;
@@ -415,9 +419,9 @@ namespace ZenteTro
             // Frame-rate independent smoothing. At 60 fps, blend = 1 - e^(-0.15) ≈ 0.14 per frame.
             // On the first frame after sitting, hasPose is false, so the pose snaps in fully.
             float blend = hasPose ? 1f - Mathf.Exp(-9f * Time.deltaTime) : 1f;
-            // Hips are only smoothed on plain benches. On rides, the hips follow the moving seat
-            // directly, and a lag would detach them.
-            if (seating.CurrentBench.ride == null && hasPose)
+            // Hips are only smoothed on plain benches. On rides and vehicle seats, the hips follow
+            // the moving seat directly, and a lag would detach them.
+            if (seating.CurrentBench.ride == null && vehicleSeat == null && hasPose)
                 hips.position = Vector3.Lerp(previousHips, hips.position, blend);
             previousHips = hips.position;
 

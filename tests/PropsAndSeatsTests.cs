@@ -269,6 +269,20 @@ namespace Courtyard.Tests
         }
 
         [Fact]
+        public void WithTheAnimatorOnThePlayersRootTheSamplingRigCopiesTheSkeletonOnce()
+        {
+            var player = new GameObject("Player");
+            player.AddComponent<Animator>().avatar = new Avatar { name = "Root avatar" };
+            var hips = new GameObject("Hips");
+            hips.transform.SetParent(player.transform, false);
+            new GameObject("Spine").transform.SetParent(hips.transform, false);
+            player.AddComponent<CourtyardSeatedPoses>();
+            Transform rig = player.transform.Find("Bench clip sampling rig");
+            Assert.Equal(new[] { "Hips" }, rig.Cast<Transform>().Select(t => t.name));
+            Assert.Equal(1, rig.Find("Hips").childCount);
+        }
+
+        [Fact]
         public void WithNoClearSpotThePlayerStaysSeated()
         {
             PlayAlone();
@@ -474,6 +488,13 @@ namespace Courtyard.Tests
             Assert.False(Seat("Водитель").vehicleSeat.CanBoardFrom(Player.position));
             BoardDriver();
             var lights = Lights;
+            // The seated hips move with the car at once.
+            Transform hips = Me.GetComponentInChildren<Animator>().GetBoneTransform(HumanBodyBones.Hips);
+            Vector3 seated = hips.position;
+            lights.transform.position += Vector3.right;
+            Run("wait 0.05");
+            Assert.True(Vector3.Distance(seated + Vector3.right, hips.position) < 0.02f);
+            lights.transform.position -= Vector3.right;
             Run("press l");
             Assert.True(lights.CabinOn && lights.ceilingLight.enabled);
             Run("press i");
