@@ -159,7 +159,7 @@ public sealed class CourtyardThirdPerson : MonoBehaviour
     }
 
     void OnApplicationFocus(bool focused) { if (!focused) SetInputReleased(true); }
-    void OnDisable() { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
+    void OnDisable() { SetInputReleased(true); }
 
     void OnGUI()
     {

@@ -112,6 +112,8 @@ namespace Courtyard.Tests
             Assert.Contains("box  Говорите · вас слышат рядом", Screen);
             Assert.Empty(Relayed(2, legacy));
             Assert.InRange(Spoken(1), 35, 55);
+            Run("wait 3"); // the one-second capture clip wraps its write position back to zero
+            Assert.Contains("box  Говорите · вас слышат рядом", Screen);
             Run("release v", "wait 0.3");
             Assert.Contains("box  Удерживайте V, чтобы говорить", Screen);
             Run("hold v", "wait 0.3", "press escape", "wait 0.1"); // the pause menu stops talking

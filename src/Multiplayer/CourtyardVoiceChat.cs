@@ -138,10 +138,10 @@ namespace ZenteTro.Multiplayer
         void Capture(bool key)
         {
             int position = Microphone.GetPosition(device);
-            // A negative position, recording that stops after 1 s, or a position still at zero
-            // after 2 s each mean the device has failed.
+            // A negative position, recording that stops after 1 s, or a position stuck at zero
+            // for 2 s each mean the device has failed.
             if (position < 0 || (!Microphone.IsRecording(device) && Time.unscaledTime - startedAt > 1f)
-                || (position == 0 && Time.unscaledTime - startedAt > 2f))
+                || (position == 0 && Time.unscaledTime - lastCaptureUpdate > 2f))
             {
                 StopMicrophone();
                 Status = "Микрофон недоступен. Выберите устройство и нажмите V.";
