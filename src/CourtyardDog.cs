@@ -68,7 +68,7 @@ namespace ZenteTro
         float nextBite, warningUntil, standUntil;
         double biteTime;
         public uint NetworkId { get; private set; }
-        public ulong TargetId { get; private set; } = ulong.MaxValue;
+        public ulong TargetId { get; private set; } = CourtyardWorldSync.Nobody;
         bool wasDown;
         bool Authority => CourtyardSession.Instance == null || !CourtyardSession.Instance.IsNetworkActive || CourtyardSession.Instance.IsHost;
         bool InGame => CourtyardSession.Instance == null || CourtyardSession.Instance.InGame;
@@ -141,7 +141,7 @@ namespace ZenteTro
                 received = false;
                 receivedRevision = 0;
                 target = null;
-                TargetId = ulong.MaxValue;
+                TargetId = CourtyardWorldSync.Nobody;
                 Mood = DogMood.Rest;
                 restUntil = Time.time + 1;
                 nextThink = 0;
@@ -170,7 +170,7 @@ namespace ZenteTro
             {
                 // Snaps the root onto the NavMesh within 3 m before enabling the agent; until a
                 // point is found the host does nothing else this frame.
-                if (!agent.enabled && NavMesh.SamplePosition(transform.position, out NavMeshHit level, 3, NavMesh.AllAreas)) { transform.position = level.position; agent.enabled = true; }
+                if (!agent.enabled && NavMesh.SamplePosition(transform.position, out NavMeshHit navHit, 3, NavMesh.AllAreas)) { transform.position = navHit.position; agent.enabled = true; }
                 if (!OnNavigation) return;
                 // Decisions run at 5 Hz; movement smoothing still runs every frame.
                 if (Time.time >= nextThink) { nextThink = Time.time + .2f; Think(); }
@@ -235,18 +235,18 @@ namespace ZenteTro
                 float wanted = Mathf.Clamp(ground - transform.position.y, -.3f, .2f);
                 groundOffset = Mathf.Lerp(groundOffset, wanted, 1 - Mathf.Exp(-18 * Time.deltaTime));
             }
-            Vector3 made = visual.transform.localPosition;
-            made.y = groundOffset;
-            visual.transform.localPosition = made;
+            Vector3 visualPosition = visual.transform.localPosition;
+            visualPosition.y = groundOffset;
+            visual.transform.localPosition = visualPosition;
             float reportedSpeed = Velocity.magnitude;
             // A client whose snapshots are older than 0.5 s shows the dog standing still.
             if (!Authority && Time.unscaledTime - mirrorAt > .5f) reportedSpeed = 0;
             visual.SetFloat("Speed", reportedSpeed, .22f, Time.deltaTime);
-            Vector3 messengerVelocity = Authority && OnNavigation ? agent.desiredVelocity : mirror.velocity;
+            Vector3 moveVelocity = Authority && OnNavigation ? agent.desiredVelocity : mirror.velocity;
             // Turn input is the signed angle scaled so 65 degrees maps to full turn; under about
             // 0.39 m/s it reads zero.
-            float reportedTurn = messengerVelocity.sqrMagnitude > .15f
-                ? Mathf.Clamp(Vector3.SignedAngle(transform.forward, messengerVelocity, Vector3.up) / 65, -1, 1) : 0;
+            float reportedTurn = moveVelocity.sqrMagnitude > .15f
+                ? Mathf.Clamp(Vector3.SignedAngle(transform.forward, moveVelocity, Vector3.up) / 65, -1, 1) : 0;
             visual.SetFloat("Turn", reportedTurn, .25f, Time.deltaTime);
             // A mirrored dog only growls while its state is fresh, so a lost
             // update cannot leave it growling.
@@ -340,7 +340,7 @@ namespace ZenteTro
             // re-acquired at once.
             if (Time.time >= ignoreUntil)
             {
-                Transform noisy = null;
+                Transform noticed = null;
                 // Only players closer than noticeDistance and in line of sight are considered; the
                 // nearest wins.
                 float nearest = noticeDistance;
@@ -351,22 +351,22 @@ namespace ZenteTro
                     {
                         if (player == null || !player.Playing.Value) continue;
                         float distance = Vector3.Distance(transform.position, player.transform.position);
-                        if (distance < nearest && CanSee(player.transform)) { nearest = distance; noisy = player.transform; }
+                        if (distance < nearest && CanSee(player.transform)) { nearest = distance; noticed = player.transform; }
                     }
                 }
                 else if (session != null && session.scenePlayer != null && session.scenePlayer.activeInHierarchy)
                 {
-                    Transform alone = session.scenePlayer.transform;
-                    if (Vector3.Distance(transform.position, alone.position) < nearest && CanSee(alone)) noisy = alone;
+                    Transform scenePlayer = session.scenePlayer.transform;
+                    if (Vector3.Distance(transform.position, scenePlayer.position) < nearest && CanSee(scenePlayer)) noticed = scenePlayer;
                 }
                 // A player that cannot be reached by a complete path is not chased.
-                if (noisy != null && SetDestination(noisy.position))
+                if (noticed != null && SetDestination(noticed.position))
                 {
                     if (Mood == DogMood.Sit) standUntil = Time.time + .55f;
-                    target = noisy;
+                    target = noticed;
                     warnedTarget = false;
-                    var network = noisy.GetComponent<CourtyardNetworkPlayer>();
-                    TargetId = network != null ? network.OwnerClientId : ulong.MaxValue;
+                    var network = noticed.GetComponent<CourtyardNetworkPlayer>();
+                    TargetId = network != null ? network.OwnerClientId : CourtyardWorldSync.Nobody;
                     lastSeen = chaseStarted = Time.time;
                     warningUntil = Time.time + 1.4f;
                     nextBark = 0;
@@ -471,7 +471,7 @@ namespace ZenteTro
             target = player;
             warnedTarget = false;
             var network = player.GetComponent<CourtyardNetworkPlayer>();
-            TargetId = network != null ? network.OwnerClientId : ulong.MaxValue;
+            TargetId = network != null ? network.OwnerClientId : CourtyardWorldSync.Nobody;
             // Replace the seconds-long interaction cooldown, but never clear an
             // active Down: that would instantly stand up a downed dog.
             ProvocationCount++; lastSeen = Time.time; ignoreUntil = 0; nextPath = nextThink = 0; warningUntil = Time.time + .35f;
@@ -522,7 +522,7 @@ namespace ZenteTro
         /// Transforms without a network player, such as the scene test player, always count as
         /// valid.
         /// </summary>
-        bool ValidPlayer(Transform t) { var n = t.GetComponent<CourtyardNetworkPlayer>(); return n == null || (n.IsSpawned && n.Playing.Value); }
+        bool ValidPlayer(Transform t) { var network = t.GetComponent<CourtyardNetworkPlayer>(); return network == null || (network.IsSpawned && network.Playing.Value); }
         bool CanSee(Transform player)
         {
             Vector3 eye = transform.position + Vector3.up * .65f; Vector3 torso = player.position + Vector3.up * .75f; Vector3 to = torso - eye;
@@ -593,7 +593,7 @@ namespace ZenteTro
                 routeIndex++; MoveToRoutePoint();
             }
         }
-        void ForgetTarget() { target = null; TargetId = ulong.MaxValue; Mood = DogMood.Rest; route.Clear(); routeIndex = 0; agent.ResetPath(); agent.isStopped = true; restUntil = Time.time + 1.5f; ignoreUntil = Time.time + 4; }
+        void ForgetTarget() { target = null; TargetId = CourtyardWorldSync.Nobody; Mood = DogMood.Rest; route.Clear(); routeIndex = 0; agent.ResetPath(); agent.isStopped = true; restUntil = Time.time + 1.5f; ignoreUntil = Time.time + 4; }
         void Bark()
         {
             BarkCount++;
@@ -612,12 +612,12 @@ namespace ZenteTro
 
         public YardDogState Capture()
         {
-            ragdoll.Capture(out Vector3[] position, out Quaternion[] rotation);
+            ragdoll.Capture(out Vector3[] ragPositions, out Quaternion[] ragRotations);
             // Each capture raises the revision, which clients use to drop older or duplicate
             // snapshots.
             return new YardDogState { id = NetworkId, revision = ++revision, position = transform.position, rotation = transform.rotation,
                 velocity = OnNavigation ? agent.velocity : Vector3.zero, mood = (byte)Mood, target = TargetId, bark = BarkCount, barkTime = barkTime,
-                biteTime = biteTime, fallen = ragdoll.Active, ragPositions = position, ragRotations = rotation };
+                biteTime = biteTime, fallen = ragdoll.Active, ragPositions = ragPositions, ragRotations = ragRotations };
         }
         public void Apply(YardDogState state)
         {

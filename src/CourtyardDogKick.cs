@@ -62,10 +62,10 @@ namespace ZenteTro
             var capturedNow = binding.IsCaptured && !binding.MenuBlocksInput;
             // True only when capture held on the previous frame as well, so the click that
             // captures the cursor does not also kick.
-            var captureJustAcquired = capturedLastFrame && capturedNow;
+            var captureHeld = capturedLastFrame && capturedNow;
             capturedLastFrame = capturedNow;
             // A held item blocks kicking, so the same click is left for the item.
-            if (!CanKick || !captureJustAcquired || items != null && items.HeldItem != null) return;
+            if (!CanKick || !captureHeld || items != null && items.HeldItem != null) return;
 
             var mouseKick = Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame;
             var controllerKick = Gamepad.current != null && Gamepad.current.rightShoulder.wasPressedThisFrame;
@@ -78,7 +78,7 @@ namespace ZenteTro
             if (!CanKick || items != null && items.HeldItem != null || Time.time < nextKick) return false;
             nextKick = Time.time + cooldown;
             // Starts the 0.5 s swing that LateUpdate plays. The starting value of -10 keeps
-            // progress far outside that window until the first kick.
+            // sinceKick far outside that window until the first kick.
             kickStarted = Time.time;
             delivered = false;
             KickCount++;
@@ -93,12 +93,12 @@ namespace ZenteTro
         {
             if (!CanKick) return;
 
-            var progress = Time.time - kickStarted;
-            if (progress < 0f || progress > 0.5f) return;
+            var sinceKick = Time.time - kickStarted;
+            if (sinceKick < 0f || sinceKick > 0.5f) return;
 
             // The hit lands once per kick, 0.15 s into the swing, and only if a target is in range
             // at that moment.
-            if (!delivered && progress >= 0.15f)
+            if (!delivered && sinceKick >= 0.15f)
             {
                 delivered = true;
                 var target = Nearest();
@@ -123,14 +123,14 @@ namespace ZenteTro
 
             // sin(pi * t/0.5) rises from 0, peaks at 0.25 s and returns to 0 at 0.5 s; the thigh
             // reaches -65 degrees at the peak.
-            var swing = Mathf.Sin(Mathf.Clamp01(progress / 0.5f) * Mathf.PI);
+            var swing = Mathf.Sin(Mathf.Clamp01(sinceKick / 0.5f) * Mathf.PI);
             var rightUpper = animator.GetBoneTransform(HumanBodyBones.RightUpperLeg);
             var rightLower = animator.GetBoneTransform(HumanBodyBones.RightLowerLeg);
-            var forward = transform.right;
-            rightUpper.rotation = Quaternion.AngleAxis(-65f * swing, forward) * rightUpper.rotation;
+            var swingAxis = transform.right;
+            rightUpper.rotation = Quaternion.AngleAxis(-65f * swing, swingAxis) * rightUpper.rotation;
             // The knee bend fades out by 0.3 s: at 0.15 s it is 35 * sin(0.3pi) * 0.5, about 14
             // degrees.
-            rightLower.rotation = Quaternion.AngleAxis(35f * swing * (1f - Mathf.Clamp01(progress / 0.3f)), forward) * rightLower.rotation;
+            rightLower.rotation = Quaternion.AngleAxis(35f * swing * (1f - Mathf.Clamp01(sinceKick / 0.3f)), swingAxis) * rightLower.rotation;
         }
 
         private Transform Nearest()

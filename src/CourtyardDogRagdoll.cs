@@ -201,10 +201,10 @@ namespace ZenteTro
             StopBodies();
             // World poses are saved before moving the root and written back after it, so the bones
             // do not jump with the root.
-            var world = bones.Select(t => t.position).ToArray();
+            var positions = bones.Select(t => t.position).ToArray();
             var rotations = bones.Select(t => t.rotation).ToArray();
             transform.position = root;
-            for (var i = 0; i < bones.Length; i++) bones[i].SetPositionAndRotation(world[i], rotations[i]);
+            for (var i = 0; i < bones.Length; i++) bones[i].SetPositionAndRotation(positions[i], rotations[i]);
             // The fallen local pose is stored as the blend start, and the bones are reset so the
             // animator evaluates the standing pose on top.
             for (var i = 0; i < bones.Length; i++)
