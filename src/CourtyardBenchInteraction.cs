@@ -77,9 +77,9 @@ namespace ZenteTro
 
 			var keyboard = Keyboard.current;
 			var gamepad = Gamepad.current;
-			bool sitting = keyboard != null && keyboard.eKey.wasPressedThisFrame
+			bool usePressed = keyboard != null && keyboard.eKey.wasPressedThisFrame
 				|| gamepad != null && gamepad.buttonWest.wasPressedThisFrame;
-			bool standing = keyboard != null && keyboard.spaceKey.wasPressedThisFrame
+			bool jumpPressed = keyboard != null && keyboard.spaceKey.wasPressedThisFrame
 				|| gamepad != null && gamepad.buttonSouth.wasPressedThisFrame;
 
 			if (IsSeated)
@@ -94,7 +94,7 @@ namespace ZenteTro
 						ToggleVehicleLight(true);
 					// A use press aimed at a light control toggles that light instead of standing
 					// up; Space still stands.
-					if (sitting && !standing && focusedLightControl >= 0)
+					if (usePressed && !jumpPressed && focusedLightControl >= 0)
 					{
 						ConsumedUseFrame = Time.frameCount;
 						ToggleVehicleLight(focusedLightControl == 1);
@@ -105,7 +105,7 @@ namespace ZenteTro
 					CurrentBench.ride.FollowSeat(this);
 				// Either use or jump stands up; on failure a message is shown for two seconds of
 				// unscaled time.
-				if (sitting || standing)
+				if (usePressed || jumpPressed)
 				{
 					ConsumedUseFrame = Time.frameCount;
 					if (!LeaveSeat())
@@ -118,7 +118,7 @@ namespace ZenteTro
 			}
 
 			RefreshFocus();
-			if (sitting && FocusedBench != null && FocusedSeat >= 0)
+			if (usePressed && FocusedBench != null && FocusedSeat >= 0)
 			{
 				ConsumedUseFrame = Time.frameCount;
 				TrySit(FocusedBench, FocusedSeat);
@@ -136,7 +136,7 @@ namespace ZenteTro
 			// point than this can be focused.
 			float bestError = 0.13f;
 			foreach (CourtyardBench bench in CourtyardBench.Active)
-				for (int i = 0; i < 3; i++)
+				for (int i = 0; i < CourtyardBench.Capacity; i++)
 				{
 					if (!bench.IsFree(i) || !CanReach(bench, i)) continue;
 					Vector3 viewport = viewCamera.WorldToViewportPoint(bench.BoardingPosition(i));
@@ -181,14 +181,14 @@ namespace ZenteTro
 
 		private bool CanReach(CourtyardBench bench, int index)
 		{
-			Vector3 seat = bench.BoardingPosition(index);
+			Vector3 boardingPoint = bench.BoardingPosition(index);
 			// Reach is measured from 0.7 above the player's origin, not from the camera.
 			Vector3 eye = transform.position + Vector3.up * 0.7f;
-			if (Vector3.Distance(eye, seat) > reach) return false;
+			if (Vector3.Distance(eye, boardingPoint) > reach) return false;
 			// Car seats use their own boarding check; plain benches need the player at least 0.05
 			// in front of the seat; rides skip the side check.
-			if (bench.vehicleSeat != null ? !bench.vehicleSeat.CanBoardFrom(transform.position) : bench.ride == null && Vector3.Dot(transform.position - seat, bench.Forward) <= 0.05f) return false;
-			return ClearLine(eye, seat, bench);
+			if (bench.vehicleSeat != null ? !bench.vehicleSeat.CanBoardFrom(transform.position) : bench.ride == null && Vector3.Dot(transform.position - boardingPoint, bench.Forward) <= 0.05f) return false;
+			return ClearLine(eye, boardingPoint, bench);
 		}
 
 		private bool ClearLine(Vector3 from, Vector3 to, CourtyardBench bench)
@@ -281,12 +281,12 @@ namespace ZenteTro
 				Vector3 seat = CurrentBench.SeatPosition(SeatIndex);
 				if (CurrentBench.vehicleSeat != null)
 				{
-					CourtyardVehicleSeat compact = CurrentBench.vehicleSeat;
+					CourtyardVehicleSeat vehicleSeat = CurrentBench.vehicleSeat;
 					for (int i = 0; i < 5 && !found; i++)
 					{
 						// Offsets go 0, +0.65, -0.65, +1.3, -1.3 for i = 0..4.
 						float sideways = i == 0 ? 0f : (i % 2 == 1 ? 1 : -1) * ((i + 1) / 2) * 0.65f;
-						found = TryExit(compact.ExitPosition + CurrentBench.Forward * sideways, out exit);
+						found = TryExit(vehicleSeat.ExitPosition + CurrentBench.Forward * sideways, out exit);
 					}
 				}
 				// Prefer a normal clear step, then search a small lateral lane.
@@ -334,7 +334,7 @@ namespace ZenteTro
 			exit = candidate;
 			// Ignore Raycast (layer 2) is skipped; ground must be no steeper than about 45
 			// degrees, within 0.45 of entry height, and not part of the bench or car.
-			if (!Physics.Raycast(candidate + Vector3.up, Vector3.down, out RaycastHit hit, 3f, ~(1 << 2), QueryTriggerInteraction.Ignore)
+			if (!Physics.Raycast(candidate + Vector3.up, Vector3.down, out RaycastHit hit, 3f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
 				|| hit.normal.y < 0.7f || Mathf.Abs(hit.point.y - entryPosition.y) > 0.45f
 				|| CurrentBench != null && hit.transform.IsChildOf(CurrentBench.transform)
 				|| CurrentBench?.vehicleSeat != null && hit.transform.IsChildOf(CurrentBench.vehicleSeat.carRoot))
@@ -399,10 +399,10 @@ namespace ZenteTro
 				|| binding != null && binding.MenuBlocksInput) return;
 			if (hint == null) { hint = new GUIStyle(GUI.skin.box) { alignment = TextAnchor.MiddleCenter, fontSize = 17 }; }
 			string text = IsSeated ? "B — позы · E / Пробел — встать"
-				: $"E — сесть · Место {FocusedSeat + 1} · Свободно {FocusedBench.FreeCount}/3";
+				: $"E — сесть · Место {FocusedSeat + 1} · Свободно {FocusedBench.FreeCount}/{CourtyardBench.Capacity}";
 			if (Gamepad.current != null)
 				text = IsSeated ? "↑ — позы · X / A — встать"
-					: $"X — сесть · Место {FocusedSeat + 1} · Свободно {FocusedBench.FreeCount}/3";
+					: $"X — сесть · Место {FocusedSeat + 1} · Свободно {FocusedBench.FreeCount}/{CourtyardBench.Capacity}";
 			CourtyardPlaygroundRide ride = IsSeated ? CurrentBench?.ride : FocusedBench?.ride;
 			if (ride != null) text = IsSeated ? (ride.kind == CourtyardPlaygroundRide.Kind.Slide ? "Горка · E / Пробел — слезть" : "W/S — раскачиваться · E / Пробел — слезть") : "E — " + ride.ActionName;
 			if (ride != null && Gamepad.current != null) text = IsSeated ? (ride.kind == CourtyardPlaygroundRide.Kind.Slide ? "Горка · X / A — слезть" : "Левый стик — раскачиваться · X / A — слезть") : "X — " + ride.ActionName;
@@ -413,10 +413,10 @@ namespace ZenteTro
 			{
 				if (focusedLights != null && focusedLightControl >= 0)
 				{
-					bool enabled = focusedLightControl == 0 ? focusedLights.CabinOn : focusedLights.InstrumentsOn;
+					bool lightOn = focusedLightControl == 0 ? focusedLights.CabinOn : focusedLights.InstrumentsOn;
 					string key = Gamepad.current != null ? "X" : "E";
 					string target = focusedLightControl == 0 ? "потолочный плафон" : "подсветку приборов";
-					text = $"{key} — {(enabled ? "выключить" : "включить")} {target}";
+					text = $"{key} — {(lightOn ? "выключить" : "включить")} {target}";
 					text += Gamepad.current != null ? "\nA — выйти" : "\nПробел — выйти";
 				}
 				else text += "\nНаведи на плафон или приборы, чтобы переключить свет";

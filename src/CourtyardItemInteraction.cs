@@ -78,10 +78,10 @@ namespace ZenteTro
         /// </summary>
         void BeginCameraRendering(ScriptableRenderContext context, Camera camera)
         {
-            bool preview = camera == viewCamera && IsPreparingThrow && HeldItem != null &&
+            bool showPreview = camera == viewCamera && IsPreparingThrow && HeldItem != null &&
                            (pause == null || !pause.IsOpen) && Cursor.lockState == CursorLockMode.Locked;
-            if (preview) RefreshThrowPreview();
-            ThrowPreview?.SetVisible(preview);
+            if (showPreview) RefreshThrowPreview();
+            ThrowPreview?.SetVisible(showPreview);
             if (outlineRenderer != null)
                 outlineRenderer.enabled = camera == viewCamera && outlinedItem != null && HeldItem == null &&
                                           (pause == null || !pause.IsOpen) && Cursor.lockState == CursorLockMode.Locked;
@@ -117,7 +117,7 @@ namespace ZenteTro
             Mouse mouse = Mouse.current;
             Gamepad pad = Gamepad.current;
             bool interact = keyboard?.eKey.wasPressedThisFrame == true || pad?.buttonWest.wasPressedThisFrame == true;
-            bool hold = keyboard?.qKey.wasPressedThisFrame == true;
+            bool drop = keyboard?.qKey.wasPressedThisFrame == true;
             if (HeldItem == null)
             {
                 CancelThrow();
@@ -130,7 +130,7 @@ namespace ZenteTro
             FocusedItem = null;
             bool inspect = mouse?.rightButton.isPressed == true || pad?.leftTrigger.isPressed == true;
             if (!inspect) suppressInspection = false;
-            if (interact || hold)
+            if (interact || drop)
             {
                 CancelThrow();
                 ReleaseHeld(false);
@@ -227,7 +227,7 @@ namespace ZenteTro
             if (!viewCamera) return null;
             int count = Physics.OverlapSphereNonAlloc(transform.position + Vector3.up * 0.65f, reach, nearby, ~0, QueryTriggerInteraction.Ignore);
             CourtyardPickupItem best = null;
-            float score = float.MaxValue;
+            float bestScore = float.MaxValue;
             for (int index = 0; index < count; index++)
             {
                 CourtyardPickupItem item = nearby[index].GetComponentInParent<CourtyardPickupItem>();
@@ -244,8 +244,8 @@ namespace ZenteTro
                 // The score is the offset from the reticle as a fraction of the radius, plus 0.025
                 // per metre. Screen offset dominates and distance only breaks near-ties, so the
                 // lowest score wins.
-                float magnetism = delta.magnitude / Mathf.Max(1f, cursorRadius) + Vector3.Distance(transform.position, item.transform.position) * 0.025f;
-                if (magnetism < score) { best = item; score = magnetism; }
+                float score = delta.magnitude / Mathf.Max(1f, cursorRadius) + Vector3.Distance(transform.position, item.transform.position) * 0.025f;
+                if (score < bestScore) { best = item; bestScore = score; }
             }
             return best;
         }
@@ -446,7 +446,7 @@ namespace ZenteTro
             if (!IsFree(spawn, HeldItem.radius)) return false;
             // A plain drop lowers the prop onto ground found within 1.5 m, leaving a 1.5 cm gap.
             // Layer 2 is excluded from that check.
-            if (!throwItem && Physics.SphereCast(spawn, HeldItem.radius, Vector3.down, out RaycastHit ground, 1.5f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            if (!throwItem && Physics.SphereCast(spawn, HeldItem.radius, Vector3.down, out RaycastHit ground, 1.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 spawn += Vector3.down * Mathf.Max(0f, ground.distance - 0.015f);
             Vector3 throwVelocity = throwItem ? (IsPreparingThrow ? GetLobVelocity() : GetThrowVelocity(spawn)) : Vector3.zero;
             // Thrown-by marking is done only when no network session is active.
@@ -464,15 +464,15 @@ namespace ZenteTro
         public Vector3 GetAimPoint(Vector3 releasePosition)
         {
             Ray ray = GetAimRay();
-            float maximum = 80f;
+            float aimDistance = 80f;
             int count = Physics.RaycastNonAlloc(ray, hits, 80f, ~0, QueryTriggerInteraction.Ignore);
             for (int index = 0; index < count; index++)
                 if (!hits[index].transform.IsChildOf(transform) && (HeldItem == null || !hits[index].transform.IsChildOf(HeldItem.transform)))
-                    maximum = Mathf.Min(maximum, hits[index].distance);
+                    aimDistance = Mathf.Min(aimDistance, hits[index].distance);
             // The aim point is always at least 0.1 m past the release position along the ray, so
             // the throw never targets a point behind the hand.
             float pointAlongRay = Mathf.Max(0f, Vector3.Dot(releasePosition - ray.origin, ray.direction)) + 0.1f;
-            return ray.GetPoint(Mathf.Max(pointAlongRay, maximum));
+            return ray.GetPoint(Mathf.Max(pointAlongRay, aimDistance));
         }
 
         public Vector3 GetThrowVelocity(Vector3 releasePosition)
@@ -629,8 +629,8 @@ namespace ZenteTro
             // The dot is one 216th of the screen height, clamped to 4–6 px, which gives 5 px at
             // 1080p.
             float diameter = Mathf.Clamp(Screen.height / 216f, 4f, 6f);
-            Vector3 viewport = viewCamera.ViewportToScreenPoint(AimViewport);
-            Vector2 center = new(viewport.x, Screen.height - viewport.y);
+            Vector3 screenPoint = viewCamera.ViewportToScreenPoint(AimViewport);
+            Vector2 center = new(screenPoint.x, Screen.height - screenPoint.y);
             Color previous = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.7f);
             // The darker, 2 px larger dot drawn first acts as an outline behind the white one.

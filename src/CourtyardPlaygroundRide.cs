@@ -92,11 +92,11 @@ namespace ZenteTro
             var poses = player.GetComponent<CourtyardSeatedPoses>();
             riderSeatHeight = poses != null ? poses.clipSeatHeight : 0.55f;
             if (kind != Kind.Swing) poses?.SelectPose(BenchPose.HandsOnKnees);
-            var starter = player.GetComponent<FirstPersonController>();
+            var motor = player.GetComponent<FirstPersonController>();
             var eyeHeight = 1.6f;
-            if (starter != null && starter.CinemachineCameraTarget != null)
+            if (motor != null && motor.CinemachineCameraTarget != null)
                 eyeHeight = player.transform.InverseTransformPoint(
-                    starter.CinemachineCameraTarget.transform.position).y * player.transform.lossyScale.y;
+                    motor.CinemachineCameraTarget.transform.position).y * player.transform.lossyScale.y;
             // The seesaw and slide camera sits at the rest seat at eye level. Eye height is
             // measured from the camera target and scaled by the player's vertical scale. The swing
             // keeps the anchor computed in OnEnable.
@@ -194,8 +194,8 @@ namespace ZenteTro
             {
                 var outward = Vector3.Cross(movingPart.TransformDirection(localAxis),
                     seat.position - movingPart.position);
-                float signed = AngularSpeed * Mathf.Sign(Vector3.Dot(outward, seat.right));
-                float target = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-35f, 35f, signed));
+                float outwardSpeed = AngularSpeed * Mathf.Sign(Vector3.Dot(outward, seat.right));
+                float target = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-35f, 35f, outwardSpeed));
                 // Legs ease toward the target with a frame-rate independent factor of rate 7. They
                 // are fully extended at +35 deg/s of outward swing and tucked at -35.
                 LegExtension = Mathf.Lerp(LegExtension, target, 1f - Mathf.Exp(-7f * dt));

@@ -286,10 +286,10 @@ namespace ZenteTro
 
             var keyboard = Keyboard.current;
             var gamepad = Gamepad.current;
-            bool bPressed = keyboard != null && keyboard.bKey.wasPressedThisFrame
+            bool togglePressed = keyboard != null && keyboard.bKey.wasPressedThisFrame
                 || gamepad != null && gamepad.dpad.up.wasPressedThisFrame;
 
-            if (bPressed)
+            if (togglePressed)
             {
                 // B only opens the wheel while the player binding holds control. Otherwise the
                 // press is ignored and the pose keeps ticking.
@@ -323,7 +323,7 @@ namespace ZenteTro
             }
 
             // Digits 1–6 map to enum values 0–5, with Auto on key 1.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Names.Length; i++)
                 if (keyboard != null && keyboard[(Key)((int)Key.Digit1 + i)].wasPressedThisFrame)
                 { SelectPose((BenchPose)i); return; }
 
@@ -621,7 +621,7 @@ namespace ZenteTro
             int shown = hovered >= 0 ? hovered : (int)Selection;
             GUI.DrawTexture(rect, sectors[shown]);
             GUI.Label(new Rect(center.x - 230f, rect.y - 48f, 460f, 38f), "НА СКАМЕЙКЕ", titleStyle);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Names.Length; i++)
             {
                 float angle = i * 60f * Mathf.Deg2Rad;
                 Vector2 position = center + new Vector2(Mathf.Sin(angle), -Mathf.Cos(angle)) * (size * 0.335f);

@@ -20,8 +20,8 @@ float seconds=Mathf.Max(.005f,Time.fixedDeltaTime),damping=Mathf.Max(0,1-item.Bo
 int maxSteps=Mathf.Min(Points.Length-1,Mathf.CeilToInt(7f/seconds));
 for(int step=0;step<maxSteps;step++){
 velocity=(velocity+(item.Body.useGravity?Physics.gravity:Vector3.zero)*seconds)*damping;
-var next=start+velocity*seconds;var vector=next-start;float length=vector.magnitude;
-int count=Physics.SphereCastNonAlloc(start,radius,vector.normalized,hits,length,~0,QueryTriggerInteraction.Ignore);
+var next=start+velocity*seconds;var segment=next-start;float length=segment.magnitude;
+int count=Physics.SphereCastNonAlloc(start,radius,segment.normalized,hits,length,~0,QueryTriggerInteraction.Ignore);
 int nearest=-1;float distance=float.MaxValue;
 for(int i=0;i<count;i++)if(!Ignore(hits[i].collider,item,owner)&&hits[i].distance<distance){nearest=i;distance=hits[i].distance;}
 if(nearest>=0){
@@ -29,9 +29,9 @@ HasContact=true;ContactCollider=hits[nearest].collider;ContactPoint=hits[nearest
 // A sweep that starts overlapping reports distance 0 and a zero point, so a ray against that
 // collider finds the real surface.
 if(distance<=1e-5f&&ContactPoint==Vector3.zero){
-var ray=new Ray(start,vector.normalized);if(ContactCollider.Raycast(ray,out var rc,radius+length+.02f)){ContactPoint=rc.point;ContactNormal=rc.normal;}else ContactPoint=start-ContactNormal*radius;
+if(ContactCollider.Raycast(new Ray(start,segment.normalized),out var rc,radius+length+.02f)){ContactPoint=rc.point;ContactNormal=rc.normal;}else ContactPoint=start-ContactNormal*radius;
 }
-Points[PointCount++]=start+vector.normalized*distance;break;
+Points[PointCount++]=start+segment.normalized*distance;break;
 }
 Points[PointCount++]=next;start=next;
 }
