@@ -18,7 +18,7 @@ namespace ZenteTro
 		private AudioLowPassFilter lowPass;
 		private CourtyardExteriorAudio exteriorMix;
 		private float obstructionTimer;
-		private float obstruction = 1f;
+		private float lineOfSight = 1f;
 		private float phase;
 
 		private void Awake()
@@ -58,20 +58,20 @@ namespace ZenteTro
 				if ((obstructionTimer -= deltaTime) <= 0f)
 				{
 					obstructionTimer = 0.2f;
-					bool obstructed = Physics.Linecast(transform.position, camera.transform.position, ~(1 << 2), QueryTriggerInteraction.Ignore);
-					obstruction = obstructed ? 0.2f : 1f;
+					bool obstructed = Physics.Linecast(transform.position, camera.transform.position, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+					lineOfSight = obstructed ? 0.2f : 1f;
 				}
 			}
 			// Wind adds up to ±7% gust wobble.
 			float gust = 1f + Mathf.Sin(Time.time * 1.7f + phase * 6f) * environment.WindAmount * 0.07f;
 			float target = audible
-				? CourtyardAudioSettings.RainVolume * volume * environment.RainAmount * Mathf.Lerp(0.7f, 1f, environment.WindAmount) * obstruction * gust
+				? CourtyardAudioSettings.RainVolume * volume * environment.RainAmount * Mathf.Lerp(0.7f, 1f, environment.WindAmount) * lineOfSight * gust
 				: 0f;
 			// Volume fades at 2 per second, so full to silence takes about 0.5 s.
 			exteriorMix.Volume = Mathf.MoveTowards(exteriorMix.Volume, target, Mathf.Max(0f, deltaTime) * 2f);
 			Source.pitch = Mathf.Lerp(0.97f, 1.13f, environment.WindAmount) + phase * 0.035f;
 			// Frame-rate-independent smoothing toward the cutoff target.
-			exteriorMix.Cutoff = Mathf.Lerp(exteriorMix.Cutoff, obstruction < 0.5f ? 1400f : 14000f, 1f - Mathf.Exp(-Mathf.Max(0f, deltaTime) * 8f));
+			exteriorMix.Cutoff = Mathf.Lerp(exteriorMix.Cutoff, lineOfSight < 0.5f ? 1400f : 14000f, 1f - Mathf.Exp(-Mathf.Max(0f, deltaTime) * 8f));
 			// Playback starts at a phase-based offset; it stops only once faded out.
 			if (audible && !Source.isPlaying) { Source.time = metalRain.length * phase; Source.Play(); }
 			else if (!audible && exteriorMix.Volume <= 0.001f && Source.isPlaying) Source.Stop();

@@ -22,9 +22,9 @@ namespace ZenteTro
         private static readonly int SunDirection = Shader.PropertyToID("_SunDirection");
         private static readonly int Day = Shader.PropertyToID("_Daylight");
         private static readonly int Twilight = Shader.PropertyToID("_Twilight");
-        private static readonly int Cover = Shader.PropertyToID("_CloudCover");
+        private static readonly int CloudCover = Shader.PropertyToID("_CloudCover");
         private static readonly int RainValue = Shader.PropertyToID("_Rain");
-        private static readonly int Offset = Shader.PropertyToID("_CloudOffset");
+        private static readonly int CloudOffset = Shader.PropertyToID("_CloudOffset");
 
         [Header("Clock — one full day in 20 real minutes")]
         [Range(0f, 24f)] public float timeOfDay = 14f;
@@ -278,9 +278,9 @@ namespace ZenteTro
                 skyMaterial.SetVector(SunDirection, sunDirection);
                 skyMaterial.SetFloat(Day, Daylight);
                 skyMaterial.SetFloat(Twilight, twilight);
-                skyMaterial.SetFloat(Cover, Mathf.Lerp(clearCloudCover, 0.96f, RainAmount));
+                skyMaterial.SetFloat(CloudCover, Mathf.Lerp(clearCloudCover, 0.96f, RainAmount));
                 skyMaterial.SetFloat(RainValue, RainAmount);
-                skyMaterial.SetVector(Offset, new Vector4(cloudOffset.x, cloudOffset.y, 0f, 0f));
+                skyMaterial.SetVector(CloudOffset, new Vector4(cloudOffset.x, cloudOffset.y, 0f, 0f));
             }
 
             if (sun != null)
@@ -379,13 +379,13 @@ namespace ZenteTro
             collision.mode = ParticleSystemCollisionMode.Collision3D;
             collision.quality = ParticleSystemCollisionQuality.High;
             // Layer 2 is excluded, both here and in the cover raycast.
-            collision.collidesWith = ~(1 << 2);
+            collision.collidesWith = Physics.DefaultRaycastLayers;
             collision.enableDynamicColliders = false;
             // A drop dies on its first hit, so drops end where they land instead of bouncing.
             collision.lifetimeLoss = 1f;
             collision.radiusScale = 0.1f;
             collision.sendCollisionMessages = true;
-            particleObject.gameObject.AddComponent<CourtyardRainSplashes>().Initialize(this);
+            particleObject.AddComponent<CourtyardRainSplashes>().Initialize(this);
 
             var velocity = rain.velocityOverLifetime;
             velocity.enabled = true;
@@ -479,7 +479,7 @@ namespace ZenteTro
 
             // Anything above the camera within 40 units counts as shelter and damps the rain sound
             // to 22%.
-            bool covered = viewCamera != null && Physics.Raycast(viewCamera.transform.position, Vector3.up, 40f, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            bool covered = viewCamera != null && Physics.Raycast(viewCamera.transform.position, Vector3.up, 40f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             if (rainMix != null)
                 rainMix.Volume = CourtyardAudioSettings.RainVolume * RainAmount
                     * Mathf.Lerp(0.4f, 0.65f, WindAmount) * (covered ? 0.22f : 1f);
@@ -494,11 +494,11 @@ namespace ZenteTro
             foliageWeather = new MaterialPropertyBlock[foliage.Length];
             for (int i = 0; i < foliage.Length; i++)
             {
-                bool wind = System.Array.Exists(foliage[i].sharedMaterials,
+                bool hasWindProperty = System.Array.Exists(foliage[i].sharedMaterials,
                     m => m != null && m.HasProperty(WindSpeed));
                 // Renderers whose materials lack the wind property get no blocks, and those null
                 // entries are skipped on update and restore.
-                if (!wind) continue;
+                if (!hasWindProperty) continue;
                 foliageOriginal[i] = new MaterialPropertyBlock();
                 // Each renderer's existing block is copied so OnDisable can put back exactly what
                 // was there before.

@@ -9,22 +9,22 @@ namespace ZenteTro
     {
         public CourtyardEnvironment environment;
         [Range(-1f, 2f)] public float dayExposure = 0.55f;
-        private ColorAdjustments color;
+        private ColorAdjustments colorAdjustments;
 
         private void OnEnable()
         {
-            // Leaves color null if the profile has no Color Adjustments, which turns LateUpdate
+            // Leaves colorAdjustments null if the profile has no Color Adjustments, which turns LateUpdate
             // into a no-op.
-            GetComponent<Volume>().profile.TryGet(out color);
+            GetComponent<Volume>().profile.TryGet(out colorAdjustments);
         }
 
         private void LateUpdate()
         {
-            if (color == null || environment == null) return;
+            if (colorAdjustments == null || environment == null) return;
             // Raise exposure smoothly as daylight fades and rain thickens.
             var target = dayExposure + (1f - environment.Daylight) * 1.5f + environment.RainAmount * 0.35f;
             // Exponential approach at rate 2/s on unscaled time, so pausing does not freeze it.
-            color.postExposure.value = Mathf.Lerp(color.postExposure.value, target,
+            colorAdjustments.postExposure.value = Mathf.Lerp(colorAdjustments.postExposure.value, target,
                 1f - Mathf.Exp(-Time.unscaledDeltaTime * 2f));
         }
     }

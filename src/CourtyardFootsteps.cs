@@ -57,7 +57,7 @@ namespace ZenteTro
             if(shader!=null){ markMaterial=new Material(shader){name="Wet shoe prints (runtime)"}; markObject=new GameObject("Fading wet shoe prints"); marks=new Mesh(){name="Footprint pool"}; marks.MarkDynamic();
             Vector2[] uv=new Vector2[Capacity*4]; int[] tris=new int[Capacity*6];
             for(int i=0;i<Capacity;i++){int v=i*4,t=i*6; uv[v]=Vector2.zero;uv[v+1]=Vector2.right;uv[v+2]=Vector2.one;uv[v+3]=Vector2.up; tris[t]=v;tris[t+1]=v+1;tris[t+2]=v+2;tris[t+3]=v;tris[t+4]=v+2;tris[t+5]=v+3;}
-            marks.vertices=vertices; marks.uv=uv; marks.triangles=tris; marks.colors=colors; marks.uv2=life; var filter=markObject.AddComponent<MeshFilter>(); filter.sharedMesh=marks;
+            marks.vertices=vertices; marks.uv=uv; marks.triangles=tris; marks.colors=colors; marks.uv2=life; markObject.AddComponent<MeshFilter>().sharedMesh=marks;
             var renderer=markObject.AddComponent<MeshRenderer>();
             renderer.sharedMaterial=markMaterial; renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows=false;}
             previousPosition=transform.position; distance=0; shoeWater=0; nextPrint=0; nextFoot=0;
@@ -104,19 +104,19 @@ namespace ZenteTro
             var stepClips=clips[surface];
             if(stepClips!=null&&stepClips.Length>0&&audioSource!=null)
             {
-                int value=0;
+                int clipIndex=0;
                 if(stepClips.Length>1)
                 {
                     // After the first step the range is one short and values at or above the last
                     // pick are shifted up, so the same clip never plays twice in a row.
-                    value=UnityEngine.Random.Range(0,stepClips.Length-(lastVariants[surface]<0?0:1));
-                    if(lastVariants[surface]>=0&&value>=lastVariants[surface])value++;
+                    clipIndex=UnityEngine.Random.Range(0,stepClips.Length-(lastVariants[surface]<0?0:1));
+                    if(lastVariants[surface]>=0&&clipIndex>=lastVariants[surface])clipIndex++;
                 }
-                lastVariants[surface]=value;
-                variant=value;
+                lastVariants[surface]=clipIndex;
+                variant=clipIndex;
                 pitch=UnityEngine.Random.Range(.985f,1.015f);
                 audioSource.pitch=pitch;
-                audioSource.PlayOneShot(stepClips[value],stepVolume);
+                audioSource.PlayOneShot(stepClips[clipIndex],stepVolume);
             }
             LastSoundSurface=surface;StepCount++;
             shoeWater=Mathf.Max(shoeWater,Mathf.Max(contact.wetness,contact.puddle));
@@ -150,7 +150,7 @@ namespace ZenteTro
         {
             hit=default;
             // Starts 0.3 above the foot and reaches 0.55 below it, ignoring layer 2 and triggers.
-            var found=Physics.RaycastNonAlloc(p+Vector3.up*.3f,Vector3.down,hits,.85f,~(1<<2),QueryTriggerInteraction.Ignore);
+            var found=Physics.RaycastNonAlloc(p+Vector3.up*.3f,Vector3.down,hits,.85f,Physics.DefaultRaycastLayers,QueryTriggerInteraction.Ignore);
             float best=float.MaxValue;
             for(int i=0;i<found;i++)
             {

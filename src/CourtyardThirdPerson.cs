@@ -131,10 +131,10 @@ public sealed class CourtyardThirdPerson : MonoBehaviour
         var rotation = Quaternion.Euler(pitch, yaw, 0);
         var direction = -(rotation * Vector3.forward);
         float target = cameraDistance;
-        int hits = Physics.SphereCastNonAlloc(pivot, 0.23f, direction, cameraHits, cameraDistance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        int hitCount = Physics.SphereCastNonAlloc(pivot, 0.23f, direction, cameraHits, cameraDistance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         // Hits on the character's own colliders are skipped; the camera stays at least 0.15 from
         // the pivot and 0.08 short of the obstacle.
-        for (int i=0;i<hits;i++) if(!cameraHits[i].transform.IsChildOf(transform)) target=Mathf.Min(target,Mathf.Max(0.15f,cameraHits[i].distance-0.08f));
+        for (int i=0;i<hitCount;i++) if(!cameraHits[i].transform.IsChildOf(transform)) target=Mathf.Min(target,Mathf.Max(0.15f,cameraHits[i].distance-0.08f));
         // Pulling in happens at once, so the camera never sits inside geometry, and moving out
         // eases back.
         actualDistance=target<actualDistance || deltaTime==0?target:Mathf.Lerp(actualDistance,target,1f-Mathf.Exp(-8f*deltaTime));

@@ -45,10 +45,10 @@ public sealed class CourtyardVehicleAudio:MonoBehaviour{
   return CabinBlend;
  }
  public static bool InSameVehicle(Transform first,Transform second){
-  var left=first!=null?first.GetComponentInParent<CourtyardBenchInteraction>():null;var right=second!=null?second.GetComponentInParent<CourtyardBenchInteraction>():null;
-  var a=left!=null&&left.IsSeated?left.CurrentBench?.vehicleSeat?.carRoot:null;var b=right!=null&&right.IsSeated?right.CurrentBench?.vehicleSeat?.carRoot:null;
+  var firstSeating=first!=null?first.GetComponentInParent<CourtyardBenchInteraction>():null;var secondSeating=second!=null?second.GetComponentInParent<CourtyardBenchInteraction>():null;
+  var firstCar=firstSeating!=null&&firstSeating.IsSeated?firstSeating.CurrentBench?.vehicleSeat?.carRoot:null;var secondCar=secondSeating!=null&&secondSeating.IsSeated?secondSeating.CurrentBench?.vehicleSeat?.carRoot:null;
   // Two unseated transforms give false, because a null root never counts as a match.
-  return a!=null&&a==b;
+  return firstCar!=null&&firstCar==secondCar;
  }
  void OnDisable(){if(Active==this)Active=null;CabinBlend=0;CarRoot=null;if(RoofSource!=null){RoofSource.Stop();RoofSource.volume=0;}}
  void OnDestroy(){if(RoofSource!=null)Destroy(RoofSource.gameObject);}

@@ -39,12 +39,12 @@ namespace ZenteTro
                 for (int i = 0; i < originals.Length; i++)
                 {
                     if (originals[i] == null) continue;
-                    string name = originals[i].name;
+                    string materialName = originals[i].name;
                     // The " (" prefix match also accepts instanced copies of a material; if a name
                     // repeats, the last slot with it wins.
-                    if (name == "Volga_10" || name.StartsWith("Volga_10 (")) ceiling = i;
-                    else if (name == "Volga_24" || name.StartsWith("Volga_24 (")) dials = i;
-                    else if (name == "Volga_19" || name.StartsWith("Volga_19 (")) needles = i;
+                    if (materialName == "Volga_10" || materialName.StartsWith("Volga_10 (")) ceiling = i;
+                    else if (materialName == "Volga_24" || materialName.StartsWith("Volga_24 (")) dials = i;
+                    else if (materialName == "Volga_19" || materialName.StartsWith("Volga_19 (")) needles = i;
                     else continue;
                     // Per-renderer copy, so changing emission never edits the shared asset used by
                     // other cars.

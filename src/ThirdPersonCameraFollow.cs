@@ -34,7 +34,7 @@ public sealed class ThirdPersonCameraFollow : MonoBehaviour
     /// <summary>
     /// The initializer is overwritten in Awake from the stored preference.
     /// </summary>
-    public float FirstPersonFov { get; private set; } = 85f;
+    public float FirstPersonFov { get; private set; } = DefaultFirstPersonFov;
     private float thirdPersonFov;
     private const string DitherFadeShaderResourcePath = "Shaders/LocalAvatarDitherFade";
     private readonly System.Collections.Generic.List<OwnerVisualFadeState> ownerVisualFadeStates = new();
