@@ -1,5 +1,6 @@
 using System.Linq;
 using Unity.Collections;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace ZenteTro.Multiplayer
@@ -11,7 +12,7 @@ namespace ZenteTro.Multiplayer
         GUIStyle title, heading, text, small, button, field;
         readonly Color ink = new Color(.055f,.075f,.09f,.97f);
         readonly Color accent = new Color(.72f,.88f,.40f);
-        const int CapacityRows = 4;
+        const int CapacityRows = CourtyardSession.Capacity;
         RenderTexture portrait;
         GameObject previewRoot;
         Camera previewCamera;
@@ -37,7 +38,7 @@ namespace ZenteTro.Multiplayer
             copy.transform.localRotation = Quaternion.Euler(0, 155, 0);
             // Layer 31 is shared by the copy, camera mask and light mask so the portrait sees only
             // this character. Any other object on layer 31 would also show up.
-            foreach (Transform transform in copy.GetComponentsInChildren<Transform>(true)) transform.gameObject.layer = 31;
+            foreach (Transform child in copy.GetComponentsInChildren<Transform>(true)) child.gameObject.layer = 31;
             foreach (Collider collider in copy.GetComponentsInChildren<Collider>()) collider.enabled = false;
             // Stops root motion from walking the idle preview out of frame.
             copy.GetComponent<Animator>().applyRootMotion = false;
@@ -168,7 +169,7 @@ namespace ZenteTro.Multiplayer
                 {
                     var p = players[i];
                     // Client id 0 is the host in Netcode for GameObjects.
-                    GUI.Label(new Rect(406, y, 470, 30), p.DisplayName.Value.ToString() + (p.OwnerClientId == 0 ? "  ·  хозяин" : "") + (p.IsOwner ? "  ·  вы" : ""), text);
+                    GUI.Label(new Rect(406, y, 470, 30), p.DisplayName.Value.ToString() + (p.OwnerClientId == NetworkManager.ServerClientId ? "  ·  хозяин" : "") + (p.IsOwner ? "  ·  вы" : ""), text);
                     GUI.color = p.Ready.Value ? accent : Color.white;
                     GUI.Label(new Rect(945, y, 190, 30), p.Ready.Value ? "●  Готов" : "○  Выбирает", text);
                     GUI.color = Color.white;

@@ -11,7 +11,7 @@ namespace ZenteTro.Multiplayer
         CourtyardNetworkPlayer player;
         CourtyardItemInteraction items;
         CourtyardBenchInteraction seating;
-        float nextSend, nextRequest, nextServerStep, nextServerSeed, nextDogKick, nextVehicleLight;
+        float nextSend, nextRequest, nextServerStep, nextServerSeed, nextKick, nextVehicleLight;
         int lastHurtVariant = -1;
         readonly Dictionary<int, float> lastPush = new();
 
@@ -131,9 +131,9 @@ namespace ZenteTro.Multiplayer
         public void KickDogServerRpc(uint id)
         {
             if (!CanInteract || seating.IsSeated || World.HasItem(OwnerClientId) ||
-                Time.unscaledTime < nextDogKick)
+                Time.unscaledTime < nextKick)
                 return;
-            nextDogKick = Time.unscaledTime + 1.1f;
+            nextKick = Time.unscaledTime + 1.1f;
             foreach (var dog in CourtyardDog.Dogs)
                 if (dog != null && dog.NetworkId == id)
                 {
@@ -149,11 +149,11 @@ namespace ZenteTro.Multiplayer
         public void KickPlayerServerRpc(ulong targetId)
         {
             if (!CanInteract || seating.IsSeated || World.HasItem(OwnerClientId) ||
-                Time.unscaledTime < nextDogKick)
+                Time.unscaledTime < nextKick)
                 return;
             // Dog kicks and player kicks share one 1.1 second cooldown, so one kick of either kind
             // blocks both.
-            nextDogKick = Time.unscaledTime + 1.1f;
+            nextKick = Time.unscaledTime + 1.1f;
             foreach (var target in CourtyardNetworkPlayer.Players)
             {
                 // Self, inactive and already fallen targets are skipped. The loop then keeps
@@ -162,19 +162,19 @@ namespace ZenteTro.Multiplayer
                 if (!target || target.OwnerClientId != targetId || target == player ||
                     !target.Playing.Value || target.ReplicatedFallen)
                     continue;
-                var flat = target.transform.position - transform.position;
+                var offset = target.transform.position - transform.position;
                 // Range allows 1.35 plus one extra unit, so 2.35 in all. The dot product threshold
                 // of 0.1 requires the target to be roughly in front, within about 84 degrees of
                 // forward.
-                if (flat.magnitude > 1.35f + 1f ||
-                    Vector3.Dot(transform.forward, flat.normalized) < 0.1f)
+                if (offset.magnitude > 1.35f + 1f ||
+                    Vector3.Dot(transform.forward, offset.normalized) < 0.1f)
                     return;
                 // Any collider between the two bodies, other than their own children, blocks the
                 // kick. The ray starts at chest height, 0.8 above the pivot, and only runs as far
                 // as the target.
                 foreach (var hit in Physics.RaycastAll(
-                    transform.position + Vector3.up * 0.8f, flat.normalized,
-                    flat.magnitude, ~0, QueryTriggerInteraction.Ignore))
+                    transform.position + Vector3.up * 0.8f, offset.normalized,
+                    offset.magnitude, ~0, QueryTriggerInteraction.Ignore))
                     if (!hit.transform.IsChildOf(transform) &&
                         !hit.transform.IsChildOf(target.transform))
                         return;
@@ -190,7 +190,7 @@ namespace ZenteTro.Multiplayer
                     : 0;
                 lastHurtVariant = hurt;
                 target.GetComponent<CourtyardNetworkActions>()
-                    .KickedClientRpc(flat.normalized * 3.8f, knockdown,
+                    .KickedClientRpc(offset.normalized * 3.8f, knockdown,
                         Random.Range(0, CourtyardCombatAudio.ImpactVariants),
                         hurt,
                         Random.Range(1.03f, 1.18f));

@@ -32,7 +32,7 @@ namespace ZenteTro.Multiplayer
         private Quaternion receivedVisualRotation;
         private bool hasPose;
         private float nextPose;
-        private readonly float[] lastServerPose = new float[2];
+        private readonly float[] lastPoseTimes = new float[2];
         private Renderer[] renderers;
         private CharacterController capsule;
         private CourtyardPlayerBinding binding;
@@ -124,14 +124,14 @@ namespace ZenteTro.Multiplayer
                 for (int offset = 0; offset < bones.Length; offset += 28)
                 {
                     int count = Mathf.Min(28, bones.Length - offset);
-                    Quaternion[] slice = new Quaternion[count];
+                    Quaternion[] rotations = new Quaternion[count];
                     Vector3[] positions = new Vector3[count];
                     for (int j = 0; j < count; j++) {
                         var bone = bones[offset + j];
-                        slice[j] = bone != null ? bone.localRotation : Quaternion.identity;
+                        rotations[j] = bone != null ? bone.localRotation : Quaternion.identity;
                         positions[j] = bone != null ? bone.localPosition : Vector3.zero;
                     }
-                    PoseServerRpc(offset, positions, slice, visual.transform.localPosition, visual.transform.localRotation, ReplicatedFallen);
+                    PoseServerRpc(offset, positions, rotations, visual.transform.localPosition, visual.transform.localRotation, ReplicatedFallen);
                 }
                 return;
             }
@@ -148,22 +148,22 @@ namespace ZenteTro.Multiplayer
         /// </summary>
         public Vector3 VoicePosition => bones != null && bones[(int)HumanBodyBones.Head] != null ? bones[(int)HumanBodyBones.Head].position : transform.position + Vector3.up * 1.65f;
         [ServerRpc(Delivery = RpcDelivery.Unreliable)]
-        private void PoseServerRpc(int offset, Vector3[] positions, Quaternion[] pose, Vector3 visualPosition, Quaternion visualRotation, bool fallen)
+        private void PoseServerRpc(int offset, Vector3[] positions, Quaternion[] rotations, Vector3 visualPosition, Quaternion visualRotation, bool fallen)
         {
             // Drops the packet unless the chunk offset is 0 or 28, both arrays match that chunk's
             // expected length, every value is finite, and at least 0.035 s have passed since the
             // last accepted packet for the same chunk. With 28-bone chunks, offset / 28 is 0 or 1
-            // and indexes lastServerPose.
-            if (!Playing.Value || (offset != 0 && offset != 28) || pose == null || positions == null || pose.Length != Mathf.Min(28, bones.Length - offset) || positions.Length != pose.Length || Time.unscaledTime - lastServerPose[offset / 28] < 0.035f || !CourtyardWorldSync.Finite(visualPosition)) return;
-            for (int i = 0; i < pose.Length; i++) if (!CourtyardWorldSync.Finite(pose[i]) || !CourtyardWorldSync.Finite(positions[i])) return;
+            // and indexes lastPoseTimes.
+            if (!Playing.Value || (offset != 0 && offset != 28) || rotations == null || positions == null || rotations.Length != Mathf.Min(28, bones.Length - offset) || positions.Length != rotations.Length || Time.unscaledTime - lastPoseTimes[offset / 28] < 0.035f || !CourtyardWorldSync.Finite(visualPosition)) return;
+            for (int i = 0; i < rotations.Length; i++) if (!CourtyardWorldSync.Finite(rotations[i]) || !CourtyardWorldSync.Finite(positions[i])) return;
             if (!CourtyardWorldSync.Finite(visualRotation)) return;
-            lastServerPose[offset / 28] = Time.unscaledTime;
+            lastPoseTimes[offset / 28] = Time.unscaledTime;
             ReplicatedFallen = fallen;
-            PoseClientRpc(offset, positions, pose, visualPosition, visualRotation, fallen);
+            PoseClientRpc(offset, positions, rotations, visualPosition, visualRotation, fallen);
         }
 
         [ClientRpc(Delivery = RpcDelivery.Unreliable)]
-        private void PoseClientRpc(int offset, Vector3[] positions, Quaternion[] pose, Vector3 visualPosition, Quaternion visualRotation, bool fallen)
+        private void PoseClientRpc(int offset, Vector3[] positions, Quaternion[] rotations, Vector3 visualPosition, Quaternion visualRotation, bool fallen)
         {
             // The owner drives its own bones locally and ignores its echoed pose.
             if (IsOwner) return;
@@ -171,7 +171,7 @@ namespace ZenteTro.Multiplayer
             // bone in the chunk that hasn't arrived yet holds still instead of sliding toward a
             // zero rotation.
             if (!hasPose) for (int i = 0; i < bones.Length; i++) { receivedRotations[i] = bones[i] != null ? bones[i].localRotation : Quaternion.identity; receivedPositions[i] = bones[i] != null ? bones[i].localPosition : Vector3.zero; }
-            for (int i = 0; i < pose.Length; i++) { receivedRotations[offset + i] = pose[i]; receivedPositions[offset + i] = positions[i]; }
+            for (int i = 0; i < rotations.Length; i++) { receivedRotations[offset + i] = rotations[i]; receivedPositions[offset + i] = positions[i]; }
             receivedVisualPosition = visualPosition;
             receivedVisualRotation = visualRotation;
             hasPose = true;

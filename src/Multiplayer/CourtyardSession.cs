@@ -94,9 +94,9 @@ namespace ZenteTro.Multiplayer
                     ?? "127.0.0.1";
             } catch (SocketException) {}
 
-            var networkObject = new GameObject("Courtyard Network Manager");
-            transport = networkObject.AddComponent<UnityTransport>();
-            manager = networkObject.AddComponent<NetworkManager>();
+            var managerObject = new GameObject("Courtyard Network Manager");
+            transport = managerObject.AddComponent<UnityTransport>();
+            manager = managerObject.AddComponent<NetworkManager>();
             // Approval is on so Approve can reject full rooms, started games and wrong versions;
             // player objects are spawned by hand in Connected, not by approval.
             manager.NetworkConfig = new NetworkConfig {

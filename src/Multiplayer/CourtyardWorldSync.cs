@@ -46,7 +46,7 @@ namespace ZenteTro.Multiplayer
             itemOwners = Enumerable.Repeat(Nobody, items.Length).ToArray();
             // Each bench has three seat slots, whatever its seatCount. Slot index is bench * 3 +
             // seat, so bench 2 seat 1 is slot 7.
-            seatOwners = Enumerable.Repeat(Nobody, benches.Length * 3).ToArray();
+            seatOwners = Enumerable.Repeat(Nobody, benches.Length * CourtyardBench.Capacity).ToArray();
             revisions = new uint[items.Length];
             targets = new YardItemState[items.Length];
             hasTarget = new bool[items.Length];
@@ -116,7 +116,7 @@ namespace ZenteTro.Multiplayer
                 var seat = benches[bench].vehicleSeat;
                 if (seat == null || seat.carRoot != vehicleLights[id].transform) continue;
                 for (int i = 0; i < benches[bench].seatCount; i++)
-                    if (seatOwners[bench * 3 + i] == player.OwnerClientId) { vehicleLights[id].Toggle(instruments); return; }
+                    if (seatOwners[bench * CourtyardBench.Capacity + i] == player.OwnerClientId) { vehicleLights[id].Toggle(instruments); return; }
             }
         }
 
@@ -160,16 +160,16 @@ namespace ZenteTro.Multiplayer
             // The host ignores its own broadcast snapshots. It applies states only when a pickup
             // is accepted and immediate is set.
             if (IsAuthority && !immediate) return;
-            foreach (var item in states)
+            foreach (var state in states)
             {
                 // Clients drop any state whose revision is not newer than the last one applied, so
                 // a late packet can't undo a newer one. The host skips this check because only it
                 // raises revisions.
-                if (!ValidItem(item.id) || !IsAuthority && item.revision <= revisions[item.id]) continue;
-                int id = item.id;
-                revisions[id] = item.revision;
-                itemOwners[id] = item.holder;
-                targets[id] = item;
+                if (!ValidItem(state.id) || !IsAuthority && state.revision <= revisions[state.id]) continue;
+                int id = state.id;
+                revisions[id] = state.revision;
+                itemOwners[id] = state.holder;
+                targets[id] = state;
                 hasTarget[id] = true;
                 // Applying stays true for the whole step, so SeatFree and other code can tell a
                 // replicated change from a local one. The finally block clears it even if the item
@@ -177,11 +177,11 @@ namespace ZenteTro.Multiplayer
                 Applying = true;
                 try
                 {
-                    items[id].SetNetworkHeld(item.holder != Nobody, IsMirror);
+                    items[id].SetNetworkHeld(state.holder != Nobody, IsMirror);
                     // Small corrections are left to the smoothing in Update. A jump of more than 3
                     // units, or an immediate apply, snaps the item into place.
-                    if (immediate || Vector3.Distance(items[id].transform.position, item.position) > 3f)
-                        items[id].transform.SetPositionAndRotation(item.position, item.rotation);
+                    if (immediate || Vector3.Distance(items[id].transform.position, state.position) > 3f)
+                        items[id].transform.SetPositionAndRotation(state.position, state.rotation);
                 }
                 finally { Applying = false; }
             }
@@ -198,7 +198,7 @@ namespace ZenteTro.Multiplayer
                 // snapshot.
                 for (int i = 0; i < seats.Length; i++)
                     if (seatOwners[i] != seats[i])
-                        ApplySeat(i / 3, i % 3, seats[i]);
+                        ApplySeat(i / CourtyardBench.Capacity, i % CourtyardBench.Capacity, seats[i]);
             }
             foreach (var state in states)
                 ApplyRide(state);
@@ -212,7 +212,7 @@ namespace ZenteTro.Multiplayer
             for (int bench = 0; bench < benches.Length; bench++)
                 if (benches[bench].ride == ride)
                     for (int seat = 0; seat < benches[bench].seatCount; seat++)
-                        if (seatOwners[bench * 3 + seat] != Nobody) return seatOwners[bench * 3 + seat];
+                        if (seatOwners[bench * CourtyardBench.Capacity + seat] != Nobody) return seatOwners[bench * CourtyardBench.Capacity + seat];
             return Nobody;
         }
 
@@ -295,18 +295,18 @@ namespace ZenteTro.Multiplayer
 
         public bool TrySeat(CourtyardNetworkActions player, int id, int seat)
         {
-            if (!IsAuthority || !ValidSeat(id, seat) || seatOwners[id * 3 + seat] != Nobody || HasItem(player.OwnerClientId) || HasSeat(player.OwnerClientId) || !player.CanInteract ||
+            if (!IsAuthority || !ValidSeat(id, seat) || seatOwners[id * CourtyardBench.Capacity + seat] != Nobody || HasItem(player.OwnerClientId) || HasSeat(player.OwnerClientId) || !player.CanInteract ||
                 !Near(player, benches[id].BoardingPosition(seat), 3.3f)) return false;
             if (benches[id].vehicleSeat != null && !benches[id].vehicleSeat.CanBoardFrom(player.transform.position)) return false;
-            seatOwners[id * 3 + seat] = player.OwnerClientId;
+            seatOwners[id * CourtyardBench.Capacity + seat] = player.OwnerClientId;
             return true;
         }
 
         public void ApplySeat(int id, int seat, ulong owner)
         {
             if (!ValidSeat(id, seat)) return;
-            ulong previous = seatOwners[id * 3 + seat];
-            seatOwners[id * 3 + seat] = owner;
+            ulong previous = seatOwners[id * CourtyardBench.Capacity + seat];
+            seatOwners[id * CourtyardBench.Capacity + seat] = owner;
             // The previous occupant's replica is cleared, but the local player is not. Their own
             // interaction code handles leaving.
             if (previous != Nobody && previous != owner)
@@ -342,7 +342,7 @@ namespace ZenteTro.Multiplayer
         {
             if (!IsAuthority) return;
             for (int i = 0; i < seatOwners.Length; i++)
-                if (seatOwners[i] == owner) HostActions.SeatClientRpc(i / 3, i % 3, Nobody);
+                if (seatOwners[i] == owner) HostActions.SeatClientRpc(i / CourtyardBench.Capacity, i % CourtyardBench.Capacity, Nobody);
         }
 
         public void AcceptPickup(CourtyardNetworkActions player, YardItemState state)
@@ -379,7 +379,7 @@ namespace ZenteTro.Multiplayer
         /// The seat counts as free when not networked, while replicated state is being applied, or
         /// for seats this sync does not track.
         /// </summary>
-        public bool SeatFree(CourtyardBench bench, int seat) => !Networked || Applying || !ValidSeat(BenchId(bench), seat) || seatOwners[BenchId(bench) * 3 + seat] == Nobody;
+        public bool SeatFree(CourtyardBench bench, int seat) => !Networked || Applying || !ValidSeat(BenchId(bench), seat) || seatOwners[BenchId(bench) * CourtyardBench.Capacity + seat] == Nobody;
         public int ItemId(CourtyardPickupItem item) => Array.IndexOf(items, item);
         public ulong ItemOwner(int id) => ValidItem(id) ? itemOwners[id] : Nobody;
         public bool HasItem(ulong owner) => itemOwners.Contains(owner);
@@ -474,19 +474,19 @@ namespace ZenteTro.Multiplayer
             // While the mic is off, silent frames keep the index advancing at the frame rate.
             if (!mic.IsRecording && now >= nextSilence)
             {
-                double frame = metaVc.config.secondsPerFrame;
+                double frameSeconds = metaVc.config.secondsPerFrame;
                 // After a stall longer than 0.25 s, the missed frames are skipped by index instead
                 // of sent. With 0.02 s frames and a 1 s gap, about 50 indices are skipped.
                 if (now - nextSilence > .25)
                 {
-                    int skipped = (int)((now - nextSilence) / frame);
+                    int skipped = (int)((now - nextSilence) / frameSeconds);
                     index += skipped;
-                    nextSilence += skipped * frame;
+                    nextSilence += skipped * frameSeconds;
                 }
                 while (now >= nextSilence)
                 {
                     SendAndFilterFrame(index++, null);
-                    nextSilence += frame;
+                    nextSilence += frameSeconds;
                 }
             }
         }
