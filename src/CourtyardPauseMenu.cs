@@ -174,7 +174,7 @@ namespace ZenteTro
                 // GUI event.
                 if (!Mathf.Approximately(fov, cameraFollow.FirstPersonFov)) cameraFollow.SetFirstPersonFov(fov);
                 if (GUI.Button(new Rect(panel.x + 28f, panel.y + 377f, panel.width - 56f, 28f), "Сбросить FOV — 85°"))
-                    cameraFollow.SetFirstPersonFov(85f);
+                    cameraFollow.SetFirstPersonFov(ThirdPersonCameraFollow.DefaultFirstPersonFov);
             }
         }
 
@@ -201,9 +201,7 @@ namespace ZenteTro
         private static void DrawVolumeSlider(float x, float y, float width, string label,
             float current, System.Action<float> set)
         {
-            // DefaultDisplaySensitivity is 100, so it doubles as the percent factor: 0.35 shows as
-            // 35%.
-            GUI.Label(new Rect(x, y, width, 22f), $"{label}: {Mathf.RoundToInt(current * DefaultDisplaySensitivity)}%");
+            GUI.Label(new Rect(x, y, width, 22f), $"{label}: {Mathf.RoundToInt(current * 100f)}%");
             float value = GUI.HorizontalSlider(new Rect(x, y + 25f, width, 18f), current, 0f, 1f);
             if (!Mathf.Approximately(value, current)) set(value);
         }
@@ -211,7 +209,7 @@ namespace ZenteTro
         private void DrawVoiceSettings(Rect panel)
         {
             float x = panel.x + 28f, width = panel.width - 56f;
-            GUI.Label(new Rect(x, panel.y + 82f, width, 22f), $"Громкость голосов: {Mathf.RoundToInt(CourtyardVoiceSettings.Volume * DefaultDisplaySensitivity)}%");
+            GUI.Label(new Rect(x, panel.y + 82f, width, 22f), $"Громкость голосов: {Mathf.RoundToInt(CourtyardVoiceSettings.Volume * 100f)}%");
             float volume = GUI.HorizontalSlider(new Rect(x, panel.y + 112f, width, 20f), CourtyardVoiceSettings.Volume, 0f, 1f);
             if (!Mathf.Approximately(volume, CourtyardVoiceSettings.Volume)) CourtyardVoiceSettings.SetVolume(volume);
 
@@ -221,12 +219,12 @@ namespace ZenteTro
             string device = CourtyardVoiceSettings.Device;
             if (GUI.Button(new Rect(x, panel.y + 175f, width, 30f), string.IsNullOrEmpty(device) ? "Микрофон: системный" : device))
             {
-                var source = Microphone.devices;
+                var devices = Microphone.devices;
                 // Cycles through devices; an unknown or empty device gives IndexOf -1, so the next
                 // pick is the first device, and stepping past the last returns to the empty system
                 // default.
-                int next = System.Array.IndexOf(source, device) + 1;
-                CourtyardVoiceSettings.SetDevice(next >= source.Length ? "" : source[next]);
+                int next = System.Array.IndexOf(devices, device) + 1;
+                CourtyardVoiceSettings.SetDevice(next >= devices.Length ? "" : devices[next]);
             }
             GUI.Label(new Rect(x, panel.y + 216f, width, 42f), "Удерживайте V в игре, чтобы говорить.\nВ меню и вне окна микрофон выключен.");
 

@@ -160,7 +160,7 @@ namespace ZenteTro.Multiplayer
             transform.rotation = Player.transform.rotation;
             // Beyond 30 m the voice is silenced and its queued audio dropped, so it cannot play
             // late when coming back into range.
-            if (distance >= 30f)
+            if (distance >= CourtyardVoiceAcoustics.FarDistance)
             {
                 exteriorMix.Volume = 0;
                 Output.ResetPlayback();
@@ -184,7 +184,7 @@ namespace ZenteTro.Multiplayer
                            Mathf.Lerp(1f, 0.3f, obstruction) * CourtyardVoiceSettings.Volume;
             // Cutoff falls from 11500 Hz at 2 m to 4500 Hz at 30 m; at 16 m it is 8000 Hz before
             // the facing and aim factors.
-            float cutoff = Mathf.Lerp(11500, 4500, Mathf.InverseLerp(2f, 30f, distance));
+            float cutoff = Mathf.Lerp(11500, 4500, Mathf.InverseLerp(CourtyardVoiceAcoustics.NearDistance, CourtyardVoiceAcoustics.FarDistance, distance));
             cutoff *= Mathf.Lerp(1f, 0.7f, aim) * Mathf.Lerp(0.8f, 1f, (facing + 1f) * 0.5f);
             cutoff = Mathf.Lerp(cutoff, 1300f, obstruction);
             // Frame-rate independent smoothing: at 60 fps about 21% of the remaining gap is closed
@@ -205,7 +205,7 @@ namespace ZenteTro.Multiplayer
             Vector3 path = mouth - ears;
             if (path.magnitude < 0.1f) return false;
             // Layer 2 is excluded from the ray, and triggers are ignored.
-            int count = Physics.RaycastNonAlloc(ears, path.normalized, hits, path.magnitude, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int count = Physics.RaycastNonAlloc(ears, path.normalized, hits, path.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++)
             {
                 Transform hit = hits[i].transform;

@@ -179,7 +179,7 @@ namespace ZenteTro.Multiplayer
         public void Clear()
         {
             ResetPlayback();
-            hasStream = false;  // Local voice restarts its NetVar counter; do not reject its stream.
+            hasStream = false;  // Local voice restarts its talk counter; do not reject its stream.
         }
 
         private void ResetPlayback()

@@ -27,9 +27,9 @@ namespace ZenteTro.Multiplayer
         readonly Dictionary<ulong, CourtyardVoiceSpeaker> speakers = new Dictionary<ulong, CourtyardVoiceSpeaker>();
         readonly Dictionary<ulong, RateLimit> rates = new Dictionary<ulong, RateLimit>();
         readonly List<ulong> remove = new List<ulong>();
-        readonly byte[] receive = new byte[256];
-        readonly byte[] encoded = new byte[256];
-        readonly float[] frame = new float[960];
+        readonly byte[] receive = new byte[CourtyardVoiceBuffer.MaxPacketBytes];
+        readonly byte[] encoded = new byte[CourtyardVoiceBuffer.MaxPacketBytes];
+        readonly float[] frame = new float[CourtyardVoiceBuffer.FrameSamples];
         NetworkManager manager;
         CustomMessagingManager messaging;
         float[] microphoneFrame;
@@ -75,7 +75,7 @@ namespace ZenteTro.Multiplayer
             CourtyardNetworkPlayer local = CourtyardSession.Instance != null ? CourtyardSession.Instance.LocalPlayer : null;
             bool ready = local != null && local.Playing.Value && CourtyardSession.Instance.InGame;
             bool menu = local != null && local.GetComponent<CourtyardPauseMenu>().IsOpen;
-            bool key = Keyboard.current != null && Keyboard.current.vKey.isPressed;
+            bool talkHeld = Keyboard.current != null && Keyboard.current.vKey.isPressed;
             // The microphone is released whenever talking is not allowed, or when the chosen
             // device differs from the one in use, so the next press restarts capture on the new
             // device.
@@ -85,16 +85,16 @@ namespace ZenteTro.Multiplayer
                 Status = CourtyardVoiceSettings.MicrophoneMuted ? "Микрофон выключен" : "Удерживайте V, чтобы говорить";
                 return;
             }
-            if (key) lastTalk = Time.unscaledTime;
+            if (talkHeld) lastTalk = Time.unscaledTime;
             // Capture starts only on the frame the key goes down, so holding the key after a
             // failure does not retry every frame.
-            if (microphone == null && !requesting && key && Keyboard.current.vKey.wasPressedThisFrame)
+            if (microphone == null && !requesting && talkHeld && Keyboard.current.vKey.wasPressedThisFrame)
                 StartCoroutine(StartMicrophone());
             if (microphone != null)
             {
-                Capture(key);
+                Capture(talkHeld);
                 // The microphone is stopped 2 s after the key is released.
-                if (!key && (Time.unscaledTime - lastTalk > 2f)) StopMicrophone();
+                if (!talkHeld && (Time.unscaledTime - lastTalk > 2f)) StopMicrophone();
             }
             remove.Clear();
             // Speakers whose player has despawned are collected first and removed afterwards,
@@ -121,21 +121,21 @@ namespace ZenteTro.Multiplayer
             if (System.Array.IndexOf(Microphone.devices, device) < 0) { Status = "Выбранный микрофон отключён. Выберите другой."; yield break; }
             try
             {
-                microphone = Microphone.Start(device, true, 1, 48000);
+                microphone = Microphone.Start(device, true, 1, CourtyardVoiceBuffer.SampleRate);
                 // The encoder is fixed at 48 kHz, so any device that cannot deliver that rate is
                 // treated as a failure.
-                if (microphone == null || microphone.frequency != 48000) throw new System.InvalidOperationException("Microphone could not provide 48 kHz audio.");
+                if (microphone == null || microphone.frequency != CourtyardVoiceBuffer.SampleRate) throw new System.InvalidOperationException("Microphone could not provide 48 kHz audio.");
                 // The capture buffer holds one 960-sample frame for every device channel. The
                 // channels are averaged into mono below.
-                microphoneFrame = new float[960 * microphone.channels];
-                encoder = new OpusEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP)
+                microphoneFrame = new float[CourtyardVoiceBuffer.FrameSamples * microphone.channels];
+                encoder = new OpusEncoder(CourtyardVoiceBuffer.SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP)
                     { Bitrate = 24000, Complexity = 5, UseVBR = true, UseConstrainedVBR = true, UseInbandFEC = true, PacketLossPercent = 10 };
                 microphoneRead = 0; startedAt = lastCaptureUpdate = Time.unscaledTime; dcInput = dcOutput = 0f;
                 Status = "Удерживайте V, чтобы говорить";
             }
             catch (System.Exception exception) { StopMicrophone(); Status = "Не удалось включить микрофон. Нажмите V для повтора."; Debug.LogWarning("[Yard Voice] " + exception.Message); }
         }
-        void Capture(bool key)
+        void Capture(bool talkHeld)
         {
             int position = Microphone.GetPosition(device);
             // A negative position, recording that stops after 1 s, or a position stuck at zero
@@ -152,7 +152,7 @@ namespace ZenteTro.Multiplayer
             // 48000 samples, position 100 and read point 47900 give 200.
             int available = (position - microphoneRead + microphone.samples) % microphone.samples;
             // A stalled or oversized backlog is skipped; otherwise at most six frames are encoded per update.
-            if (!key || Time.unscaledTime - lastCaptureUpdate > 0.12f || available > frame.Length * 6)
+            if (!talkHeld || Time.unscaledTime - lastCaptureUpdate > 0.12f || available > frame.Length * 6)
             { microphoneRead = position; hadTalk = false; Transmitting = false; lastCaptureUpdate = Time.unscaledTime; Status = "Удерживайте V, чтобы говорить"; return; }
             lastCaptureUpdate = Time.unscaledTime;
             // A new key press starts a new stream: the encoder is reset, the talk id advances and
@@ -175,7 +175,7 @@ namespace ZenteTro.Multiplayer
                     frame[i] = Mathf.Clamp(output, -0.98f, 0.98f);
                 }
                 int length = encoder.Encode(frame, 0, frame.Length, encoded, 0, encoded.Length);
-                uint stream = talk; ushort seq = sequence++; SendPacket(stream, seq, encoded, length); Transmitting = true; Status = "Говорите · вас слышат рядом";
+                SendPacket(talk, sequence++, encoded, length); Transmitting = true; Status = "Говорите · вас слышат рядом";
             }
         }
         void SendPacket(uint stream, ushort seq, byte[] bytes, int size)
@@ -194,8 +194,7 @@ namespace ZenteTro.Multiplayer
             writer.WriteValueSafe(seq);
             // The size cannot exceed the 256-byte encode buffer, so the ushort cast never
             // truncates.
-            ushort safeSize = (ushort)size;
-            writer.WriteValueSafe(safeSize);
+            writer.WriteValueSafe((ushort)size);
             writer.WriteBytesSafe(bytes, size);
         }
         bool Read(FastBufferReader reader, out uint stream, out ushort seq, out int size)
@@ -254,7 +253,7 @@ namespace ZenteTro.Multiplayer
         {
             // Only the host may send downstream packets. 16 bytes is the sender id plus the 8-byte
             // header, so anything shorter cannot hold a payload.
-            if (sender != NetworkManager.ServerClientId || reader.Length < 16) { RejectedPackets++; return; }
+            if (sender != NetworkManager.ServerClientId || reader.Length < HeaderBytes + 8) { RejectedPackets++; return; }
             reader.ReadValueSafe(out ulong id); if (!Read(reader, out uint stream, out ushort seq, out int size)) { RejectedPackets++; return; }
             Deliver(id, stream, seq, receive, size);
         }
@@ -262,32 +261,32 @@ namespace ZenteTro.Multiplayer
         {
             // Audio from one's own player or from non-playing players is ignored, so no speaker
             // object is created for them.
-            CourtyardNetworkPlayer speaker = FindPlayer(sender); if (speaker == null || speaker.IsOwner || !speaker.Playing.Value) return;
-            if (!speakers.TryGetValue(sender, out CourtyardVoiceSpeaker output) || output == null)
+            CourtyardNetworkPlayer source = FindPlayer(sender); if (source == null || source.IsOwner || !source.Playing.Value) return;
+            if (!speakers.TryGetValue(sender, out CourtyardVoiceSpeaker speaker) || speaker == null)
             {
                 GameObject holder = new GameObject("Voice - " + sender);
                 holder.transform.SetParent(transform);
-                output = holder.AddComponent<CourtyardVoiceSpeaker>();
-                output.Initialize(speaker);
+                speaker = holder.AddComponent<CourtyardVoiceSpeaker>();
+                speaker.Initialize(source);
                 // Mute state is stored per player id, so it still applies when the speaker object
                 // is created later.
-                output.Muted = mutedPlayers.Contains(sender);
-                speakers[sender] = output;
+                speaker.Muted = mutedPlayers.Contains(sender);
+                speakers[sender] = speaker;
             }
-            output.Receive(stream, seq, bytes, size);
+            speaker.Receive(stream, seq, bytes, size);
             ReceivedPackets++;
         }
-        public bool IsSpeaking(ulong id) { return speakers.TryGetValue(id, out CourtyardVoiceSpeaker output) && output != null && output.IsSpeaking; }
+        public bool IsSpeaking(ulong id) { return speakers.TryGetValue(id, out CourtyardVoiceSpeaker speaker) && speaker != null && speaker.IsSpeaking; }
         public bool IsMuted(ulong id) { return mutedPlayers.Contains(id); }
         public void SetMuted(ulong id, bool muted)
         {
             if (muted) mutedPlayers.Add(id); else mutedPlayers.Remove(id);
             // Clearing the buffer stops queued audio from playing after a mute.
-            if (speakers.TryGetValue(id, out CourtyardVoiceSpeaker output) && output != null) { output.Muted = muted; output.Buffer.Clear(); }
+            if (speakers.TryGetValue(id, out CourtyardVoiceSpeaker speaker) && speaker != null) { speaker.Muted = muted; speaker.Buffer.Clear(); }
         }
         void Disconnected(ulong id)
         {
-            if (speakers.TryGetValue(id, out CourtyardVoiceSpeaker output) && output != null) Destroy(output.gameObject);
+            if (speakers.TryGetValue(id, out CourtyardVoiceSpeaker speaker) && speaker != null) Destroy(speaker.gameObject);
             speakers.Remove(id); rates.Remove(id); mutedPlayers.Remove(id);
             // When the local client disconnects, its microphone and all remote speakers are
             // released.

@@ -125,8 +125,8 @@ namespace ZenteTro.Multiplayer
             // Needs the full 16-byte header before reading any field.
             if (reader.Length - reader.Position < Header) return false;
             reader.ReadValueSafe(out index); reader.ReadValueSafe(out timestamp);
-            reader.ReadValueSafe(out ushort milliseconds); reader.ReadValueSafe(out ushort payload);
-            size = payload; delay = milliseconds / 1000f;
+            reader.ReadValueSafe(out ushort milliseconds); reader.ReadValueSafe(out ushort payloadLength);
+            size = payloadLength; delay = milliseconds / 1000f;
             // Payload length must match the remaining bytes exactly; delays above 400 ms or
             // payloads above 1000 bytes are refused.
             if (index < 0 || double.IsNaN(timestamp) || double.IsInfinity(timestamp) || timestamp < 0 ||
@@ -138,8 +138,7 @@ namespace ZenteTro.Multiplayer
             {
                 // Only mono Opus packets of 960 samples at 48 kHz, i.e. 20 ms, are accepted; a
                 // malformed packet that throws counts as rejected.
-                var packet = Concentus.Structs.OpusPacketInfo.GetNumSamples(receive.AsSpan(0, size), 48000);
-                return packet == 960 && Concentus.Structs.OpusPacketInfo.GetNumEncodedChannels(receive.AsSpan(0, size)) == 1;
+                return Concentus.Structs.OpusPacketInfo.GetNumSamples(receive.AsSpan(0, size), 48000) == 960 && Concentus.Structs.OpusPacketInfo.GetNumEncodedChannels(receive.AsSpan(0, size)) == 1;
             }
             catch (System.Exception) { return false; }
         }

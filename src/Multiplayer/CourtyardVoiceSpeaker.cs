@@ -43,7 +43,7 @@ namespace ZenteTro.Multiplayer
             lowPass.cutoffFrequency = 11500f; lowPass.lowpassResonanceQ = 1f;
             exteriorMix = CourtyardExteriorAudio.Attach(source, player.transform);
             // A one-second streaming 48 kHz mono clip filled by the buffer's reader callback.
-            clip = AudioClip.Create("Live Opus voice", 48000, 1, 48000, true, Buffer.ReadAudio);
+            clip = AudioClip.Create("Live Opus voice", CourtyardVoiceBuffer.SampleRate, 1, CourtyardVoiceBuffer.SampleRate, true, Buffer.ReadAudio);
             source.clip = clip;
             source.Play();
         }
@@ -63,9 +63,9 @@ namespace ZenteTro.Multiplayer
             if (Muted || local == null || !local.Playing.Value || !Player.Playing.Value || camera == null)
             { exteriorMix.Volume = 0f; Buffer.Clear(); return; }
 
-            Vector3 source = Player.VoicePosition;
+            Vector3 mouth = Player.VoicePosition;
             Vector3 ear = local.VoicePosition;
-            Vector3 offset = source - ear;
+            Vector3 offset = mouth - ear;
             float distance = offset.magnitude;
             // The voice is placed at the camera plus the offset between voice positions, so
             // direction follows the avatars while the listener is the camera.
@@ -75,7 +75,7 @@ namespace ZenteTro.Multiplayer
 
             Buffer.Pump(Time.realtimeSinceStartupAsDouble);
             if (Time.unscaledTime >= nextOcclusion)
-            { nextOcclusion = Time.unscaledTime + .1f; obstruction = Occluded(ear, source, local.transform, Player.transform) ? 1 : 0; }
+            { nextOcclusion = Time.unscaledTime + .1f; obstruction = Occluded(ear, mouth, local.transform, Player.transform) ? 1 : 0; }
             Vector3 direction = distance > .001f ? offset / distance : camera.transform.forward;
             // Facing is 1 when the speaker looks at the listener and -1 when turned away.
             float facing = Vector3.Dot(Player.transform.forward, -direction);
@@ -96,7 +96,7 @@ namespace ZenteTro.Multiplayer
             exteriorMix.Volume = Mathf.Lerp(exteriorMix.Volume, gain, blend);
             exteriorMix.Cutoff = Mathf.Lerp(exteriorMix.Cutoff, cutoff, blend);
             // Spread goes from 45 degrees at 0 m to 0 at 3 m and beyond.
-            this.source.spread = Mathf.Lerp(45f, 0, Mathf.InverseLerp(0f, 3f, distance));
+            source.spread = Mathf.Lerp(45f, 0, Mathf.InverseLerp(0f, 3f, distance));
         }
 
         public bool Occluded(Vector3 ears, Vector3 mouth, Transform listener, Transform speaker)
@@ -105,12 +105,12 @@ namespace ZenteTro.Multiplayer
             Vector3 delta = mouth - ears;
             if (delta.magnitude < .1f) return false;
             int count = Physics.RaycastNonAlloc(ears, delta.normalized, hits, delta.magnitude,
-                ~(1 << 2), QueryTriggerInteraction.Ignore);
+                Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int index = 0; index < count; index++)
             {
-                Transform transform = hits[index].transform;
-                if (transform.IsChildOf(listener) || transform.IsChildOf(speaker) ||
-                    transform.GetComponentInParent<CourtyardNetworkPlayer>()) continue;
+                Transform hit = hits[index].transform;
+                if (hit.IsChildOf(listener) || hit.IsChildOf(speaker) ||
+                    hit.GetComponentInParent<CourtyardNetworkPlayer>()) continue;
                 return true;
             }
             // With all 32 slots full, farther hits may be cut off, so the voice is treated as
