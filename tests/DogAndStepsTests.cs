@@ -11,7 +11,7 @@ using ZenteTro.Multiplayer;
 
 namespace Courtyard.Tests
 {
-    /// <summary>The dog (job 17), kicking a player (18), footsteps (19) and the player's knockdown.</summary>
+    /// <summary>The dog, kicking a player, footsteps and the player's knockdown.</summary>
     public class DogAndStepsTests : GameFixture
     {
         const float DegreesPerPixel = 0.4f; // default look sensitivity 8 × 0.05 degrees a pixel
@@ -78,7 +78,7 @@ namespace Courtyard.Tests
 
         static void Note<T>(List<T> changes, T value) { if (changes.Count == 0 || !changes.Last().Equals(value)) changes.Add(value); }
 
-        // job 17: the dog
+        // the dog
 
         [Fact]
         public void DogLeftAloneWandersItsMeshAndSitsAndRests()
@@ -245,7 +245,7 @@ namespace Courtyard.Tests
             NoExceptions();
         }
 
-        // job 18: kicking a player
+        // kicking a player
 
         [Fact]
         public void TheHostsKickReachesTheGuestWithTheHitAndANewHurtSoundOnOneCooldown()
@@ -316,7 +316,7 @@ namespace Courtyard.Tests
             NoExceptions();
         }
 
-        // job 19: footsteps
+        // footsteps
 
         [Fact]
         public void WalkingStepsAStrideAtATimeWithTheClipsOfTheSurfaceNeverTheSameTwice()

@@ -10,7 +10,7 @@ using ZenteTro.Multiplayer;
 
 namespace Courtyard.Tests
 {
-    /// <summary>Jobs 8 to 12 and 22: walking, camera, pause and cheat menus, day and weather, the third-person scene.</summary>
+    /// <summary>Walking, camera, pause and cheat menus, day and weather, the third-person scene.</summary>
     public class OnFootTests : GameFixture
     {
         protected FirstPersonController Player => Find<FirstPersonController>();

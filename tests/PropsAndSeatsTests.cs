@@ -10,7 +10,7 @@ using ZenteTro.Multiplayer;
 
 namespace Courtyard.Tests
 {
-    /// <summary>Jobs 13–16: props, benches, rides and the Volga, offline and in a hosted room.</summary>
+    /// <summary>Props, benches, rides and the Volga, offline and in a hosted room.</summary>
     public abstract class PropsAndSeatsFixture : GameFixture
     {
         /// <summary>The local player: the room's owned player, or the offline scene player.</summary>

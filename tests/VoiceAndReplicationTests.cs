@@ -15,7 +15,7 @@ using ZenteTro.Multiplayer;
 
 namespace Courtyard.Tests
 {
-    /// <summary>Jobs 20–21: a hosted match with guests joined through the stand-in's hooks; voice frames as bytes.</summary>
+    /// <summary>A hosted match with guests joined through the stand-in's hooks; voice frames as bytes.</summary>
     public abstract class VoiceFixture : GameFixture
     {
         protected const string Up = "Yard.MetaVoice.Up.1", Down = "Yard.MetaVoice.Down.1", LegacyUp = "Yard.Voice.Up.1", LegacyDown = "Yard.Voice.Down.1";
